@@ -1,0 +1,166 @@
+using System.Numerics;
+using Sylavo.App.Models;
+using Sylavo.Core.Codecs;
+using Sylavo.Core.Network;
+using Sylavo.Core.Signing;
+
+namespace Sylavo.App.Services;
+
+/// <summary>
+/// Native and ERC20 transfers over the chain's EVM RPC.
+/// </summary>
+public sealed class SendService
+{
+    private readonly ChainInfo chain;
+    private readonly string publicKey;
+    private readonly EvmClient client;
+    private readonly TransactionStore transactions;
+
+    public SendService(AppStorage storage, ChainInfo chain, string publicKey)
+    {
+        this.chain = chain;
+        this.publicKey = publicKey;
+        this.client = new EvmClient(new Uri(chain.Rpc), (ulong)chain.ChainId, Http.Client);
+        this.transactions = new TransactionStore(storage);
+    }
+
+    public sealed record FeeEstimate(string GasUnits, string? GasPriceWei);
+
+    /// <summary>
+    /// Gas estimate with fallbacks (native: actual amount, retry with zero;
+    /// ERC20: transfer of the actual amount, retry with an amount of 1), then
+    /// the gas buffer. On failure returns "Unable to estimate". Gas price is
+    /// best effort (failures leave it null without affecting the estimate).
+    /// </summary>
+    public async Task<FeeEstimate> EstimateAsync(
+        Token token, string to, string amount, CancellationToken ct = default)
+    {
+        // An unparsable amount is estimated as zero rather than failing the estimate.
+        var wei = Units.ParseUnits(amount, token.Decimals) ?? BigInteger.Zero;
+
+        // Estimate
+        string gasUnits;
+        try
+        {
+            BigInteger gas;
+            if (token.IsNative)
+            {
+                try
+                {
+                    gas = await client.EstimateGasAsync(publicKey, to, wei, null, ct)
+                        .ConfigureAwait(false);
+                }
+                catch (RpcException)
+                {
+                    // The retry uses zero value, so an estimate is still produced when the real
+                    // amount makes the call fail.
+                    gas = await client.EstimateGasAsync(
+                        publicKey, to, BigInteger.Zero, null, ct).ConfigureAwait(false);
+                }
+            }
+            else
+            {
+                try
+                {
+                    // The call targets the token contract with zero native value. The recipient
+                    // and amount travel in the transfer calldata.
+                    gas = await client.EstimateGasAsync(publicKey, token.TokenAddress,
+                        BigInteger.Zero, Ethereum.Erc20TransferData(to, wei), ct)
+                        .ConfigureAwait(false);
+                }
+                catch (RpcException)
+                {
+                    // The retry transfers one base unit of the token.
+                    gas = await client.EstimateGasAsync(publicKey, token.TokenAddress,
+                        BigInteger.Zero, Ethereum.Erc20TransferData(to, BigInteger.One), ct)
+                        .ConfigureAwait(false);
+                }
+            }
+
+            // The buffer is applied after the fallbacks, so fallback estimates are buffered as
+            // well.
+            gasUnits = EvmClient.WithBuffer(gas).ToString();
+        }
+        catch
+        {
+            // CATCH-OK: failure mode -- surfaces as "Unable to estimate".
+            return new FeeEstimate("Unable to estimate", null);
+        }
+
+        // Gas price (best effort, never fails the estimate)
+        string? gasPrice = null;
+        try
+        {
+            var fee = await client.FeeDataAsync(ct).ConfigureAwait(false);
+            // The legacy gas price is preferred. The EIP-1559 max fee is used only when the gas
+            // price is absent.
+            BigInteger? est = fee.GasPrice ?? fee.MaxFeePerGas;
+            gasPrice = est?.ToString();
+        }
+        catch
+        {
+            // CATCH-OK: price is optional display info.
+        }
+
+        return new FeeEstimate(gasUnits, gasPrice);
+    }
+
+    public async Task<string> SendAsync(
+        Token token, string to, string amount, string privateKey,
+        CancellationToken ct = default)
+    {
+        // Unlike EstimateAsync, an invalid amount throws here before anything is signed.
+        var wei = Units.ParseUnits(amount, token.Decimals)
+                  ?? throw new InvalidOperationException("Invalid amount.");
+        // An optional "0x" prefix in any case is stripped before hex decoding.
+        var keyBytes = Core.Codecs.Hex.Decode(
+            privateKey.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
+                ? privateKey[2..]
+                : privateKey);
+
+        var hash = token.IsNative
+            ? await client.SendNativeAsync(keyBytes, to, wei, ct).ConfigureAwait(false)
+            : await client.SendTokenAsync(keyBytes, token.TokenAddress, to, wei,
+                null, null, ct).ConfigureAwait(false);
+
+        // The record is stored as 'confirmed'; waiting for the receipt is best effort.
+        try
+        {
+            // A failed wait, including cancellation, is swallowed. The record is still added as
+            // confirmed.
+            await client.WaitForReceiptAsync(hash, ct: ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            // CATCH-OK: dashboard status is not gated on confirmation.
+        }
+
+        // Native transfers take their symbol and decimals from the chain, not the token. The
+        // record and the USD price use them.
+        var symbol = token.IsNative ? chain.NativeSymbol : token.Symbol;
+        var decimals = token.IsNative ? chain.NativeDecimals : token.Decimals;
+        // The value is 0 when the price is unknown. For example, 1.5 units at 2000 USD gives 3000.
+        var usd = Units.FormatUnitsToDouble(wei, decimals) * PriceCache.GetRate(symbol);
+        // The transaction hash serves as both the record Id and Hash.
+        transactions.Add(new TxRecord
+        {
+            Id = hash,
+            Timestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            Source = "extension",
+            Type = token.IsNative ? "transfer-native-token" : "transfer-token",
+            Hash = hash,
+            NetworkType = "EVM",
+            From = publicKey,
+            To = to,
+            Amount = wei.ToString(),
+            TokenAddress = token.IsNative ? null : token.TokenAddress,
+            Symbol = symbol,
+            Decimals = decimals,
+            ChainId = chain.ChainId.ToString(),
+            Rpc = chain.Rpc,
+            TxStatus = "confirmed",
+            UsdValue = usd
+        });
+        return hash;
+    }
+}

@@ -1,0 +1,6 @@
+namespace Sylavo.App.Services;
+
+public sealed class WalletException : Exception
+{
+    public WalletException(string message) : base(message) { }
+}

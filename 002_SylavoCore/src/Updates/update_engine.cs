@@ -1,0 +1,22 @@
+namespace Sylavo.Core.Updates;
+
+public interface IUpdateEngine
+{
+    UpdateStatus Status { get; }
+    string? StagedVersion { get; }
+    Task CheckForUpdatesAsync();
+    Task DownloadUpdateAsync();
+    bool InstallAndRelaunch();
+}
+
+public enum UpdateStatus
+{
+    Idle,
+    Unsupported,
+    Checking,
+    Available,
+    NotAvailable,
+    Downloading,
+    Downloaded,
+    Error
+}
