@@ -415,6 +415,6 @@ internal static class SelfTest
         wallets.ImportPrivateKey("Imported", "0x57183529fe68755e95046dba63da8c9f94be02a21044d3baa6c43f74f9b0b00b");
         // Selects seed account 0 as active after the other two accounts are added.
         wallets.SetActive("0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
-        return new ShellWindow(storage, startOnWallet: true);
+        return new ShellWindow(storage, demoUnlock: true);
     }
 }

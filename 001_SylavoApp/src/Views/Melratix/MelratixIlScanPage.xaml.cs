@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Sylavo.App.Controls;
 using Sylavo.App.Services;
-using Sylavo.App.ViewModels;
 
 namespace Sylavo.App.Views.Melratix;
 

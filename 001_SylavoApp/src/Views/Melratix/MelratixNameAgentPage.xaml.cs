@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Sylavo.App.Controls;
 using Sylavo.App.Services;
-using Sylavo.App.ViewModels;
 
 namespace Sylavo.App.Views.Melratix;
 

@@ -6,8 +6,6 @@ using Sylavo.App.Controls;
 using Sylavo.App.Services;
 using Sylavo.App.Views.Wallet;
 
-using Sylavo.Core.Host.LuaApi;
-
 namespace Sylavo.App.Views.Melratix;
 
 /// <summary> MELRATIX welcome screen. "Get Started" connects MELRATIX (EnsureSessionAsync)

@@ -356,7 +356,7 @@ public partial class P2PHomePage : UserControl
 
     private void OnBuy(object? sender, RoutedEventArgs e)
     {
-        NeedConnect(() => new P2PBuyPage(session, config!));
+        NeedConnect(() => new P2PBuyPage(session, config!, ((sender as FrameworkElement)?.DataContext as AskRow)?.Ask));
     }
 
     private void OnBack(object? sender, RoutedEventArgs e)

@@ -170,7 +170,7 @@ public partial class P2PMyOrdersPage : UserControl
 		finally { cancelling = null; Render(); }
 	}
 
-	private void OnNewOrder(object sender, RoutedEventArgs e) => session.Content.Navigate(new P2PSellPage(session));
+	private void OnNewOrder(object sender, RoutedEventArgs e) => session.Content.Navigate(new P2PSellPage(session, null));
 
 	private void OnBack(object sender, RoutedEventArgs e) => session.Content.Back();
 }

@@ -126,7 +126,7 @@ internal static class DlrlFormat
     /// Proportional pixel columns: like HTML tables, column boundaries scale linearly with the viewport
     /// (star-sized columns), never dropping below the minimum the header+content needs.
     /// </summary>
-    public static void ProportionalColumns(Grid grid, IReadOnlyList<double> contentWidths)
+    public static void ProportionalColumns(Grid grid, params double[] contentWidths)
     {
         grid.ColumnDefinitions.Clear();
         foreach (var width in contentWidths)

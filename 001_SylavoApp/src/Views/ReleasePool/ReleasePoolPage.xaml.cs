@@ -11,7 +11,6 @@ using System.Windows.Shapes;
 using System.Text.Json.Nodes;
 using Sylavo.App.Controls;
 using Sylavo.App.Services;
-using Sylavo.App.Services.ReleasePool;
 using Sylavo.App.Views.P2P;
 
 namespace Sylavo.App.Views.ReleasePool;

@@ -56,7 +56,7 @@ public partial class ManageNetworksPage : System.Windows.Controls.UserControl
             .Select(c => new Row { Chain = c, HasOverride = networks.HasOverride(c.ChainId) }).ToList();
     }
 
-    private void OnAdd(object sender, RoutedEventArgs e) => nav.Navigate(new AddEditNetworkPage(session, nav));
+    private void OnAdd(object sender, RoutedEventArgs e) => nav.Navigate(new AddEditNetworkPage(session, nav, null));
     private void OnEdit(object sender, RoutedEventArgs e)
         => nav.Navigate(new AddEditNetworkPage(session, nav, (int)((FrameworkElement)sender).Tag));
 

@@ -193,14 +193,14 @@ public partial class SwapPage : UserControl
     // ---- Interactions ----
     async void OnPickFrom(object sender, RoutedEventArgs e)
     {
-        var picker = new SwapTokenPickerDialog(session, fromNetwork, fromSide: true, counterpartChainId: toNetwork.ChainId, counterpartSymbol: toToken?.Symbol);
+        var picker = new SwapTokenPickerDialog(session, fromNetwork, payingSide: true, excludeChainId: toNetwork.ChainId, excludeSymbol: toToken?.Symbol);
         using (DialogHost.Open(picker))
             if (await picker.Result is { } r) { (fromNetwork, fromToken) = r; UpdateLabels(); LoadBalance(); ScheduleQuote(); }
     }
 
     async void OnPickTo(object sender, RoutedEventArgs e)
     {
-        var picker = new SwapTokenPickerDialog(session, toNetwork, fromSide: false, counterpartChainId: fromNetwork.ChainId, counterpartSymbol: fromToken.Symbol);
+        var picker = new SwapTokenPickerDialog(session, toNetwork, payingSide: false, excludeChainId: fromNetwork.ChainId, excludeSymbol: fromToken.Symbol);
         using (DialogHost.Open(picker))
             if (await picker.Result is { } r) { (toNetwork, toToken) = r; UpdateLabels(); LoadToBalance(); ScheduleQuote(); }
     }
