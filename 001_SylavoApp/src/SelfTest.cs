@@ -137,7 +137,7 @@ internal static class SelfTest
                 WalletStore.Parse(s4.Secure.Json("wallets")).Active?.PublicKey == created.PublicKey);
 
             // Imported key: address recovered from the key (Hardhat account 2)
-            var keyAccount = w4.ImportPrivateKey("Imported", "0x57183529fe68755e95046dba63da8c9f94be02a21044d3baa6c43f74f9b0b00b");
+            var keyAccount = w4.ImportPrivateKey("Imported", "0x5de4111afa1a4b94908f83103eb1f1706367c2e68ca870fc3fb9a804cdab365a");
             // The address is recovered from the key alone. It must not be derived from the seed's
             // next index.
             Check("import key is Hardhat 2", keyAccount.PublicKey == "0x3C44CdDdB6a900fa2b585dd299e03d12FA4293BC");
@@ -328,7 +328,7 @@ internal static class SelfTest
             // multiplication.
             Check("p2p leg truncates amount", legTruncate.GrossWei == BigInteger.Parse("96021333333333237312"));
             // With 6 decimals, "0.123456" scales to exactly 123456.
-            Check("p2p toScaled micro", P2pMath.ToScaled("0.123456", 6, truncate: true) == new BigInteger(123456));
+            Check("p2p toScaled micro", P2pMath.ToScaled("0.123456", 6, exact: false) == new BigInteger(123456));
 
             var payGross = P2pMath.PaymentGrossWei(new[] { new BigInteger(1_500_000) }, P2pMath.PaymentTagModulus - 1);
             // The expected value is the 1,500,000 amount plus the largest tag, PaymentTagModulus −
@@ -412,9 +412,9 @@ internal static class SelfTest
         wallets.StorePassword("Abcdef1!");
         wallets.CreateFromMnemonic("test test test test test test test test test test test junk");
         wallets.CreateEvmAccount("Trading");
-        wallets.ImportPrivateKey("Imported", "0x57183529fe68755e95046dba63da8c9f94be02a21044d3baa6c43f74f9b0b00b");
+        wallets.ImportPrivateKey("Imported", "0x5de4111afa1a4b94908f83103eb1f1706367c2e68ca870fc3fb9a804cdab365a");
         // Selects seed account 0 as active after the other two accounts are added.
         wallets.SetActive("0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
-        return new ShellWindow(storage, startOnWallet: true);
+        return new ShellWindow(storage, demoUnlock: true);
     }
 }

@@ -16,6 +16,7 @@ internal sealed class SingleInstance : IDisposable
     private readonly Mutex mutex;
     private readonly EventWaitHandle activate;
     private readonly RegisteredWaitHandle? registration;
+    private readonly MemoryMappedFile? section;
 
     public bool IsFirst { get; }
 
@@ -32,6 +33,9 @@ internal sealed class SingleInstance : IDisposable
         activate = new EventWaitHandle(false, EventResetMode.AutoReset, "Local\\" + name + "-activate");
         if (IsFirst)
         {
+            // A named section lives only while a process holds it, so the first instance keeps it
+            // open for the whole run; a later launch's payload is then still there to be read.
+            section = MemoryMappedFile.CreateOrOpen("Local\\" + name + "-link", PayloadCapacity);
             // Auto-reset event with no timeout; every signal from a later launch reads the shared
             // payload and raises Activated on a thread-pool thread.
             registration = ThreadPool.RegisterWaitForSingleObject(activate, (_, _) => Activated?.Invoke(ReadPayload()), null, -1, false);
@@ -81,6 +85,7 @@ internal sealed class SingleInstance : IDisposable
     {
         registration?.Unregister(null);
         activate.Dispose();
+        section?.Dispose();
         // Only the first instance owns the mutex, so only it may release it.
         if (IsFirst) mutex.ReleaseMutex();
         mutex.Dispose();

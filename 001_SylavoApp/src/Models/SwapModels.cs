@@ -42,7 +42,7 @@ public sealed record SwapToken(
   int     Decimals,
   string? TokenAddress,
   bool    IsNative,
-  string? LogoUri)
+  string? LogoUri = null)
 {
   /// <summary>
   /// Upper-cased initial letter of the symbol, or "?" when the symbol is empty.

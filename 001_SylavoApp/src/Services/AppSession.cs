@@ -18,6 +18,8 @@ public sealed class AppSession
     public DlrlClient Dlrl { get; }
     public P2pClient P2p { get; }
     public SwapClient Swap { get; }
+    /// <summary>Network settings made with the session: the MELRATIX origins of this build.</summary>
+    public SessionSettings Settings { get; }
 
     /// <summary>Swap executor over this session's storage and swap client.</summary>
     public SwapExecutor SwapExecutor() => new(Storage, Swap);
@@ -38,6 +40,11 @@ public sealed class AppSession
         Swap = new SwapClient();
         Dlrl = new DlrlClient(storage);
         P2p = new P2pClient(storage);
+        Settings = new SessionSettings([new JsonObject
+        {
+            ["MELRATIX_URL"] = MelratixEnv.BaseUrl,
+            ["API_TMP_MIRROR_URL"] = MelratixEnv.ApiBaseUrl,
+        }]);
     }
 
     public UpdateService Updates => UpdateService.Shared;
@@ -118,3 +125,6 @@ public sealed class AppSession
     /// </summary>
     public TransactionStore Transactions => new(Storage);
 }
+
+/// <summary>Per-session network settings; <see cref="ApiRoot"/> lists the API origins in use.</summary>
+public sealed record SessionSettings(JsonArray ApiRoot);

@@ -1,3 +1,4 @@
+using System.IO;
 using Sylavo.Core.Crypto;
 using Sylavo.Core.Storage;
 

@@ -6,6 +6,7 @@ namespace Sylavo.App.Services;
 
 public enum AuthState
 {
+    Loading,
     NoAccount,
     Locked,
     Unlocked,

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 using Sylavo.Core.Codecs;
 using Sylavo.Core.Keys;
 using Sylavo.Core.Network;
-using Sylavo.Core.Signing.Ethereum;
+using static Sylavo.Core.Signing.Ethereum;
 
 namespace Sylavo.App.Services;
 

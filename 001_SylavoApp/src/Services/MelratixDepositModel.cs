@@ -458,7 +458,7 @@ public static class MelratixDepositModel
 
     public enum DepositRoute
     {
-        Collateral, AlphaBridge, AlphaHubDirect, AlphaZalneviaDirect, AlphaHubSwap, Router,
+        Collateral, Transfer = Collateral, AlphaBridge, AlphaHubDirect, AlphaZalneviaDirect, AlphaHubSwap, Router,
     }
 
     public static DepositRoute ResolveDepositRoute(

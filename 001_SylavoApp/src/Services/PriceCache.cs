@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Globalization;
+using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Sylavo.App.Models;
@@ -64,7 +66,7 @@ public static class PriceCache
             // the cached value is left unchanged.
             if (JsonNode.Parse(body) is JsonObject root &&
                 root["data"] is JsonValue value &&
-                double.TryParse(value.ToString(), out var price) && price > 0)
+                double.TryParse(value.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var price) && price > 0)
             {
                 // The same price is stored under both ZALNEVIA and WL1X.
                 Rates["ZALNEVIA"] = price;

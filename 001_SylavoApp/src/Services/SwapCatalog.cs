@@ -178,7 +178,7 @@ public static class SwapCatalog
             // is skipped, compared case-insensitively.
             foreach (var t in dex)
                 if (!t.Address.Equals(Wl1xAddress, StringComparison.OrdinalIgnoreCase))
-                    zalnevia.Add(new SwapToken(t.Symbol, t.Name, t.Decimals, t.Address, false, t.LogoURI));
+                    zalnevia.Add(new SwapToken(t.Symbol, t.Name, t.Decimals, t.Address, false, t.Logo));
             return zalnevia;
         }
         // Main chains the backend doesn't index directly — curated list (same as web

@@ -25,7 +25,7 @@ public sealed class SwapExecutor(AppStorage storage, SwapClient client)
     /// <summary>Execute a swap end to end. Returns the source-chain tx hash (same-chain) or the deBridge order id (cross-chain).</summary>
     public async Task<SwapExecution> ExecuteAsync(SwapNetwork fromChain, SwapToken fromToken,
         SwapNetwork toChain, SwapToken toToken, string amountHuman, string wallet, string privateKeyHex,
-        double slippage, CancellationToken ct = default)
+        double slippage = SwapClient.DefaultSlippage, CancellationToken ct = default)
     {
         var type = SwapClient.Detect(fromChain.ChainId, toChain.ChainId);
         // ZALNEVIA pairs are rejected before any amount parsing or network call.

@@ -88,9 +88,8 @@ public sealed class TokenService
     {
         foreach (var chain in ChainRegistry.AllEvmChains(_storage))
         {
-            // Built from the native symbol, while TableName uses the chain symbol; the two only
-            // name the same table when those symbols match.
-            var tableName = $"token-{_publicKey}-{chain.NativeSymbol}-{chain.Rpc}";
+            // The same table name TableName gives for that chain (keyed by the chain symbol).
+            var tableName = $"token-{_publicKey}-{chain.Symbol}-{chain.Rpc}";
             var tokens    = Token.ParseList(_storage.App.Json(tableName));
             // A table already holding its native symbol is left untouched, so reseeding is
             // repeatable.

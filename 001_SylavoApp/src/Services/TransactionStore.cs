@@ -32,6 +32,8 @@ public sealed class TransactionStore
                      && TxRecord.ChainMatches(t.ChainId, activeChainId))
             .ToList();
 
+    public List<TxRecord> ListAll(string publicKey) => ListAll([publicKey]);
+
     /// <summary>All records sent from any of the given public keys.</summary>
     public List<TxRecord> ListAll(IEnumerable<string> publicKeys)
     {

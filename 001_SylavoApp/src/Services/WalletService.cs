@@ -2,7 +2,6 @@ using System.Text.Json;
 using Sylavo.App.Models;
 using Sylavo.Core.Crypto;
 using Sylavo.Core.Keys;
-using Sylavo.Core.Keys.Accounts;
 
 namespace Sylavo.App.Services;
 

@@ -94,7 +94,7 @@ namespace Sylavo.App.Views.Auth
 
             // On success nothing is restored here, so the button stays in its "Unlocking..."
             // state.
-            if (result == AuthService.UnlockResult.Ok) return;
+            if (result == AuthService.UnlockResult.Success) return;
 
             // A failed attempt can start a lockout, so the banner is refreshed before the error
             // dialog opens.

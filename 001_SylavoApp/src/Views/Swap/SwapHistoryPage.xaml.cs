@@ -195,9 +195,9 @@ public partial class SwapHistoryPage : UserControl
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        var account = session.Wallet.List()
+        var account = session.Wallets.All()
             .FirstOrDefault(a => a.Type == "EVM");
-        walletAddress = account?.Address ?? "";
+        walletAddress = account?.PublicKey ?? "";
         // Render runs only after this fetch, so the loading card stays until the first page, empty
         // or not, has arrived; a failed fetch shows the empty card.
         var (list, count) = await FetchAsync(walletAddress, 1);

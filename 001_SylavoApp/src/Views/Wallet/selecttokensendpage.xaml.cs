@@ -58,7 +58,7 @@ public partial class SelectTokenSendPage : UserControl
         try { onChain = await session.Tokens(active).ListTokenAsync(); } catch { }
         // The portfolio lookup is skipped when there is no active account key, because it is keyed
         // by the public key.
-        try { portfolio = publicKey.Length == 0 ? [] : await PortfolioApi.FetchAsync(publicKey, noSpam: false); } catch { }
+        try { portfolio = publicKey.Length == 0 ? [] : await PortfolioApi.FetchAsync(publicKey); } catch { }
 
         Show(TokenMerge.BuildTransferable(onChain, portfolio, active.Symbol));
     }
