@@ -190,7 +190,7 @@ public sealed class MigrationReport
 
         Checks.Add(new Check("Wallet master key", Level.Ok, keychain));
 
-        var securedStore = new SecureStore(fallback, "sylavo-desktop", preferSecret: true);
+        var securedStore = new SecureStore(fallback, "sylavo-desktop", readOnly: true);
         var wallets = securedStore.GetNode("wallets") as JsonObject;
         if (wallets is null)
         {

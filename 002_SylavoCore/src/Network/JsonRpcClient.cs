@@ -53,6 +53,10 @@ public sealed class JsonRpcClient
         this.http = http ?? SharedHttp;
     }
 
+    /// <summary>Performs a request with positional parameters and returns its <c>result</c>.</summary>
+    public Task<JsonNode?> CallAsync(string method, JsonArray? parameters, CancellationToken cancellationToken = default) =>
+        CallAsync(method, (JsonNode?)parameters, cancellationToken);
+
     /// <summary>Performs a request and returns its <c>result</c>.</summary>
     /// <exception cref="RpcException">The node replied with an error or a bad shape.</exception>
     /// <exception cref="TaskCanceledException">Timeout or cancellation.</exception>

@@ -14,7 +14,7 @@ public static class Ethereum
     {
         // The length is the decimal byte count of the message, not its character count, so
         // non-ASCII text still yields the expected digest.
-        byte[] prefix = Encoding.UTF8.GetBytes($"\x19Ethereum Signed Message:\n{message.Length}");
+        byte[] prefix = Encoding.UTF8.GetBytes($"\u0019Ethereum Signed Message:\n{message.Length}");
         byte[] buf = new byte[prefix.Length + message.Length];
         prefix.CopyTo(buf);
         message.CopyTo(buf.AsSpan(prefix.Length));

@@ -166,7 +166,20 @@ public sealed class SecretStoreWithFallback : ISecretStore
     }
 
     public bool Exists(string service, string account) =>
-        credentials.Exists(service, account) || fallback.Contains(FallbackKey(service, account));
+        InCredentials(service, account) || fallback.Contains(FallbackKey(service, account));
+
+    /// <summary>A credential store that fails counts as not holding the secret, as on Read.</summary>
+    private bool InCredentials(string service, string account)
+    {
+        try
+        {
+            return credentials.Exists(service, account);
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            return false;
+        }
+    }
 
     /// <summary>
     /// Where a secret currently lives, by its label. null if stored nowhere.
@@ -175,7 +188,7 @@ public sealed class SecretStoreWithFallback : ISecretStore
     {
         // Both locations are checked independently, because a failed cleanup can leave a secret in
         // both.
-        var inCredentials = credentials.Exists(service, account);
+        var inCredentials = InCredentials(service, account);
         var inFallback = fallback.Contains(FallbackKey(service, account));
         return (inCredentials, inFallback) switch
         {

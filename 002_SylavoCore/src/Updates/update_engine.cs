@@ -18,5 +18,11 @@ public enum UpdateStatus
     NotAvailable,
     Downloading,
     Downloaded,
-    Error
+    Error,
+
+    // The App's names for the same states.
+    NotSupported = Unsupported,
+    UpToDate = NotAvailable,
+    ReadyToInstall = Downloaded,
+    Failed = Error,
 }

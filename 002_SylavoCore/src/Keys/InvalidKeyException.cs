@@ -1,0 +1,3 @@
+namespace Sylavo.Core.Keys;
+
+public sealed class InvalidKeyException(string message) : Exception(message);
