@@ -124,7 +124,7 @@ public sealed class SwapTxStore(AppStorage storage) {
         var row = new JsonObject {
             ["id"] = "swap-" + result.Hash, ["hash"] = result.Hash,
             ["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-            ["source"] = "extension", ["type"] = "swap", ["swapType"] = result.Type.ToString(),
+            ["source"] = "app", ["type"] = "swap", ["swapType"] = result.Type.ToString(),
             ["networkType"] = fromChain.ChainId == 1066 ? "ZALNEVIA" : "EVM", ["from"] = wallet,
             ["chainId"] = fromChain.ChainId.ToString(CultureInfo.InvariantCulture),
             ["txStatus"] = result.Type == SwapType.DebridgeCrossChain ? "pending" : "confirmed",
