@@ -23,7 +23,7 @@ public static class Log
             {
                 Directory.CreateDirectory(LegacyStorage.LogsFolder);
                 File.AppendAllText(Path.Combine(LegacyStorage.LogsFolder, "sylavo.log"),
-                    $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff zzz} [{level}] {message}{Environment.NewLine}");
+                    $"{DateTimeOffset.Now:o} [{level}] {message}{Environment.NewLine}");
             }
         }
         catch
