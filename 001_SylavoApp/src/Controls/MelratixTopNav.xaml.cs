@@ -140,9 +140,8 @@ public partial class MelratixTopNav : UserControl
             }
             PersistSeen();
             announcements = list;
-            // Throws if unread_count is missing or not a number, since the node is not
-            // null-checked.
-            announcementUnread = (int)obj["unread_count"].ToNumber();
+            // A missing or non-numeric unread_count counts as 0.
+            announcementUnread = (int)MelratixHelpers.ToNumber(obj["unread_count"]);
         }
         if (supportFailure is null)
             supportUnread = supportTask.Result;

@@ -13,7 +13,7 @@ namespace Sylavo.App.Services
             "WL1X/XUSD"
         };
 
-        public static double ToNumber(this JsonNode? node)
+        public static double ToNumber(JsonNode? node)
         {
             if (node == null)
             {
