@@ -8,7 +8,7 @@ namespace Sylavo.Core.Codecs;
 /// </summary>
 public sealed partial class BcUrDecoder
 {
-    private const string Words =
+    internal const string Words =
         "able acid also apex aqua arch atom aunt away axis back bald barn belt beta bias blue body brag brew bulb buzz " +
         "calm cash cats chef city claw code cola cook cost crux curl cusp cyan dark data days deli dice diet door down " +
         "draw drop drum dull duty each easy echo edge epic even exam exit eyes fact fair fern figs film fish fizz flap " +
