@@ -168,8 +168,12 @@ public sealed class MelratixClient
         return await SendAsync(method, PortalBase + path, body, token).ConfigureAwait(false);
     }
 
+    /// <summary>
+    /// A wallet without a session is not admitted: the pages answer this like a whitelist refusal
+    /// (sign in again, or back to the welcome page).
+    /// </summary>
     private string TokenFor(string wallet) =>
-        tokens.TryGetValue(wallet, out var token) ? token : throw new MelratixApiException("Session token required", 401);
+        tokens.TryGetValue(wallet, out var token) ? token : throw new MelratixWhitelistException("Session token required");
 
     /// <summary>The stored active account when it is EVM, else the first EVM account; "" when none.</summary>
     private string ActiveWallet()

@@ -126,8 +126,7 @@ public class MelratixClientTests
         Assert.Equal("Bearer tok-1", server.Requests.Last().Auth);
 
         client.ClearSession(Wallet);
-        var e = await Assert.ThrowsAsync<MelratixApiException>(() => client.FetchAnnouncementsAsync());
-        Assert.Equal(401, e.Status);
+        await Assert.ThrowsAsync<MelratixWhitelistException>(() => client.FetchAnnouncementsAsync());
         Assert.Null(await client.GetValidatedProfileAsync(Wallet));
     }
 
