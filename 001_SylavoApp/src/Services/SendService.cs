@@ -7,13 +7,15 @@ using Sylavo.Core.Signing;
 namespace Sylavo.App.Services;
 
 /// <summary>
-/// Native and ERC20 transfers over the chain's EVM RPC.
+/// Native and ERC20 transfers over the chain's EVM RPC; SOL and SPL transfers over the Solana RPC
+/// for NON-EVM accounts.
 /// </summary>
 public sealed class SendService
 {
     private readonly ChainInfo chain;
     private readonly string publicKey;
     private readonly EvmClient client;
+    private readonly SolanaClient? solana;
     private readonly TransactionStore transactions;
 
     public SendService(AppStorage storage, ChainInfo chain, string publicKey)
@@ -21,6 +23,7 @@ public sealed class SendService
         this.chain = chain;
         this.publicKey = publicKey;
         this.client = new EvmClient(new Uri(chain.Rpc), (ulong)chain.ChainId, Http.Client);
+        this.solana = chain.IsEvm ? null : new SolanaClient(new Uri(chain.Rpc), http: Http.Client);
         this.transactions = new TransactionStore(storage);
     }
 
@@ -37,6 +40,10 @@ public sealed class SendService
     {
         // An unparsable amount is estimated as zero rather than failing the estimate.
         var wei = Units.ParseUnits(amount, token.Decimals) ?? BigInteger.Zero;
+        if (solana is not null)
+        {
+            return await EstimateSolanaAsync(to, wei, ct).ConfigureAwait(false);
+        }
 
         // Estimate
         string gasUnits;
@@ -105,6 +112,28 @@ public sealed class SendService
         return new FeeEstimate(gasUnits, gasPrice);
     }
 
+    /// <summary>The node's fee for a transfer message, in lamports; shown as units times a price of
+    /// 10^9, so the page's 18-decimal scaling gives SOL.</summary>
+    private async Task<FeeEstimate> EstimateSolanaAsync(string to, BigInteger amount, CancellationToken ct)
+    {
+        try
+        {
+            var from = Base58.Decode(publicKey);
+            var blockhash = await solana!.LatestBlockhashAsync(ct).ConfigureAwait(false);
+            var message = Solana.CompileMessage(from, blockhash.Hash,
+                [Solana.Transfer(from, Base58.Decode(to.Trim()), (ulong)amount)]);
+            var lamports = await solana.FeeForMessageAsync(message, ct).ConfigureAwait(false);
+            return lamports is { } fee
+                ? new FeeEstimate(fee.ToString(), "1000000000")
+                : new FeeEstimate("Unable to estimate", null);
+        }
+        catch
+        {
+            // CATCH-OK: failure mode -- surfaces as "Unable to estimate".
+            return new FeeEstimate("Unable to estimate", null);
+        }
+    }
+
     public async Task<string> SendAsync(
         Token token, string to, string amount, string privateKey,
         CancellationToken ct = default)
@@ -112,6 +141,17 @@ public sealed class SendService
         // Unlike EstimateAsync, an invalid amount throws here before anything is signed.
         var wei = Units.ParseUnits(amount, token.Decimals)
                   ?? throw new InvalidOperationException("Invalid amount.");
+        // The Solana client waits for confirmation itself.
+        var sent = solana is null
+            ? await SendEvmAsync(token, to, wei, privateKey, ct).ConfigureAwait(false)
+            : token.IsNative
+                ? await solana.SendSolAsync(privateKey, to, (ulong)wei, ct).ConfigureAwait(false)
+                : await solana.SendTokenAsync(privateKey, token.TokenAddress, to, (ulong)wei, ct).ConfigureAwait(false);
+        return Record(token, to, wei, sent);
+    }
+
+    private async Task<string> SendEvmAsync(Token token, string to, BigInteger wei, string privateKey, CancellationToken ct)
+    {
         // An optional "0x" prefix in any case is stripped before hex decoding.
         var keyBytes = Core.Codecs.Hex.Decode(
             privateKey.StartsWith("0x", StringComparison.OrdinalIgnoreCase)
@@ -134,6 +174,11 @@ public sealed class SendService
         {
             // CATCH-OK: dashboard status is not gated on confirmation.
         }
+        return hash;
+    }
+
+    private string Record(Token token, string to, BigInteger wei, string hash)
+    {
 
         // Native transfers take their symbol and decimals from the chain, not the token. The
         // record and the USD price use them.
@@ -149,7 +194,7 @@ public sealed class SendService
             Source = "app",
             Type = token.IsNative ? "transfer-native-token" : "transfer-token",
             Hash = hash,
-            NetworkType = "EVM",
+            NetworkType = chain.IsEvm ? "EVM" : "NON-EVM",
             From = publicKey,
             To = to,
             Amount = Units.FormatUnits(wei, decimals),

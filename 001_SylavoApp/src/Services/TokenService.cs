@@ -8,6 +8,7 @@ using Sylavo.App.Models;
 using Sylavo.Core;
 using Sylavo.Core.Codecs;
 using Sylavo.Core.Network;
+using Sylavo.Core.Signing;
 
 namespace Sylavo.App.Services;
 
@@ -50,6 +51,7 @@ public sealed class TokenService
     readonly ChainInfo _chain;
     readonly string _publicKey;
     readonly EvmClient _client;
+    readonly SolanaClient? _solana;
 
     public TokenService(AppStorage storage, ChainInfo chain, string publicKey)
     {
@@ -58,6 +60,8 @@ public sealed class TokenService
         _publicKey = publicKey;
         // A negative ChainId would wrap on this unchecked cast.
         _client    = new EvmClient(new Uri(chain.Rpc), (ulong)chain.ChainId, Http.Client);
+        // NON-EVM (Solana) accounts read their balances over the Solana RPC.
+        _solana    = chain.IsEvm ? null : new SolanaClient(new Uri(chain.Rpc), http: Http.Client);
     }
 
     /// <summary>
@@ -86,7 +90,7 @@ public sealed class TokenService
     /// </summary>
     void SeedNativeTokens()
     {
-        foreach (var chain in ChainRegistry.AllEvmChains(_storage))
+        foreach (var chain in _chain.IsEvm ? ChainRegistry.AllEvmChains(_storage) : [_chain])
         {
             // The same table name TableName gives for that chain (keyed by the chain symbol).
             var tableName = $"token-{_publicKey}-{chain.Symbol}-{chain.Rpc}";
@@ -176,6 +180,12 @@ public sealed class TokenService
     {
         if (tokens.Count == 0) return;
 
+        if (_solana is not null)
+        {
+            await FetchSolanaBalancesAsync(tokens, ct).ConfigureAwait(false);
+            return;
+        }
+
         // Once a chain lands in the unsupported set it stays there for the whole process, even if
         // the failure was transient.
         if (!_multicallUnsupported.Contains(_chain.ChainId))
@@ -227,6 +237,27 @@ public sealed class TokenService
                     : await _client.TokenBalanceAsync(token.TokenAddress, _publicKey, ct).ConfigureAwait(false);
                 // Same 18-decimal fallback as the aggregate path, so both paths scale identically.
                 token.Balance = Units.FormatUnitsToDouble(raw, token.Decimals > 0 ? token.Decimals : 18);
+            }
+            catch { /* leave balance at whatever was persisted */ }
+        }
+    }
+
+    /// <summary>SOL in lamports; an SPL token from the owner's associated token account for its mint.</summary>
+    async Task FetchSolanaBalancesAsync(List<Token> tokens, CancellationToken ct)
+    {
+        foreach (var token in tokens)
+        {
+            try
+            {
+                if (token.IsNative)
+                {
+                    var lamports = await _solana!.BalanceAsync(_publicKey, ct).ConfigureAwait(false);
+                    token.Balance = Units.FormatUnitsToDouble(lamports, _chain.NativeDecimals);
+                    continue;
+                }
+                var account = Solana.AssociatedTokenAddress(Base58.Decode(token.TokenAddress), Base58.Decode(_publicKey));
+                var amount = await _solana!.TokenAccountBalanceAsync(Base58.Encode(account), ct).ConfigureAwait(false);
+                token.Balance = Units.FormatUnitsToDouble(System.Numerics.BigInteger.Parse(amount.Amount), amount.Decimals);
             }
             catch { /* leave balance at whatever was persisted */ }
         }
