@@ -199,8 +199,13 @@ public partial class SwapHistoryPage : UserControl
             .FirstOrDefault(a => a.Type == "EVM");
         walletAddress = account?.PublicKey ?? "";
         // Render runs only after this fetch, so the loading card stays until the first page, empty
-        // or not, has arrived; a failed fetch shows the empty card.
+        // or not, has arrived; a failed or empty fetch falls back to the swaps stored locally.
         var (list, count) = await FetchAsync(walletAddress, 1);
+        if (list.Count == 0)
+        {
+            list = LocalHistory(walletAddress);
+            count = list.Count;
+        }
         items = list;
         total = count;
         page = 1;
