@@ -100,8 +100,8 @@ internal static partial class Program
         if (args.Contains("--migration-report"))
         {
             var legacy = new MainWindow();
-            // The migration report window returns before the Activated handler is attached, so a
-            // second launch does not bring it forward.
+            // A second launch brings the report window forward.
+            instance.Activated += _ => app2.Dispatcher.BeginInvoke(legacy.BringToFront);
             return app2.Run(legacy);
         }
 
