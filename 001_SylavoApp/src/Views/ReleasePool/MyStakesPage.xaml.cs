@@ -163,7 +163,7 @@ public partial class MyStakesPage : UserControl
                 Text = $"{DlrlFormat.Amount(soldByDex.GetValueOrDefault(name), 2)} ZALNEVIA",
                 Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
             });
-            var chip = new Button { Content = content, Style = (Style)FindResource("RpSoldChip") };
+            var chip = new Button { Content = content, Style = (Style)Container.FindResource("RpSoldChip") };
             chip.Click += OnReleases;
             SoldChips.Children.Add(chip);
         }
@@ -252,7 +252,7 @@ public partial class MyStakesPage : UserControl
             stake.Children.Add(new TextBlock { Text = "Stake Now", VerticalAlignment = VerticalAlignment.Center });
             var button = new Button
             {
-                Content = stake, Style = (Style)FindResource("RpStakeNowBtn"),
+                Content = stake, Style = (Style)Container.FindResource("RpStakeNowBtn"),
                 IsEnabled = item.IsActive, Tag = item, Margin = new Thickness(10, 0, 0, 0),
             };
             button.Click += OnStake;
