@@ -1,6 +1,8 @@
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Windows;
+using System.Windows.Controls;
 using Microsoft.Win32;
 using Sylavo.App.Models;
 using Sylavo.App.Services;

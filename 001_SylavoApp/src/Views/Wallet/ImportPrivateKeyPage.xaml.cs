@@ -1,3 +1,4 @@
+using System.Windows.Controls;
 using Sylavo.App.Services;
 
 namespace Sylavo.App.Views.Wallet;
