@@ -16,7 +16,6 @@ public partial class ConfirmSeedStep : UserControl
     private readonly string[] words;
     private readonly int[] asked;
     private readonly TextBox[] boxes = new TextBox[AskCount];
-    private bool done;
 
     public ConfirmSeedStep(string mnemonic)
     {
@@ -44,7 +43,7 @@ public partial class ConfirmSeedStep : UserControl
             box.TextChanged += (_, _) =>
             {
                 ErrorText.Visibility = Visibility.Collapsed;
-                ConfirmButton.IsEnabled = !done && boxes.All(b => b != null && b.Text.Trim().Length > 0);
+                ConfirmButton.IsEnabled = boxes.All(b => b.Text.Trim().Length > 0);
             };
             boxes[i] = box;
             WordInputs.Children.Add(box);
@@ -55,7 +54,6 @@ public partial class ConfirmSeedStep : UserControl
 
     private void OnConfirm(object sender, RoutedEventArgs e)
     {
-        if (done) return;
         for (int i = 0; i < asked.Length; i++)
         {
             if (!string.Equals(boxes[i].Text.Trim(), words[asked[i]], StringComparison.OrdinalIgnoreCase))
@@ -65,10 +63,6 @@ public partial class ConfirmSeedStep : UserControl
                 return;
             }
         }
-        // One confirmation only: wallet creation starts on the first success.
-        done = true;
-        ConfirmButton.IsEnabled = false;
-        ConfirmButton.Content = "Creating wallet...";
         Confirmed?.Invoke();
     }
 }
