@@ -1,8 +1,4 @@
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Numerics;
-using System.Text;
 using System.Text.Json.Nodes;
 using NBitcoin.Secp256k1;
 using Sylavo.App.Models;
@@ -22,16 +18,26 @@ public class SendServiceTests
     [Fact]
     public async Task NativeSendGoesThroughTheUsersRpcOverrideSignedByTheSender()
     {
-        var port = FreePort();
-        using var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
         var broadcast = new List<string>();
-        _ = Task.Run(() => ServeRpc(listener, broadcast));
+        using var rpc = new LoopbackRpc((method, args) => method switch
+        {
+            "eth_getBlockByNumber" => new JsonObject { ["number"] = "0x10" },
+            "eth_gasPrice" => "0x3b9aca00",
+            "eth_maxPriorityFeePerGas" => "0x1",
+            "eth_getTransactionCount" => "0x7",
+            "eth_estimateGas" => "0x5208",
+            "eth_sendRawTransaction" => Broadcast(broadcast, args[0]!.GetValue<string>()),
+            "eth_getTransactionReceipt" => new JsonObject
+            {
+                ["transactionHash"] = args[0]!.GetValue<string>(), ["blockNumber"] = "0x11",
+                ["status"] = "0x1", ["gasUsed"] = "0x5208",
+            },
+            var other => throw new InvalidOperationException("unexpected RPC " + other),
+        });
 
         var storage = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-test-" + Guid.NewGuid().ToString("N")));
         var networks = new NetworkStore(storage);
-        networks.SaveOverride(1, $"http://127.0.0.1:{port}/", "https://scan.example/tx/");
+        networks.SaveOverride(1, rpc.Url, "https://scan.example/tx/");
         var chain = networks.Find(1)!;
 
         var eth = new Token { Symbol = "ETH", Name = "Ethereum", Decimals = 18, IsNative = true };
@@ -47,38 +53,6 @@ public class SendServiceTests
         var record = Assert.Single(new TransactionStore(storage).ReadAll());
         Assert.Equal(hash, record.Hash);
         Assert.Equal(("app", "0.5", "1"), (record.Source, record.Amount, record.ChainId));
-    }
-
-    private static async Task ServeRpc(HttpListener listener, List<string> broadcast)
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); }
-            catch (Exception) { return; }
-            using var reader = new StreamReader(context.Request.InputStream);
-            var request = JsonNode.Parse(await reader.ReadToEndAsync())!;
-            var args = request["params"]!.AsArray();
-            JsonNode? result = request["method"]!.GetValue<string>() switch
-            {
-                "eth_getBlockByNumber" => new JsonObject { ["number"] = "0x10" },
-                "eth_gasPrice" => "0x3b9aca00",
-                "eth_maxPriorityFeePerGas" => "0x1",
-                "eth_getTransactionCount" => "0x7",
-                "eth_estimateGas" => "0x5208",
-                "eth_sendRawTransaction" => Broadcast(broadcast, args[0]!.GetValue<string>()),
-                "eth_getTransactionReceipt" => new JsonObject
-                {
-                    ["transactionHash"] = args[0]!.GetValue<string>(), ["blockNumber"] = "0x11",
-                    ["status"] = "0x1", ["gasUsed"] = "0x5208",
-                },
-                var other => throw new InvalidOperationException("unexpected RPC " + other),
-            };
-            var body = Encoding.UTF8.GetBytes(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = request["id"]!.DeepClone(), ["result"] = result }.ToJsonString());
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(body);
-            context.Response.Close();
-        }
     }
 
     private static string Broadcast(List<string> broadcast, string raw)
@@ -128,14 +102,5 @@ public class SendServiceTests
         var length = 0;
         for (var i = 0; i < size; i++) length = (length << 8) | data[pos++];
         return length;
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
     }
 }
