@@ -1,13 +1,11 @@
 using System;
-using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
 namespace Sylavo.App.Views.Auth;
 
 /// <summary>
-/// First sign-up step: the password is typed twice and checked here, because the wallet service
-/// only hashes what it is given.
+/// First sign-up step: the password is typed twice and must match.
 /// </summary>
 public partial class CreatePasswordStep : UserControl
 {
@@ -28,19 +26,6 @@ public partial class CreatePasswordStep : UserControl
 
     private bool Filled => Password.Password.Length > 0 && Confirm.Password.Length > 0;
 
-    /// <summary>
-    /// Returns the first rule the password breaks, or null when it meets all of them.
-    /// </summary>
-    private static string? RuleError(string pw)
-    {
-        if (pw.Length < 8) return "Password must be at least 8 characters.";
-        if (!pw.Any(char.IsUpper)) return "Password must contain an uppercase letter.";
-        if (!pw.Any(char.IsLower)) return "Password must contain a lowercase letter.";
-        if (!pw.Any(char.IsDigit)) return "Password must contain a number.";
-        if (pw.All(char.IsLetterOrDigit)) return "Password must contain a symbol.";
-        return null;
-    }
-
     private void OnEdited()
     {
         ErrorText.Visibility = Visibility.Collapsed;
@@ -56,11 +41,9 @@ public partial class CreatePasswordStep : UserControl
         // Enter in the confirm box reaches here without going through the disabled button.
         if (busy || !Filled) return;
         string pw = Password.Password;
-        string? error = RuleError(pw);
-        if (error == null && pw != Confirm.Password) error = "Passwords do not match.";
-        if (error != null)
+        if (pw != Confirm.Password)
         {
-            ErrorText.Text = error;
+            ErrorText.Text = "Passwords do not match.";
             ErrorText.Visibility = Visibility.Visible;
             return;
         }
