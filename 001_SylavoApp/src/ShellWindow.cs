@@ -71,6 +71,8 @@ public partial class ShellWindow : Window
         // Records when focus left; CheckAutoLock compares against this on the next activation.
         Deactivated += (_, _) => lastDeactivatedMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         Activated += (_, _) => CheckAutoLock();
+        // The root starts on the splash (Loading) until Initialize on Loaded settles the state.
+        UpdateRoot();
     }
 
     /// <summary>Raises the window above other apps (single-instance hand-off and tray clicks);

@@ -57,11 +57,15 @@ public partial class SwapPage : UserControl
         // after the last change. ScheduleQuote restarts it on every edit, which pushes the request
         // back.
         quoteTimer.Tick += async (_, _) => { quoteTimer.Stop(); await Quote(); };
-        AddressText.Text = session.Active is { } a ? Format.Shorten(a.PublicKey, 6, 4) : "No wallet selected";
         UpdateLabels();
         UpdateCta();
-        LoadBalance();
-        LoadToBalance();
+        // On every load, as Back from WalletListPage shows this same page for the account picked there.
+        Loaded += (_, _) =>
+        {
+            AddressText.Text = session.Active is { } a ? Format.Shorten(a.PublicKey, 6, 4) : "No wallet selected";
+            LoadBalance();
+            LoadToBalance();
+        };
     }
 
     // ---- UI state ----

@@ -25,12 +25,11 @@ public partial class HomePage : UserControl
     {
         InitializeComponent();
         this.session = session;
-        session.WalletsChanged += OnWalletsChanged;
-        // Detach on unload so the session, which outlives this page, does not keep it alive or
-        // refresh a page no longer shown.
+        // Attached while shown: the session, which outlives this page, does not keep it alive or
+        // refresh a page no longer shown. The navigator shows this same instance again on Back, so
+        // each load re-reads the account a page above (e.g. WalletListPage) may have switched.
+        Loaded += (_, _) => { session.WalletsChanged += OnWalletsChanged; OnWalletsChanged(); };
         Unloaded += (_, _) => session.WalletsChanged -= OnWalletsChanged;
-        Refresh();
-        LoadTokens(false);
     }
 
     private void OnWalletsChanged()
