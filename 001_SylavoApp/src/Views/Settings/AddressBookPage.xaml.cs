@@ -23,7 +23,8 @@ public partial class AddressBookPage : System.Windows.Controls.UserControl
         this.session = session;
         this.nav = nav;
         contacts = new ContactStore(session.Storage);
-        Rebuild();
+        // On every load: the add/edit page saves and goes Back to this same instance.
+        Loaded += (_, _) => Rebuild();
     }
 
     public sealed class Row

@@ -41,7 +41,8 @@ public partial class ManageNetworksPage : System.Windows.Controls.UserControl
         this.session = session;
         this.nav = nav;
         networks = new NetworkStore(session.Storage);
-        Rebuild();
+        // On every load: the add/edit page saves and goes Back to this same instance.
+        Loaded += (_, _) => Rebuild();
     }
 
     private void Rebuild()
