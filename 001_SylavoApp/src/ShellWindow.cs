@@ -79,6 +79,8 @@ public partial class ShellWindow : Window
     /// Windows only honours ordinary activation from this process, hence the topmost toggle.</summary>
     public void BringToFront()
     {
+        // A window hidden to the tray is shown first; activation alone leaves it hidden.
+        Show();
         if (WindowState == WindowState.Minimized)
             WindowState = WindowState.Normal;
         Activate();
