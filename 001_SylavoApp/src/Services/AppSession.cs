@@ -83,7 +83,8 @@ public sealed class AppSession
             // be selected under that id.
             if (chainId == 3) return ChainRegistry.Solana;
             ChainInfo? found = ChainRegistry.FindEvm(Storage, chainId);
-            if (found is not null) return found;
+            // An EVM network picked for another account does not carry over to a NON-EVM one.
+            if (found is not null && Active?.Type != "NON-EVM") return found;
         }
         // An unknown or missing stored chain falls back to the default for the active account's
         // type, and to EVM when no account is active.
