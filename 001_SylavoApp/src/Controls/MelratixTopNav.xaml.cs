@@ -132,9 +132,10 @@ public partial class MelratixTopNav : UserControl
                     {
                         var body = a["body"]?.ToString() ?? "";
                         // Body is cut to 220 characters; the click callback marshals to the UI
-                        // thread before opening the dialog.
+                        // thread and brings the window (maybe hidden to the tray) up before
+                        // opening the dialog.
                         TrayIcon.Current?.Notify(a["title"]?.ToString() is { Length: > 0 } t ? t : "MELRATIX Announcement", body.Length > 220 ? body[..220] : body,
-                            () => Dispatcher.Invoke(() => OnBell(this, new RoutedEventArgs())));
+                            () => Dispatcher.Invoke(() => { (Application.Current.MainWindow as ShellWindow)?.BringToFront(); OnBell(this, new RoutedEventArgs()); }));
                     }
                 }
             }
