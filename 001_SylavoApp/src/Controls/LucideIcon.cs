@@ -75,6 +75,7 @@ public class LucideIcon : Control
         ["settings"] = Circle(12, 12, 3) + Circle(12, 12, 7)
             + " M12 2v3 M12 19v3 M2 12h3 M19 12h3 M4.9 4.9L7 7 M17 17l2.1 2.1 M4.9 19.1L7 17 M17 7l2.1-2.1",
         ["shield"] = "M12 2l8 3v6c0 5-3.5 9-8 11-4.5-2-8-6-8-11V5z",
+        ["shopping-cart"] = "M2 3h3l2.5 12h11L21 7H6" + Circle(9, 20, 1) + Circle(18, 20, 1),
         ["sparkles"] = "M12 3l2 5 5 2-5 2-2 5-2-5-5-2 5-2z M19 16v4 M17 18h4 M5 3v4 M3 5h4",
         ["trash-2"] = "M3 6h18 M8 6V3h8v3 M6 6l1 15h10l1-15 M10 11v6 M14 11v6",
         ["triangle-alert"] = "M12 3L2 21h20z M12 10v5 M12 18h.01",
