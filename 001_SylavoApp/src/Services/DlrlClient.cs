@@ -41,8 +41,7 @@ public sealed class DlrlClient
             return null;
         }
 
-        var store = WalletStore.Parse(json);
-        return store.Active is { Type: "EVM" } active ? active : store.Evm.FirstOrDefault();
+        return WalletStore.Parse(json).ActiveEvm();
     }
 
     /// <summary>The active EVM address, or null when no EVM wallet is stored.</summary>

@@ -184,8 +184,7 @@ public sealed class MelratixClient
             return "";
         }
 
-        var store = WalletStore.Parse(json);
-        return (store.Active is { Type: "EVM" } active ? active : store.Evm.FirstOrDefault())?.PublicKey ?? "";
+        return WalletStore.Parse(json).ActiveEvm()?.PublicKey ?? "";
     }
 
     private static HttpRequestMessage Request(HttpMethod method, string url, JsonObject? body, string? token)
