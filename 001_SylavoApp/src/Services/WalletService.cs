@@ -260,8 +260,8 @@ public sealed class WalletService
     public string RecoveryPhrase() => ReadMnemonic();
 
     /// <summary>
-    /// Derives a new EVM account from the seed (next index among seed-created accounts),
-    /// validates the name/key are unique, stores it and makes it active.
+    /// Derives a new EVM account from the seed (next index among seed-created accounts whose
+    /// address is not already stored), validates the name is unique, stores it and makes it active.
     /// </summary>
     public WalletAccount CreateEvmAccount(string name)
     {
@@ -280,15 +280,14 @@ public sealed class WalletService
             );
         }
 
-        // The next index is the count of seed-created EVM accounts. Deleting one of them makes the
-        // next create derive an index that is already in use, which the address check below then
-        // rejects.
-        var derived = Accounts.Evm(ReadMnemonic(), store.Evm.Count(a => a.CreatedFromSeed == true));
-        if (store.All().Any(a => a.PublicKey == derived.Address))
+        // The next index starts at the count of seed-created EVM accounts and moves past every
+        // index whose address is already stored, so deleting a seed account leaves no index in use.
+        var mnemonic = ReadMnemonic();
+        var index = store.Evm.Count(a => a.CreatedFromSeed == true);
+        var derived = Accounts.Evm(mnemonic, index);
+        while (store.All().Any(a => a.PublicKey == derived.Address))
         {
-            throw new WalletException(
-                "Account already exist. Please try with different private key."
-            );
+            derived = Accounts.Evm(mnemonic, ++index);
         }
 
         var account = Seed(derived.PrivateKey, derived.Address, trimmed, "EVM");
@@ -299,8 +298,8 @@ public sealed class WalletService
     }
 
     /// <summary>
-    /// Imports an account from a raw privkey, auto-detecting the network (base58 = Solana,
-    /// otherwise EVM), and rejects duplicate names and keys.
+    /// Imports an account from a raw privkey, auto-detecting the network (64 hex = EVM,
+    /// else base58 = Solana, otherwise EVM), and rejects duplicate names and keys.
     /// </summary>
     public WalletAccount ImportPrivateKey(string name, string privateKey)
     {
@@ -311,12 +310,14 @@ public sealed class WalletService
             throw new WalletException("Account name and private key are required.");
         }
 
-        // A trimmed key of 43–88 base58 characters is treated as a Solana key; anything else goes
-        // down the EVM path. Import through this method never yields an ZALNEVIA account.
-        bool isSolana = System.Text.RegularExpressions.Regex.IsMatch(
-            trimmedKey,
-            "^[1-9A-HJ-NP-Za-km-z]{43,88}$"
-        );
+        // A key of exactly 64 hex characters, with or without 0x, is an EVM key; otherwise a trimmed
+        // key of 43–88 base58 characters is treated as a Solana key, and anything else goes down the
+        // EVM path. Import through this method never yields an ZALNEVIA account.
+        bool isSolana = !System.Text.RegularExpressions.Regex.IsMatch(trimmedKey, "^(0x)?[0-9a-fA-F]{64}$")
+            && System.Text.RegularExpressions.Regex.IsMatch(
+                trimmedKey,
+                "^[1-9A-HJ-NP-Za-km-z]{43,88}$"
+            );
         // Parsing happens before the store is read, so an unparsable key throws here, ahead of the
         // name check.
         var account = isSolana
@@ -397,7 +398,9 @@ public sealed class WalletService
         store.ListFor(target.Type).RemoveAll(a => a.PublicKey == publicKey);
         if (store.Active?.PublicKey == publicKey)
         {
-            // When the deleted account was active, a replacement is picked by DefaultActive.
+            // When the deleted account was active, ACTIVE is cleared first so DefaultActive picks a
+            // replacement from the buckets.
+            store.Active = null;
             store.Active = store.DefaultActive();
         }
         _storage.Secure.SetJson("wallets", store.ToJson());
