@@ -100,9 +100,9 @@ public sealed class WalletStore
     /// ACTIVE when set; otherwise the first EVM account, then ZALNEVIA, then
     /// NON-EVM; null when all buckets are empty.
     /// </summary>
-    /// <summary>The active account when it is EVM, else the first EVM account.</summary>
-    public WalletAccount? ActiveEvm() => Active is { Type: "EVM" } active ? active : Evm.FirstOrDefault();
-
     public WalletAccount? DefaultActive() =>
         Active ?? Evm.FirstOrDefault() ?? ZALNEVIA.FirstOrDefault() ?? NonEvm.FirstOrDefault();
+
+    /// <summary>The active account when it is EVM, else the first EVM account.</summary>
+    public WalletAccount? ActiveEvm() => Active is { Type: "EVM" } active ? active : Evm.FirstOrDefault();
 }

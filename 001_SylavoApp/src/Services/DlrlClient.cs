@@ -112,6 +112,7 @@ public sealed class DlrlClient
     public Task<JsonNode?> UserChartDataAsync(string address, string range) =>
         GetAsync("zalnevia_getUserSoldChart", "?" + Addr(address) + "&range=" + Uri.EscapeDataString(range));
 
+    /// <summary>A history page, as every history call gives it: rows under result, the page count under totalPages.</summary>
     public Task<JsonNode?> StakeHistoryAsync(int page, int limit) => GetAsync("zalnevia_getStakeHistory", "?" + Paged(page, limit));
 
     public Task<JsonNode?> ReleaseHistoryAsync(int page, int limit) => GetAsync("zalnevia_getReleaseHistory", "?" + Paged(page, limit));

@@ -54,6 +54,5 @@ public sealed class Navigator : INotifyPropertyChanged
     private void Changed()
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Current)));
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanGoBack)));
     }
 }

@@ -189,10 +189,16 @@ public sealed class EvmClient
         // the next free nonce instead of reusing one.
         var nonceTask = NonceAsync(from, "pending", ct);
         var gasTask = gasLimit is null ? EstimateGasAsync(from, to, value, data, ct) : Task.FromResult(gasLimit.Value);
-        var tx = new Ethereum.Transaction { ChainId = ChainId, Nonce = await nonceTask.ConfigureAwait(false),
-        GasLimit = await gasTask.ConfigureAwait(false),
-        To = to, Value = value, Data = data,
-        Fees = Fees(await feesTask.ConfigureAwait(false)) };
+        var tx = new Ethereum.Transaction
+        {
+            ChainId = ChainId,
+            Nonce = await nonceTask.ConfigureAwait(false),
+            GasLimit = await gasTask.ConfigureAwait(false),
+            To = to,
+            Value = value,
+            Data = data,
+            Fees = Fees(await feesTask.ConfigureAwait(false)),
+        };
         return await BroadcastAsync(tx, privateKey, ct).ConfigureAwait(false);
     }
 
@@ -240,10 +246,15 @@ public sealed class EvmClient
         // is still in the pool does not reuse its nonce.
         var nonce = NonceAsync(from, "pending", ct);
         var gas = EstimateGasAsync(from, to, value, null, ct);
-        var tx = new Ethereum.Transaction { ChainId = ChainId, Nonce = await nonce.ConfigureAwait(false),
-        GasLimit = await gas.ConfigureAwait(false),
-        To = to, Value = value,
-        Fees = Fees(await fees.ConfigureAwait(false)) };
+        var tx = new Ethereum.Transaction
+        {
+            ChainId = ChainId,
+            Nonce = await nonce.ConfigureAwait(false),
+            GasLimit = await gas.ConfigureAwait(false),
+            To = to,
+            Value = value,
+            Fees = Fees(await fees.ConfigureAwait(false)),
+        };
         return await BroadcastAsync(tx, privateKey, ct).ConfigureAwait(false);
     }
 
@@ -259,9 +270,16 @@ public sealed class EvmClient
         // The gas estimate is sent to the token contract with no value, matching the transaction
         // actually built below.
         var gas = gasLimit ?? await EstimateGasAsync(from, token, BigInteger.Zero, data, ct).ConfigureAwait(false);
-        var tx = new Ethereum.Transaction { ChainId = ChainId, Nonce = n, GasLimit = gas,
-        To = token, Value = BigInteger.Zero, Data = data,
-        Fees = Fees(await fees.ConfigureAwait(false)) };
+        var tx = new Ethereum.Transaction
+        {
+            ChainId = ChainId,
+            Nonce = n,
+            GasLimit = gas,
+            To = token,
+            Value = BigInteger.Zero,
+            Data = data,
+            Fees = Fees(await fees.ConfigureAwait(false)),
+        };
         return await BroadcastAsync(tx, privateKey, ct).ConfigureAwait(false);
     }
 

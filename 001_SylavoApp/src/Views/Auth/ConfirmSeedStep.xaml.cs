@@ -39,7 +39,7 @@ public partial class ConfirmSeedStep : UserControl
                 Text = $"Word #{asked[i] + 1}",
                 Margin = new Thickness(0, i == 0 ? 0 : 12, 0, 6),
             });
-            TextBox box = new() { Padding = new Thickness(10, 8, 10, 8), SpellCheck = { IsEnabled = false } };
+            TextBox box = new() { Style = (Style)Application.Current.Resources["AppInput"], SpellCheck = { IsEnabled = false } };
             box.TextChanged += (_, _) =>
             {
                 ErrorText.Visibility = Visibility.Collapsed;

@@ -21,9 +21,8 @@ public static class RpModal
     private const int PageSize = 10;
 
     /// <summary>
-    /// A paged table over <paramref name="fetch"/> (page from 1, page size). The reply is either the
-    /// row array or an object holding it, with a page or row count when the server gives one;
-    /// without a count, Next stays on while a page comes back full.
+    /// A paged table over <paramref name="fetch"/> (page from 1, page size). The reply is a DLRL
+    /// history page: its rows under "result" and the page count under "totalPages".
     /// </summary>
     public static void ShowViewAll(string title, IReadOnlyList<ViewAllColumn> columns,
                                    Func<int, int, Task<JsonNode?>> fetch)
@@ -72,9 +71,9 @@ public static class RpModal
                 Render(table, columns, rows);
                 status.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
                 status.Text = "No records found.";
-                if (pages is { } total) pageText.Text = $"Page {page} of {Math.Max(total, 1)}";
+                pageText.Text = $"Page {page} of {Math.Max(pages, 1)}";
                 prev.IsEnabled = page > 1;
-                next.IsEnabled = pages is { } n ? page < n : rows.Count == PageSize;
+                next.IsEnabled = page < pages;
             }
             catch (Exception ex)
             {
@@ -105,25 +104,9 @@ public static class RpModal
         Show("About the Release Pool", text, 460);
     }
 
-    /// <summary>Rows of a history reply and its page count, when one can be told.</summary>
-    private static (List<JsonObject> Rows, int? Pages) Rows(JsonNode? reply)
-    {
-        if (reply is JsonArray array) return (array.OfType<JsonObject>().ToList(), null);
-        if (reply is not JsonObject obj) return ([], null);
-        var rows = obj.Select(p => p.Value).OfType<JsonArray>().FirstOrDefault() ?? new JsonArray();
-        int? pages = Count(obj, "totalPages", "total_pages", "pages");
-        if (pages is null && Count(obj, "total", "totalCount", "total_count", "count", "totalRecords") is { } total)
-            pages = (total + PageSize - 1) / PageSize;
-        return (rows.OfType<JsonObject>().ToList(), pages);
-    }
-
-    private static int? Count(JsonObject obj, params string[] keys)
-    {
-        foreach (var key in keys)
-            if (obj[key] is JsonValue v)
-                return (int)DlrlFormat.Num(v);
-        return null;
-    }
+    /// <summary>Rows of a history reply and its page count.</summary>
+    private static (List<JsonObject> Rows, int Pages) Rows(JsonNode? reply)
+        => ((reply?["result"] as JsonArray ?? []).OfType<JsonObject>().ToList(), (int)DlrlFormat.Num(reply?["totalPages"]));
 
     private static void Render(Grid table, IReadOnlyList<ViewAllColumn> columns, List<JsonObject> rows)
     {
