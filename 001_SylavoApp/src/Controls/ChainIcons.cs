@@ -105,7 +105,10 @@ public static class ChainIcons
             {
                 var image = new BitmapImage();
                 image.BeginInit();
-                image.UriSource = uri;
+                if (uri.Scheme == System.Uri.UriSchemeHttp || uri.Scheme == System.Uri.UriSchemeHttps)
+                    image.StreamSource = new System.IO.MemoryStream(Sylavo.App.Services.Http.Client.GetByteArrayAsync(uri).GetAwaiter().GetResult());
+                else
+                    image.UriSource = uri;
                 // Decoding at 80 px wide keeps memory small for icons shown far below that size;
                 // height follows the aspect ratio.
                 image.DecodePixelWidth = 80;
