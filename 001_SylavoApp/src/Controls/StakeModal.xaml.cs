@@ -39,20 +39,28 @@ public partial class StakeModal : UserControl
     }
 
     /// <summary>
-    /// async void so the constructor can start it; an exception thrown by the balance call is not
-    /// caught here.
+    /// async void so the constructor can start it; an exception thrown by the balance call is
+    /// caught here and leaves the balance at 0.
     /// </summary>
     private async void LoadBalance()
     {
         BalanceText.Text = "Account balance: …";
         // With no user address the balance is 0, which keeps every amount above the limit.
         var address = session.Dlrl.UserAddress() ?? "";
-        balance = address.Length > 0 ? await session.Dlrl.ZalneviaBalanceAsync(address) : 0;
-        BalanceText.Text = "Account balance: " + balance.ToString("#,0.####", CultureInfo.InvariantCulture) + " ZALNEVIA";
+        try
+        {
+            balance = address.Length > 0 ? await session.Dlrl.ZalneviaBalanceAsync(address) : 0;
+            BalanceText.Text = "Account balance: " + balance.ToString("#,0.####", CultureInfo.InvariantCulture) + " ZALNEVIA";
+        }
+        catch (Exception)
+        {
+            balance = 0;
+            BalanceText.Text = "Account balance: unavailable";
+        }
     }
 
     private double Amount()
-        => double.TryParse(AmountBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var v) ? v : 0;
+        => double.TryParse(AmountBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0;
 
     private void OnAmountChanged(object sender, TextChangedEventArgs e)
     {
