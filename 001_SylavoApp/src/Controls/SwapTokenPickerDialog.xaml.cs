@@ -99,7 +99,9 @@ public partial class SwapTokenPickerDialog : UserControl
 
     private async void LoadNetworks(bool payingSide)
     {
-        var list = await SwapCatalog.PickerNetworksAsync(session.Swap, session.Storage, payingSide);
+        List<SwapNetwork> list;
+        try { list = await SwapCatalog.PickerNetworksAsync(session.Swap, session.Storage, payingSide); }
+        catch { return; }
         // An empty async result keeps the synchronous list.
         if (list.Count == 0) return;
         networks = list;
