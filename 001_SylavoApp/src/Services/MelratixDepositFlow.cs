@@ -184,7 +184,11 @@ public sealed class MelratixDepositFlow
         if (orderChain is not null) wallet.EnsureChain(orderChain);
         // Native assets skip approval and are carried in the order's value field.
         if (!asset.IsNative)
-            await EnsureAllowanceAsync(wallet, asset.Address, to, amountRaw);
+        {
+            var approval = await EnsureAllowanceAsync(wallet, asset.Address, to, amountRaw);
+            if (approval is not null)
+                await WaitForAllowanceAsync(wallet, asset.Address, to, amountRaw, approval);
+        }
         var value = Raw(tx["value"]);
         var hash = await wallet.SendWithEstimatedGasAsync(to, Data(tx["data"]), value);
         ReportTx?.Invoke(hash);
