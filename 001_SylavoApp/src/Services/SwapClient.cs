@@ -137,8 +137,9 @@ public sealed class SwapClient
 
     public async Task<List<BackendToken>> BackendTokensAsync(int chainId, CancellationToken ct = default)
     {
-        if (backendTokens.TryGetValue(chainId, out var cached) && DateTime.UtcNow - cached.Fetched < ListTtl)
-            return cached.Tokens;
+        lock (backendTokens)
+            if (backendTokens.TryGetValue(chainId, out var cached) && DateTime.UtcNow - cached.Fetched < ListTtl)
+                return cached.Tokens;
 
         var root = await GetAsync(
             $"{ZALNEVIAApiBase}/api/v2/wl1x-swap/zalnevia_getSupportedTokens?chainId={ToBackendChainId(chainId)}", ct).ConfigureAwait(false);
@@ -163,7 +164,8 @@ public sealed class SwapClient
                                         t["symbol"]?.ToString() ?? ""));
         }
 
-        backendTokens[chainId] = (tokens, DateTime.UtcNow);
+        lock (backendTokens)
+            backendTokens[chainId] = (tokens, DateTime.UtcNow);
         return tokens;
     }
 
