@@ -134,8 +134,8 @@ namespace Sylavo.App.Views.Auth
                         target++;
                     }
                     // Focus goes to the box after the last word written, clamped to the final box
-                    // when all 12 were filled.
-                    int focus = Math.Min(target, WordCount - 1);
+                    // when all 12 were filled; a casing-only rewrite keeps focus in this box.
+                    int focus = text.Contains(' ') ? Math.Min(target, WordCount - 1) : slot;
                     boxes[focus].Focus();
                     boxes[focus].CaretIndex = boxes[focus].Text.Length;
                 }
