@@ -583,9 +583,9 @@ public partial class ExplorerPage : UserControl
     private FrameworkElement PoolRow(JsonObject pool)
     {
         var address = Str(pool["pool_address"]).ToLowerInvariant();
-        // A highlighted row stays expanded even after it is collapsed, because the search result
-        // sets both fields and a click only clears the expanded one.
-        bool expanded = expandedPoolAddress == address || highlightedPoolAddress == address;
+        // Only the expanded field decides whether the row is open; the highlight just tints it,
+        // so a click on the expanded row can collapse it.
+        bool expanded = expandedPoolAddress == address;
 
         var row = PoolGrid();
         var namesCell = new StackPanel { Margin = new Thickness(14) };
