@@ -22,6 +22,7 @@ public partial class MelratixDepositProgressPage : UserControl
 {
     private readonly AppSession session;
     private readonly DepositRequest request;
+    private JsonObject? pendingRecord;
 
     /// <summary>
     /// The order here is the order shown, and the indexes passed to RenderSteps refer to these
@@ -64,6 +65,14 @@ public partial class MelratixDepositProgressPage : UserControl
         if (account == null || string.IsNullOrEmpty(account.PrivateKey)) { Fail("No active wallet to sign the deposit."); return; }
         try
         {
+            if (pendingRecord is { } pending)
+            {
+                RenderSteps(3); Status("Recording the deposit…");
+                await RecordWithRetry(pending); pendingRecord = null;
+                RenderSteps(5); Status("Deposit complete. Your portfolio will update shortly.");
+                DoneActions.Visibility = Visibility.Visible;
+                return;
+            }
             RenderSteps(0);
             Status("Preparing the deposit route…");
             var quote = await session.Melratix.GetDepositRouteQuoteAsync(request.Amount, request.TokenAddress, request.SourceChain, "ultra_safe");
@@ -106,11 +115,13 @@ public partial class MelratixDepositProgressPage : UserControl
             RenderSteps(3); Status("Recording the deposit…");
             // Recording runs only after the deposit receipt arrives, and approvalHash stays null
             // when no approval was sent.
-            await RecordWithRetry(new JsonObject
+            pendingRecord = new JsonObject
             {
                 ["amount_usdt"] = request.Amount, ["approval_tx_hash"] = approvalHash,
                 ["source_chain"] = request.SourceChain, ["strategy_name"] = "ultra_safe", ["tx_hash"] = depositHash,
-            });
+            };
+            await RecordWithRetry(pendingRecord);
+            pendingRecord = null;
 
             RenderSteps(5); Status("Deposit complete. Your portfolio will update shortly.");
             DoneActions.Visibility = Visibility.Visible;
@@ -139,7 +150,8 @@ public partial class MelratixDepositProgressPage : UserControl
     private void Fail(string message) { ErrorText.Text = message; ErrorText.Visibility = Visibility.Visible; RetryActions.Visibility = Visibility.Visible; }
 
     /// <summary>
-    /// Retry reruns the whole flow from route preparation, so a new quote is fetched.
+    /// Retry reruns the whole flow from route preparation, so a new quote is fetched, unless a
+    /// confirmed deposit is still unrecorded, in which case only recording is repeated.
     /// </summary>
     private async void OnRetry(object sender, RoutedEventArgs e) => await Run();
     private void OnDone(object sender, RoutedEventArgs e) => session.Content.Reset(new MelratixPortfolioPage(session));
