@@ -166,7 +166,8 @@ public partial class MelratixPositionDetailPage : UserControl
         barBrush.GradientStops.Add(new GradientStop(Color.FromArgb(64, 255, 103, 35), 1));
         // One frozen brush is shared by every bar instead of allocating one per column.
         barBrush.Freeze();
-        foreach ((double _, string timestamp) in snapshots)
+        double maxValue = snapshots.Count == 0 ? 0 : snapshots.Max(s => s.Value);
+        foreach ((double value, string timestamp) in snapshots)
         {
             StackPanel column = new()
             {
@@ -176,7 +177,7 @@ public partial class MelratixPositionDetailPage : UserControl
             };
             column.Children.Add(new Border
             {
-                Height = 12,
+                Height = maxValue > 0 ? Math.Max(12, value / maxValue * 140) : 12,
                 Background = barBrush,
                 CornerRadius = new CornerRadius(6, 6, 4, 4),
             });
