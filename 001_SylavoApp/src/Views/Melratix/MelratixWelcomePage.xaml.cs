@@ -27,6 +27,7 @@ public partial class MelratixWelcomePage : UserControl
 
     private async void OnFirstLoaded(object sender, RoutedEventArgs e)
     {
+        var settingsReady = true;
         try
         {
             var apiRoot = session.Settings.ApiRoot;
@@ -40,6 +41,7 @@ public partial class MelratixWelcomePage : UserControl
             {
                 ErrorText.Text = "Network settings are not initialized. Please restart the app.";
                 ErrorText.Visibility = Visibility.Visible;
+                settingsReady = false;
                 GetStarted.IsEnabled = false;
                 ShowWelcome();
                 return;
@@ -63,6 +65,8 @@ public partial class MelratixWelcomePage : UserControl
         finally
         {
             SetConnecting(false);
+            if (!settingsReady)
+                GetStarted.IsEnabled = false;
             ShowWelcome();
         }
     }
