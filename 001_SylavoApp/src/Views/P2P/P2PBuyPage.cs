@@ -112,7 +112,11 @@ public partial class P2PBuyPage : UserControl, IComponentConnector, IStyleConnec
         {
             // Loaded fires again each time the control re-enters the visual tree. The flag keeps
             // the first load from repeating.
-            if (started) return;
+            if (started)
+            {
+                if (created != null) { countdown.Start(); RenderPay(); }
+                return;
+            }
             started = true;
             Load();
             LoadBalances();
