@@ -71,6 +71,7 @@ public partial class P2PSellPage : UserControl
         }
 
         ShowStep("loading");
+        string? loadError = null;
         try
         {
             config = await session.P2p.ConfigAsync() as JsonObject;
@@ -102,12 +103,16 @@ public partial class P2PSellPage : UserControl
         }
         catch (Exception ex)
         {
+            loadError = ex.Message;
             ShowFormNotice(ex.Message);
         }
 
         DaysBox.Text = days.ToString(System.Globalization.CultureInfo.InvariantCulture);
         DaysLabel.Text = $"Expires in (days, max {MaxExpiryDays})";
         ShowStep("form");
+        // With no rows the form is hidden, so the load error is shown in the note instead.
+        if (loadError is not null && rows.Count == 0)
+            Note.Text = loadError;
         Validate();
     }
 
