@@ -91,9 +91,10 @@ internal static class ChartDraw
         var teardrop = new StreamGeometry();
         using (var cx = teardrop.Open())
         {
-            // The arrow's centre stays at least corner + 5 from the top and bottom of the box, so
-            // its 10px base never overlaps a rounded corner.
-            var arrowY = Math.Clamp(anchor.Y, box.Top + corner + 5, box.Bottom - corner - 5);
+            // When the box is tall enough, the arrow's centre stays at least corner + 5 from the top
+            // and bottom of the box, so its 10px base never overlaps a rounded corner; otherwise it
+            // sits at the box's vertical centre.
+            var arrowY = box.Height < 2 * (corner + 5) ? box.Top + box.Height / 2 : Math.Clamp(anchor.Y, box.Top + corner + 5, box.Bottom - corner - 5);
             cx.BeginFigure(new Point(box.Left + corner, box.Top), isFilled: true, isClosed: true);
             cx.LineTo(new Point(box.Right - corner, box.Top), true, true);
             cx.ArcTo(new Point(box.Right, box.Top + corner), new Size(corner, corner), 0, false, SweepDirection.Clockwise, true, true);
