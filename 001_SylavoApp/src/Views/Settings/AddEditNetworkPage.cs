@@ -173,7 +173,11 @@ public partial class AddEditNetworkPage : UserControl
         {
             // detectedChainId came from a successful test here, because an add with an empty value
             // stops at the missing-fields check.
-            int nextChainId = int.Parse(detectedChainId, CultureInfo.InvariantCulture);
+            if (!int.TryParse(detectedChainId, NumberStyles.Integer, CultureInfo.InvariantCulture, out int nextChainId))
+            {
+                await DialogHost.Error("Unsupported Chain ID", $"Chain ID {detectedChainId} is not supported.");
+                return;
+            }
             if (networks.All().Any(c => c.ChainId == nextChainId))
             {
                 await DialogHost.Alert("Duplicate Chain ID", $"Chain ID {nextChainId} already exists.", AlertType.Warning);
