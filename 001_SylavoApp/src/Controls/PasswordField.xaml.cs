@@ -39,6 +39,13 @@ public partial class PasswordField : UserControl
         if (Eye.IsChecked == true) Plain.Focus(); else Pwd.Focus();
     }
 
+    /// <summary>Empties both fields.</summary>
+    public void Clear()
+    {
+        Pwd.Clear();
+        Plain.Clear();
+    }
+
     private void OnPwdChanged(object sender, RoutedEventArgs e)
     {
         if (syncing) return;

@@ -40,6 +40,7 @@ public partial class ShowPrivateKeyPage : UserControl
         // Removes the key from the text box before returning to the gate, so revealing it again
         // requires the password.
         SecretText.Text = "";
+        Password.Clear();
         RevealPanel.Visibility = System.Windows.Visibility.Collapsed;
         GatePanel.Visibility = System.Windows.Visibility.Visible;
     }
