@@ -223,7 +223,8 @@ public partial class SwapHistoryPage : UserControl
         LoadMoreButton.IsEnabled = false;
         LoadMoreButton.Content = "Loading...";
         var next = page + 1;
-        var (list, _) = await FetchAsync(walletAddress, next);
+        var (list, count) = await FetchAsync(walletAddress, next);
+        total = count;
         // A new list is built rather than appended in place, because FetchAsync reads items to
         // build its seen set.
         items = [.. items, .. list];
@@ -271,11 +272,10 @@ public partial class SwapHistoryPage : UserControl
                     merged = fetched.Where(i => seen.Add(string.IsNullOrEmpty(i.OrderId) ? i.TxHash : i.OrderId)).ToList();
                 }
             }
-            // The second value is always PageSize, whatever the backend returned; callers store it
-            // as the total, so the load-more button stays visible only while fewer than PageSize
-            // items are held. After a second page arrives items.Count reaches or passes PageSize
-            // and no further page is requested.
-            return (merged, PageSize);
+            // The second value is the count held once these rows are appended, plus one while the
+            // backend returned a full page; callers store it as the total, so the load-more button
+            // stays visible while a further page may exist.
+            return (merged, items.Count + merged.Count + (fetched.Count >= PageSize ? 1 : 0));
         }
         catch
         {
@@ -438,7 +438,15 @@ public partial class SwapHistoryPage : UserControl
         var dialog = new SaveFileDialog { FileName = "swap-history.csv", Filter = "CSV (*.csv)|*.csv" };
         if (dialog.ShowDialog() != true)
             return;
-        await File.WriteAllTextAsync(dialog.FileName, lines.ToString());
+        try
+        {
+            await File.WriteAllTextAsync(dialog.FileName, lines.ToString());
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await DialogHost.Error("Export Failed", "The CSV file could not be saved.");
+            return;
+        }
         await DialogHost.Success("Export Complete", "Swap history CSV saved.");
     }
 
