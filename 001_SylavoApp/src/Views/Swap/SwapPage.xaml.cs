@@ -30,6 +30,7 @@ public partial class SwapPage : UserControl
     private SwapQuote quote;
     private double fromBalance;
     private bool quoting;
+    private int quoteSeq;
     private string quoteError;
     private bool usdMode;
     private double srcUsdPrice, destUsdPrice;
@@ -84,6 +85,8 @@ public partial class SwapPage : UserControl
     async Task LoadPrices()
     {
         var src = fromToken.Symbol; var dst = toToken?.Symbol;
+        // The previous price no longer applies to the current selection until the new one arrives.
+        srcUsdPrice = 0;
         var srcPrice = await SwapPrices.FetchUsdAsync(src);
         var dstPrice = dst == null ? 0 : await SwapPrices.FetchUsdAsync(dst);
         // Prices are fetched asynchronously, so the user may pick another token before they
@@ -92,6 +95,7 @@ public partial class SwapPage : UserControl
         if (src != fromToken.Symbol || dst != toToken?.Symbol) return; // selection changed meanwhile
         srcUsdPrice = srcPrice; destUsdPrice = dstPrice;
         RenderAmountLines();
+        if (usdMode) ScheduleQuote();
     }
 
     // Input amount as typed, in its own units (token units, or USD if usdMode).
@@ -172,8 +176,12 @@ public partial class SwapPage : UserControl
     {
         FromBalance.Text = "Loading balance...";
         MaxButton.IsEnabled = false;
-        try { fromBalance = await BalanceOf(fromNetwork, fromToken); }
-        catch { fromBalance = 0; }
+        var net = fromNetwork; var tok = fromToken;
+        double b;
+        try { b = await BalanceOf(net, tok); }
+        catch { b = 0; }
+        if (net != fromNetwork || tok != fromToken) return; // selection changed meanwhile
+        fromBalance = b;
         FromBalance.Text = $"Balance: {fromBalance.ToString("0.0000", System.Globalization.CultureInfo.InvariantCulture)}";
         MaxButton.IsEnabled = fromBalance > 0;
         UpdateCta();
@@ -225,7 +233,7 @@ public partial class SwapPage : UserControl
         // Max fills the box in whatever unit is currently shown. Without a price it falls back to
         // token units even in USD mode.
         if (usdMode && srcUsdPrice > 0)
-            AmountBox.Text = max > 0 ? (max * srcUsdPrice).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "0";
+            AmountBox.Text = max > 0 ? (Math.Floor(max * srcUsdPrice * 100) / 100).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "0";
         else
             AmountBox.Text = max > 0 ? max.ToString(System.Globalization.CultureInfo.InvariantCulture) : "0";
     }
@@ -248,6 +256,7 @@ public partial class SwapPage : UserControl
         // Any edit clears the previous quote and error first. This keeps Confirm Swap from sending
         // an amount or pair that no longer matches the quote.
         quote = null;
+        quoteSeq++;
         quoteError = null;
         DetailsCard.Visibility = Visibility.Collapsed;
         StatusText.Visibility = Visibility.Collapsed;
@@ -280,10 +289,13 @@ public partial class SwapPage : UserControl
     async Task Quote()
     {
         if (toToken == null) return;
+        var seq = quoteSeq;
         OutputText.Text = "...";
         try
         {
-            quote = await SwapQuotes.GetAsync(session.Swap, fromNetwork, fromToken, toNetwork, toToken, TokenAmountText(), 1);
+            var q = await SwapQuotes.GetAsync(session.Swap, fromNetwork, fromToken, toNetwork, toToken, TokenAmountText(), 1);
+            if (seq != quoteSeq) return; // amount or pair changed meanwhile
+            quote = q;
             OutputText.Text = quote.OutputFormatted;
             // The dollar value prefers the quote's own OutputUsd. If that is missing, it falls
             // back to the output amount times the destination price that was loaded.
@@ -300,6 +312,7 @@ public partial class SwapPage : UserControl
         }
         catch (SwapUnsupportedException ex)
         {
+            if (seq != quoteSeq) return;
             OutputText.Text = "0.0";
             quoteError = ex.Message;
             ErrorText.Text = ex.Message;
@@ -307,6 +320,7 @@ public partial class SwapPage : UserControl
         }
         catch
         {
+            if (seq != quoteSeq) return;
             OutputText.Text = "0.0";
             quoteError = "No route found for this pair.";
             ErrorText.Text = quoteError;
@@ -314,8 +328,11 @@ public partial class SwapPage : UserControl
         }
         finally
         {
-            quoting = false;
-            UpdateCta();
+            if (seq == quoteSeq)
+            {
+                quoting = false;
+                UpdateCta();
+            }
         }
     }
 
