@@ -82,6 +82,8 @@ public partial class SwapProcessingPage : UserControl
     private string step = "idle";
     private bool cancelled;
     private bool started;
+    private bool polling;
+    private SwapExecution? pendingOrder;
     private string explorerUrl = "";
 
     public SwapProcessingPage(
@@ -121,7 +123,13 @@ public partial class SwapProcessingPage : UserControl
         {
             // Loaded can fire again when the page is reattached; this guard keeps the swap from
             // being executed twice.
-            if (started) return;
+            if (started)
+            {
+                // A reattach resumes an order poll that unloading stopped.
+                cancelled = false;
+                if (pendingOrder != null && !polling) await PollAndComplete(pendingOrder);
+                return;
+            }
             started = true;
             await Run();
         };
@@ -239,18 +247,28 @@ public partial class SwapProcessingPage : UserControl
         if (result.Type == SwapType.DebridgeCrossChain && !string.IsNullOrEmpty(result.OrderId))
         {
             ShowInProgress(result);
-            string? fulfilledHash = await PollOrder(result.OrderId!);
-            // Cancelled, unreadable, timed-out or unloaded all land here, and the stored record
-            // stays unconfirmed.
-            if (fulfilledHash == null) return; // not completed — leave in storage
-            // An empty hash means fulfilled without a destination hash; it is passed as null so
-            // the success page hides that box.
-            Complete(result, fulfilledHash.Length > 0 ? fulfilledHash : null);
+            pendingOrder = result;
+            await PollAndComplete(result);
         }
         else
         {
             Complete(result, null);
         }
+    }
+
+    private async Task PollAndComplete(SwapExecution result)
+    {
+        polling = true;
+        string? fulfilledHash = await PollOrder(result.OrderId!);
+        polling = false;
+        // A poll stopped by unloading keeps the order so a reattach can resume it.
+        if (!cancelled) pendingOrder = null;
+        // Cancelled, unreadable, timed-out or unloaded all land here, and the stored record
+        // stays unconfirmed.
+        if (fulfilledHash == null) return; // not completed — leave in storage
+        // An empty hash means fulfilled without a destination hash; it is passed as null so
+        // the success page hides that box.
+        Complete(result, fulfilledHash.Length > 0 ? fulfilledHash : null);
     }
 
     private void Complete(SwapExecution result, string? fulfilledTxHash)
