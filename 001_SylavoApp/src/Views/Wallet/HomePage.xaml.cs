@@ -237,7 +237,15 @@ public partial class HomePage : UserControl
             csv.Append(string.Join(",", t.Id, t.Hash ?? "", t.Type, t.TxStatus ?? "", t.From, t.To ?? "",
                 t.ChainId ?? "", t.When.UtcDateTime.ToString("o", CultureInfo.InvariantCulture))).Append('\n');
         }
-        await File.WriteAllTextAsync(dialog.FileName, csv.ToString());
+        try
+        {
+            await File.WriteAllTextAsync(dialog.FileName, csv.ToString());
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            await DialogHost.Error("Export Failed", ex.Message);
+            return;
+        }
         await DialogHost.Success("Export Complete", "Transaction history CSV saved.");
     }
 
