@@ -102,7 +102,7 @@ public partial class SendTokenPage : UserControl
     }
 
     /// <summary>Amount entered, interpreted as token units, or USD when USD mode is up.</summary>
-    private double AmountText => double.TryParse(AmountBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out double value) ? value : 0;
+    private double AmountText => double.TryParse(AmountBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : 0;
     /// <summary>
     /// USD input is divided by the rate to get token units, e.g. 50 USD at 2000 USD per token gives
     /// 0.025. A zero or negative rate yields 0, which keeps Continue disabled.
@@ -166,8 +166,8 @@ public partial class SendTokenPage : UserControl
         // For a native token 0.01 is held back from the balance, floored at 0. For example, a
         // balance of 0.5 gives a max of 0.49.
         double max = token.IsNative ? Math.Max(0, token.Balance - 0.01) : token.Balance; // leave a dust buffer for the native token
-        AmountBox.Text = usdMode ? (max * token.UsdRate).ToString("0.00", CultureInfo.InvariantCulture)
-                                 : max.ToString("0.000000", CultureInfo.InvariantCulture);
+        AmountBox.Text = usdMode ? (Math.Floor(max * token.UsdRate * 100) / 100).ToString("0.00", CultureInfo.InvariantCulture)
+                                 : (Math.Floor(max * 1_000_000) / 1_000_000).ToString("0.000000", CultureInfo.InvariantCulture);
         UpdateConversion();
         UpdateCanReview();
     }
