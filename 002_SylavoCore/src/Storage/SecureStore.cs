@@ -242,8 +242,13 @@ public sealed class SecureStore
             throw new CryptographicException("master secret missing or unreadable");
         }
 
-        // This is reached only when no secret is readable, so replacing it loses access to values
-        // encrypted under the old one.
+        // A secret that is stored but cannot be read now, for example while the credential manager
+        // fails, is never replaced: a new one would make every existing value undecryptable.
+        if (secrets.Exists(service, LegacyStorage.MasterSecretAccount))
+        {
+            throw new CryptographicException("master secret missing or unreadable");
+        }
+
         var secret = Hex.Encode(RandomNumberGenerator.GetBytes(32));
         secrets.Write(service, LegacyStorage.MasterSecretAccount, Encoding.UTF8.GetBytes(secret));
         return secret;

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using Sylavo.Core.Migration;
 using Sylavo.Core.Storage;
@@ -20,6 +21,17 @@ public sealed class StorageTests : IDisposable
         public bool Exists(string service, string account) => throw new DllNotFoundException("advapi32.dll");
     }
 
+    /// <summary>A Credential Manager that keeps its values but fails reads while Locked is set.</summary>
+    private sealed class LockedCredentials : ISecretStore
+    {
+        private readonly MemorySecretStore values = new();
+        public bool Locked;
+        public byte[]? Read(string service, string account) => Locked ? throw new IOException("locked") : values.Read(service, account);
+        public void Write(string service, string account, byte[] value) => values.Write(service, account, value);
+        public bool Delete(string service, string account) => values.Delete(service, account);
+        public bool Exists(string service, string account) => values.Exists(service, account);
+    }
+
     private SecureStore OpenSecure() =>
         new(SecretStoreWithFallback.Open(folder, new FailingCredentials(), SafeStorage.OpenOrCreate(folder)));
 
@@ -36,6 +48,19 @@ public sealed class StorageTests : IDisposable
         Assert.True(secure.Exists("mnemonic"));
         Assert.Equal(8453, OpenApp().GetNode("activeNetwork")?["chainId"]?.GetValue<int>());
         Assert.DoesNotContain("test phrase", File.ReadAllText(Path.Combine(folder, LegacyStorage.KeychainFallbackFileName)));
+    }
+
+    [Fact]
+    public void AMasterSecretThatCannotBeReadNowIsNotReplaced()
+    {
+        var credentials = new LockedCredentials();
+        var store = new SecureStore(SecretStoreWithFallback.Open(folder, credentials, SafeStorage.OpenOrCreate(folder)));
+        store.SetJson("mnemonic", "\"test phrase\"");
+
+        credentials.Locked = true;
+        Assert.Throws<CryptographicException>(() => store.SetJson("login", "{}"));
+        credentials.Locked = false;
+        Assert.Equal("\"test phrase\"", store.Json("mnemonic"));
     }
 
     [Fact]
