@@ -96,7 +96,7 @@ internal static partial class Program
         var app2 = new App();
         app2.InitializeComponent();
 
-        // Phase-1 readout: requested with --migration-report, and shown on its own.
+        // Migration report: requested with --migration-report, and shown on its own.
         if (args.Contains("--migration-report"))
         {
             var legacy = new MainWindow();

@@ -245,7 +245,7 @@ public sealed class MelratixClient
 
     private static string Id(string id) => Uri.EscapeDataString(id);
 
-    // ------------------------------------------------------------ profile (J27, J31)
+    // ------------------------------------------------------------ profile
 
     /// <summary><c>settings_json</c> as an object or JSON text → a new object; <c>{}</c> on anything else.</summary>
     public static JsonObject ParsePortalSettings(JsonNode? raw)
@@ -278,7 +278,7 @@ public sealed class MelratixClient
         Remember(address, reply?["agent_name"] ?? JsonValue.Create(name));
     }
 
-    // ----------------------------------------------------- announcements (J39)
+    // ----------------------------------------------------- announcements
 
     public Task<JsonNode?> FetchAnnouncementsAsync() => PortalGetAsync("/announcements");
 
@@ -288,7 +288,7 @@ public sealed class MelratixClient
     public async Task<int> FetchSupportUnreadCountAsync() =>
         (int)MelratixHelpers.ToNumber((await PortalGetAsync("/support/unread-count").ConfigureAwait(false))?["unread_count"]);
 
-    // -------------------------------------------------- positions (J35, J36, J37)
+    // -------------------------------------------------- positions
 
     /// <summary>The wallet's positions with this status (all when null).</summary>
     public async Task<JsonArray> FetchPositionsAsync(string? status)
@@ -315,7 +315,7 @@ public sealed class MelratixClient
     public Task<JsonNode?> RepositionIntoAlphaAsync(double amountUsd) =>
         PortalPostAsync("/reposition/requests", new JsonObject { ["amount_usd"] = amountUsd });
 
-    // ------------------------------------------------------------ deposits (J34)
+    // ------------------------------------------------------------ deposits
 
     public Task<JsonNode?> GetDepositRouteQuoteAsync(double amount, string tokenAddress, string sourceChain, string strategyName) =>
         PortalPostAsync("/deposit-route-quote", new JsonObject
@@ -328,7 +328,7 @@ public sealed class MelratixClient
 
     public Task CreateDepositAsync(JsonObject body) => PortalPostAsync("/deposits", body);
 
-    // ------------------------------------------------------------- IL scan (J41)
+    // ------------------------------------------------------------- IL scan
 
     /// <summary>The scan tool takes any address; the active wallet's session goes along when held.</summary>
     private string? OptionalToken() => tokens.TryGetValue(ActiveWallet(), out var token) ? token : null;
@@ -437,7 +437,7 @@ public sealed class MelratixClient
         }
     }
 
-    // ------------------------------------------------------ support (J42, J43)
+    // ------------------------------------------------------ support
 
     public Task<JsonNode?> ActiveFeedbackAsync() => PortalGetAsync("/feedback/active");
 
