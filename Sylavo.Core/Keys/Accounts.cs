@@ -22,7 +22,7 @@ public static class Accounts
     /// <summary>BIP-44 m/44'/60'/0'/0/index from the recovery phrase.</summary>
     public static EvmAccount Evm(string mnemonic, int index)
     {
-        var key = Seed(mnemonic).DeriveExtKey().Derive(new KeyPath($"m/44'/60'/0'/0/{index}"));
+        var key = ParseMnemonic(mnemonic).DeriveExtKey().Derive(new KeyPath($"m/44'/60'/0'/0/{index}"));
         return Evm(key.PrivateKey.ToBytes());
     }
 
@@ -52,7 +52,7 @@ public static class Accounts
     /// <summary>SLIP-0010 ed25519 m/44'/501'/index'/0' from the recovery phrase.</summary>
     public static SolanaAccount Solana(string mnemonic, int index)
     {
-        var node = HMACSHA512.HashData("ed25519 seed"u8, Seed(mnemonic).DeriveSeed());
+        var node = HMACSHA512.HashData("ed25519 seed"u8, ParseMnemonic(mnemonic).DeriveSeed());
         foreach (var segment in new uint[] { 44, 501, (uint)index, 0 })
         {
             var data = new byte[37];
@@ -101,7 +101,7 @@ public static class Accounts
         return result.ToString();
     }
 
-    private static NBitcoin.Mnemonic Seed(string mnemonic) => new(mnemonic.Trim(), Wordlist.English);
+    private static NBitcoin.Mnemonic ParseMnemonic(string mnemonic) => new(mnemonic.Trim(), Wordlist.English);
 
     private static SolanaAccount FromSeed(byte[] seed)
     {

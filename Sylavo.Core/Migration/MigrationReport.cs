@@ -101,7 +101,7 @@ public sealed class MigrationReport
         }
 
         var store = new AppStore(
-            new ElectronStoreFile(Path.Combine(DataFolder, "sylavo-desktop-store.json")),
+            new ElectronStoreFile(Path.Combine(DataFolder, LegacyStorage.SettingsFileName)),
             safeStorage);
         // Each key is read once and the result is reused for the counts below, so decrypted,
         // other-key and corrupt values add up to the total only if Read returns one of those three
@@ -165,32 +165,32 @@ public sealed class MigrationReport
         // decrypted, so no wallet checks are added.
         if (safeStorage is null) return;
 
-        var fallback = new SecretStoreWithFallback(
+        var secretStore = new SecretStoreWithFallback(
             credentials,
-            new ElectronStoreFile(Path.Combine(DataFolder, "sylavo-desktop-keychain-fallback.json")),
+            new ElectronStoreFile(Path.Combine(DataFolder, LegacyStorage.KeychainFallbackFileName)),
             safeStorage);
 
         // Locate is checked before Read so a missing key and a key that exists but cannot be read
         // are reported as different failures.
-        var keychain = fallback.Locate("sylavo-desktop", "melratix-storage-secret");
-        if (keychain is null)
+        var masterKeyLocation = secretStore.Locate(LegacyStorage.SecureStoreService, LegacyStorage.MasterSecretAccount);
+        if (masterKeyLocation is null)
         {
             Checks.Add(new Check("Wallet master key", Level.Failed, "not found"));
             return;
         }
 
-        var masterKey = fallback.Read("sylavo-desktop", "melratix-storage-secret");
+        var masterKey = secretStore.Read(LegacyStorage.SecureStoreService, LegacyStorage.MasterSecretAccount);
         // An empty key counts as unreadable, the same as null.
         var masterKeyOk = masterKey is { Length: > 0 };
         if (!masterKeyOk)
         {
-            Checks.Add(new Check("Wallet master key", Level.Failed, $"in {keychain}, but unreadable"));
+            Checks.Add(new Check("Wallet master key", Level.Failed, $"in {masterKeyLocation}, but unreadable"));
             return;
         }
 
-        Checks.Add(new Check("Wallet master key", Level.Ok, keychain));
+        Checks.Add(new Check("Wallet master key", Level.Ok, masterKeyLocation));
 
-        var securedStore = new SecureStore(fallback, "sylavo-desktop", readOnly: true);
+        var securedStore = new SecureStore(secretStore, LegacyStorage.SecureStoreService, readOnly: true);
         var wallets = securedStore.GetNode("wallets") as JsonObject;
         if (wallets is null)
         {
@@ -224,7 +224,7 @@ public sealed class MigrationReport
             Checks.Add(new Check(
                 "Wallets decrypted",
                 Wallets.Count > 0 ? Level.Ok : Level.Failed,
-                $"{Wallets.Count} {(Wallets.Count == 1 ? "account" : "accounts")} ({fallback.Locate("sylavo-desktop", "wallets")})"));
+                $"{Wallets.Count} {(Wallets.Count == 1 ? "account" : "accounts")} ({secretStore.Locate(LegacyStorage.SecureStoreService, "wallets")})"));
         }
 
         // These are decrypted on first use at the earliest (login/passcode on the unlock
@@ -232,7 +232,7 @@ public sealed class MigrationReport
         // is asserted here.
         foreach (var account in new[] { "mnemonic", "login", "appPassword" })
         {
-            var location = fallback.Locate("sylavo-desktop", account);
+            var location = secretStore.Locate(LegacyStorage.SecureStoreService, account);
             Checks.Add(new Check(
                 $"Secret \"{account}\"",
                 location is null ? Level.Failed : Level.Ok,

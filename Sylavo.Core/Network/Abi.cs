@@ -23,9 +23,7 @@ internal static class Abi
 
     static byte[] AddressWord(string address)
     {
-        byte[] padding = new byte[12];
-        byte[] bytes = Ethereum.AddressBytes(address);
-        return [.. padding, .. bytes];
+        return [.. new byte[12], .. Ethereum.AddressBytes(address)];
     }
 
     /// <summary>Encodes a call to <c>aggregate3</c> with a given four-byte selector.</summary>

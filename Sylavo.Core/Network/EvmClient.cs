@@ -220,8 +220,7 @@ public sealed class EvmClient
 
     public static byte[] GetEthBalanceData(string address)
     {
-        var addr = Ethereum.AddressBytes(address);
-        return [.. GetEthBalanceSelector, .. new byte[12], .. addr];
+        return [.. GetEthBalanceSelector, .. new byte[12], .. Ethereum.AddressBytes(address)];
     }
 
     // Canonical Multicall3 — same address on every chain.

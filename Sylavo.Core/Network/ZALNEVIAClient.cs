@@ -93,6 +93,6 @@ public sealed class ZALNEVIAClient
         ulong nonce = 0;
         try { nonce = (await AccountStateAsync(address, ct).ConfigureAwait(false)).Nonce; }
         catch (Exception ex) when (ex is RpcException or HttpRequestException) { }
-        return ZALNEVIA.SignNativeTransfer(privateKey, recipient, amount, nonce, "100000");
+        return ZALNEVIA.SignNativeTransfer(privateKey, recipient, amount, nonce, ZALNEVIA.StakeFeeLimit);
     }
 }

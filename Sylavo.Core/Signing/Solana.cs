@@ -131,7 +131,7 @@ public static class Solana
         // The fee payer was seeded at index 0 and AddAccountMeta merges duplicates in place, so it
         // stays first even when an instruction names it again; only the remaining accounts get
         // sorted.
-        var fee = state.Metas[0];
+        var feePayerMeta = state.Metas[0];
         var rest = state.Metas.Skip(1).ToList();
 
         rest.Sort(
@@ -159,7 +159,7 @@ public static class Solana
                 return LocaleOrder(bKey, aKey) ? 1 : 0;
             });
 
-        var sorted = new List<AccountMeta> { fee };
+        var sorted = new List<AccountMeta> { feePayerMeta };
         sorted.AddRange(rest);
 
         // Indices written below point into this list, so it must be built after sorting and must
@@ -169,33 +169,33 @@ public static class Solana
         // The three header bytes are the number of signers, the read-only signers and the
         // read-only non-signers. A client can derive every account's role from these counts only
         // because of the rank ordering above.
-        var header = new List<byte>
+        var message = new List<byte>
         {
             (byte)sorted.Count(m => m.IsSigner),
             (byte)sorted.Count(m => m.IsSigner && !m.IsWritable),
             (byte)sorted.Count(static m => !m.IsSigner && !m.IsWritable)
         };
-        header.AddRange(ShortVec(state.Keys.Count));
+        message.AddRange(ShortVec(state.Keys.Count));
         foreach (var key in state.Keys)
         {
-            header.AddRange(key);
+            message.AddRange(key);
         }
 
-        header.AddRange(blockhash);
-        header.AddRange(ShortVec(instructions.Count));
+        message.AddRange(blockhash);
+        message.AddRange(ShortVec(instructions.Count));
         foreach (var instruction in instructions)
         {
-            header.Add((byte)FindKeyIndex(instruction.ProgramId, ref state));
-            header.AddRange(ShortVec(instruction.Accounts.Count));
+            message.Add((byte)FindKeyIndex(instruction.ProgramId, ref state));
+            message.AddRange(ShortVec(instruction.Accounts.Count));
             foreach (var account in instruction.Accounts)
             {
-                header.Add((byte)FindKeyIndex(account.PublicKey, ref state));
+                message.Add((byte)FindKeyIndex(account.PublicKey, ref state));
             }
-            header.AddRange(ShortVec(instruction.Data.Length));
-            header.AddRange(instruction.Data);
+            message.AddRange(ShortVec(instruction.Data.Length));
+            message.AddRange(instruction.Data);
         }
 
-        return header.ToArray();
+        return message.ToArray();
     }
 
     /// <summary>Signs a compiled message with <paramref name="privateKey" /> and wraps it with its signature.</summary>
