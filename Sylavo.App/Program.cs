@@ -93,23 +93,23 @@ internal static partial class Program
         // and its failures do not stop launch.
         Task.Run(BackgroundTask.EnsureRegistered);
 
-        var app2 = new App();
-        app2.InitializeComponent();
+        var application = new App();
+        application.InitializeComponent();
 
         // Migration report: requested with --migration-report, and shown on its own.
         if (args.Contains("--migration-report"))
         {
-            var legacy = new MainWindow();
+            var reportWindow = new MainWindow();
             // A second launch brings the report window forward.
-            instance.Activated += _ => app2.Dispatcher.BeginInvoke(legacy.BringToFront);
-            return app2.Run(legacy);
+            instance.Activated += _ => application.Dispatcher.BeginInvoke(reportWindow.BringToFront);
+            return application.Run(reportWindow);
         }
 
         var window = new ShellWindow();
 
         // A second launch hands its deep link in here: bring the window
         // forward and deliver the link.
-        instance.Activated += link => app2.Dispatcher.BeginInvoke(() =>
+        instance.Activated += link => application.Dispatcher.BeginInvoke(() =>
         {
             window.BringToFront();
             if (!string.IsNullOrEmpty(link))
@@ -126,6 +126,6 @@ internal static partial class Program
             DeepLink.Deliver(deepLink);
         }
 
-        return app2.Run(window);
+        return application.Run(window);
     }
 }

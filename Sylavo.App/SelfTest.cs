@@ -96,73 +96,73 @@ internal static class SelfTest
             Check("reset goes to no-account", auth.State == AuthState.NoAccount);
 
             // --- Import HD wallet + private key (deterministic) ---------
-            var s2 = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
-            var w2 = new WalletService(s2);
-            w2.StorePassword("Abcdef1!");
+            var importStorage = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
+            var importWallet = new WalletService(importStorage);
+            importWallet.StorePassword("Abcdef1!");
             // This well-known test mnemonic makes every derived address below fixed and comparable
             // with exact string equality, including checksum casing.
-            w2.CreateFromMnemonic("test test test test test test test test test test test junk");
-            var wi = WalletStore.Parse(s2.Secure.Json("wallets"));
+            importWallet.CreateFromMnemonic("test test test test test test test test test test test junk");
+            var importedStore = WalletStore.Parse(importStorage.Secure.Json("wallets"));
             // Index 0 of the standard EVM derivation for this mnemonic is the first Hardhat
             // account.
-            Check("import derives Hardhat account 0", wi.Evm[0].PublicKey == "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
+            Check("import derives Hardhat account 0", importedStore.Evm[0].PublicKey == "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
 
             // --- Import from mobile sync ---------------------------------
-            var s3 = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
+            var syncStorage = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
             var payload = new MobileSyncPayload(
                 "test test test test test test test test test test test junk",
                 new[] { new SyncHdAccount(0, "Main", "EVM") },
                 new[] { new SyncImportedAccount("0x59c6995e998f97a5a0044966f0945389dc9e86dae88c7a8412f4603b6b78690d", "Imported", "EVM") });
             // The payload holds one seed-derived account and one raw private key. The expected
             // totals are two imported accounts and two stored keys, with no failures.
-            var (imported, keys, failures) = new WalletService(s3).ImportSynced(payload);
-            var w3 = WalletStore.Parse(s3.Secure.Json("wallets"));
+            var (imported, keys, failures) = new WalletService(syncStorage).ImportSynced(payload);
+            var syncedStore = WalletStore.Parse(syncStorage.Secure.Json("wallets"));
             Check("sync import no failures", failures.Count == 0 && imported == 2 && keys == 2);
-            Check("sync seed account is Hardhat 0", w3.Evm[0].PublicKey == "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
+            Check("sync seed account is Hardhat 0", syncedStore.Evm[0].PublicKey == "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
             // The raw key in the payload belongs to the second Hardhat account. The imported entry
             // is stored after the seed account, at index 1.
-            Check("sync imported account is Hardhat 1", w3.Evm[1].PublicKey == "0x70997970C51812dc3A010C7d01b50e0d17dc79C8");
-            Check("sync active is first EVM", w3.Active?.PublicKey == w3.Evm[0].PublicKey);
+            Check("sync imported account is Hardhat 1", syncedStore.Evm[1].PublicKey == "0x70997970C51812dc3A010C7d01b50e0d17dc79C8");
+            Check("sync active is first EVM", syncedStore.Active?.PublicKey == syncedStore.Evm[0].PublicKey);
 
             // --- createEvmAccount: deterministic next derivation --------
-            var s4 = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
-            var w4 = new WalletService(s4);
-            w4.StorePassword("Abcdef1!");
-            w4.CreateFromMnemonic("test test test test test test test test test test test junk");
+            var accountStorage = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
+            var accountWallet = new WalletService(accountStorage);
+            accountWallet.StorePassword("Abcdef1!");
+            accountWallet.CreateFromMnemonic("test test test test test test test test test test test junk");
             // The next account derived from the same seed uses index 1, so it must equal Hardhat
             // account 1.
-            var created = w4.CreateEvmAccount("Account 2");
+            var created = accountWallet.CreateEvmAccount("Account 2");
             Check("create next EVM is Hardhat 1", created.PublicKey == "0x70997970C51812dc3A010C7d01b50e0d17dc79C8");
             Check("create sets active",
-                WalletStore.Parse(s4.Secure.Json("wallets")).Active?.PublicKey == created.PublicKey);
+                WalletStore.Parse(accountStorage.Secure.Json("wallets")).Active?.PublicKey == created.PublicKey);
 
             // Imported key: address recovered from the key (Hardhat account 2)
-            var keyAccount = w4.ImportPrivateKey("Imported", "0x5de4111afa1a4b94908f83103eb1f1706367c2e68ca870fc3fb9a804cdab365a");
+            var keyAccount = accountWallet.ImportPrivateKey("Imported", "0x5de4111afa1a4b94908f83103eb1f1706367c2e68ca870fc3fb9a804cdab365a");
             // The address is recovered from the key alone. It must not be derived from the seed's
             // next index.
             Check("import key is Hardhat 2", keyAccount.PublicKey == "0x3C44CdDdB6a900fa2b585dd299e03d12FA4293BC");
 
             // Safeguards
-            try { w4.CreateEvmAccount("Account 2"); Check("duplicate name rejected", false); }
+            try { accountWallet.CreateEvmAccount("Account 2"); Check("duplicate name rejected", false); }
             catch (WalletException) { Check("duplicate name rejected", true); }
 
             // Renaming is looked up by public key, so the address stays the lookup key after the
             // name changes.
-            w4.Rename(created.PublicKey, "Renamed");
-            var s4Wallet = WalletStore.Parse(s4.Secure.Json("wallets"));
-            Check("rename updates the name", s4Wallet.FindByPublicKey(created.PublicKey)?.AccountName == "Renamed");
+            accountWallet.Rename(created.PublicKey, "Renamed");
+            var renamedStore = WalletStore.Parse(accountStorage.Secure.Json("wallets"));
+            Check("rename updates the name", renamedStore.FindByPublicKey(created.PublicKey)?.AccountName == "Renamed");
 
             // The active account is switched away from the created account before deleting it. The
             // delete below is meant to remove a non-active account.
-            w4.SetActive("0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
+            accountWallet.SetActive("0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
             Check("set active switches account",
-                WalletStore.Parse(s4.Secure.Json("wallets")).Active?.PublicKey == "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
+                WalletStore.Parse(accountStorage.Secure.Json("wallets")).Active?.PublicKey == "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266");
 
-            w4.Delete(created.PublicKey); // non-active account
-            var s4After = WalletStore.Parse(s4.Secure.Json("wallets"));
-            Check("delete removes the account", s4After.FindByPublicKey(created.PublicKey) is null);
+            accountWallet.Delete(created.PublicKey); // non-active account
+            var remainingStore = WalletStore.Parse(accountStorage.Secure.Json("wallets"));
+            Check("delete removes the account", remainingStore.FindByPublicKey(created.PublicKey) is null);
             // Three accounts existed (seed 0, created, imported key), so two remain.
-            Check("remaining accounts after delete", s4After.Evm.Count == 2);
+            Check("remaining accounts after delete", remainingStore.Evm.Count == 2);
 
             // --- Formatting ---------------------------------------------
             Check("usd zero", Format.Usd(0) == "$0.00");
@@ -181,12 +181,12 @@ internal static class SelfTest
             Check("truncate", Format.Truncate("0x1234567890abcdef", 8, 6) == "0x123456...abcdef");
 
             // --- TokenMerge: ERC20 + zero-suppressed portfolio merge ----
-            var portfolio = new Token
+            var onChainEth = new Token
             {
                 Symbol = "ETH", Name = "Ethereum", IsNative = true,
                 Balance = 1, UsdRate = 2000,
             };
-            // This portfolio token has a non-zero balance, so the merge keeps it. DAI below has a
+            // This on-chain token has a non-zero balance, so the merge keeps it. DAI below has a
             // zero balance and is dropped.
             var portfolioToken = new Token
             {
@@ -197,7 +197,7 @@ internal static class SelfTest
 
             // The first argument is the on-chain list and the second is the portfolio list. Only
             // portfolio entries are filtered on a zero balance.
-            var merged = TokenMerge.Merge(new[] { portfolio }, new[] { portfolioToken, zeroToken });
+            var merged = TokenMerge.Merge(new[] { onChainEth }, new[] { portfolioToken, zeroToken });
             Check("merge keeps on-chain + nonzero portfolio", merged.Count == 2);
             Check("merge drops zero-balance portfolio", merged.All(t => t.Symbol != "DAI"));
             // Sorted by balance × UsdRate: ETH 1 × 2000 = 2000 comes before USDC 5 × 1 = 5.
@@ -205,7 +205,7 @@ internal static class SelfTest
             // The expected inequality shows that the key of a native token depends on more than
             // Symbol and IsNative.
             Check("native key ignores portfolio chain",
-                TokenMerge.Key(portfolio) != TokenMerge.Key(new Token { Symbol = "ETH", IsNative = true, NetworkSymbol = "ETH" }));
+                TokenMerge.Key(onChainEth) != TokenMerge.Key(new Token { Symbol = "ETH", IsNative = true, NetworkSymbol = "ETH" }));
 
             // --- Portfolio asset mapping --------------------------------
             var asset = PortfolioApi.MapAsset(JsonNode.Parse(
@@ -220,16 +220,16 @@ internal static class SelfTest
             Check("portfolio drops unknown chain", PortfolioApi.MapAsset(unknown) is null);
 
             // --- Transaction store filters ------------------------------
-            var s5 = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
+            var txStorage = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
             // Records are seeded straight into app storage so the filters run against persisted
             // data, not against objects in memory.
-            s5.App.SetJson("transactions", TxRecord.SerializeList(new[]
+            txStorage.App.SetJson("transactions", TxRecord.SerializeList(new[]
             {
                 new TxRecord { Id = "1", Hash = "0xaaa", From = "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266", To = "0x70997970C51812dc3A010C7d01b50e0d17dc79C8", ChainId = "1", Timestamp = 2, Type = "transfer-native-token" },
                 new TxRecord { Id = "2", Hash = "0xbbb", From = "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266", To = "0x70997970C51812dc3A010C7d01b50e0d17dc79C8", ChainId = "137", Timestamp = 1, Type = "transfer-token" },
                 new TxRecord { Id = "3", Hash = "0xccc", From = "0x70997970C51812dc3A010C7d01b50e0d17dc79C8", To = "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266", ChainId = "1", Timestamp = 3, Type = "transfer-native-token" },
             }));
-            var txStore = new TransactionStore(s5);
+            var txStore = new TransactionStore(txStorage);
             // Account 0xf39F... appears on chain 1 as sender of tx 1 and recipient of tx 3. Only
             // one of those is expected, so the filter counts it as sender only on chain 1.
             Check("listFor filters by account + chain", txStore.ListFor("0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266", 1).Count == 1);
@@ -255,8 +255,8 @@ internal static class SelfTest
             Check("to tx url empty", global::Sylavo.App.Services.NetworkStore.ToTxUrl("   ") == "");
 
             // --- ContactStore / NetworkStore round trip --------------------
-            var s6 = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
-            var contacts = new ContactStore(s6);
+            var roundTripStorage = AppStorage.InMemory(Path.Combine(Path.GetTempPath(), "sylavo-selftest-" + Guid.NewGuid().ToString("N")));
+            var contacts = new ContactStore(roundTripStorage);
             contacts.Add("Alice", "0xf39Fd6e51aad88F6F4ce6aB8827279cffFb92266", "EVM");
             var added = contacts.ReadAll().Single();
             Check("contact added", added.Name == "Alice" && added.Id.Length > 0);
@@ -270,7 +270,7 @@ internal static class SelfTest
             contacts.Delete(added.Id);
             Check("contact deleted", contacts.ReadAll().Count == 0);
 
-            var networks = new NetworkStore(s6);
+            var networks = new NetworkStore(roundTripStorage);
             networks.AddCustom("Testnet", "TST", 99999, "https://rpc.test/", "https://scan.test/tx/");
             Check("custom network added", networks.CustomNetworks().Any(c => c.ChainId == 99999));
             networks.SaveOverride(1, "https://my.eth.rpc", "https://my.scan/tx/");

@@ -14,7 +14,7 @@ public sealed class AppSession
     public WalletService Wallet { get; }
     /// <summary>MELRATIX inference + Partner Hub transport.</summary>
     public MelratixClient Melratix { get; }
-    /// <summary>DUA-Verified directory.</summary>
+    /// <summary>Release Pool (DLRL) API client.</summary>
     public DlrlClient Dlrl { get; }
     public P2pClient P2p { get; }
     public SwapClient Swap { get; }

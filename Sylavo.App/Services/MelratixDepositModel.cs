@@ -166,8 +166,8 @@ public static class MelratixDepositModel
         var chains = config?["chains"] as JsonArray ?? [];
         foreach (var c in chains.OfType<JsonObject>())
         {
-            var chainId = Str(c["chain"]) ?? "";
-            var bal = balancesByChain?[chainId]?["tokens"] as JsonArray;
+            var networkId = Str(c["chain"]) ?? "";
+            var bal = balancesByChain?[networkId]?["tokens"] as JsonArray;
             var balList = bal?.OfType<JsonObject>().ToList() ?? [];
             var supported = c["supported_tokens"] as JsonArray ?? [];
             foreach (var t in supported.OfType<JsonObject>())
@@ -177,8 +177,8 @@ public static class MelratixDepositModel
                 // Stable rows are kept only if they are the chain's generic canonical token or a
                 // listed extra. No strategy mode is passed here, so the strategy override never
                 // applies at this point.
-                if (!IsCanonicalDepositToken(chainId, tokenAddress) &&
-                    !IsEnabledExtraDepositToken(chainId, tokenAddress)) continue;
+                if (!IsCanonicalDepositToken(networkId, tokenAddress) &&
+                    !IsEnabledExtraDepositToken(networkId, tokenAddress)) continue;
                 var symbol = (Str(t["symbol"]) ?? "").ToUpperInvariant();
                 string address = tokenAddress;
                 // Balance lookup prefers a contract-address match and falls back to a symbol
@@ -192,7 +192,7 @@ public static class MelratixDepositModel
                 // as its USD value. That is 1:1, which fits because these rows are stables.
                 double usd = Num(b?["usd_value"]) != 0 ? Num(b?["usd_value"]) : amt;
                 entries.Add((address, false, amt, usd, null, null, (int)Num(t["decimals"]), (
-                    "router", false, true, chainId, symbol, symbol.ToLowerInvariant(), null)));
+                    "router", false, true, networkId, symbol, symbol.ToLowerInvariant(), null)));
             }
         }
 
@@ -226,10 +226,10 @@ public static class MelratixDepositModel
                 if (string.IsNullOrEmpty(token)) continue;
                 var custody = Str(a["custody_address"]);
                 if (string.IsNullOrEmpty(custody)) continue;
-                var chainId = Str(a["chain"]) ?? "arbitrum";
+                var networkId = Str(a["chain"]) ?? "arbitrum";
 
                 // Look up the balance - collateral tokens are in the "tokens" array of balancesByChain
-                var balTokens = balancesByChain?[chainId]?["tokens"] as JsonArray;
+                var balTokens = balancesByChain?[networkId]?["tokens"] as JsonArray;
                 var balToken = balTokens?.OfType<JsonObject>()
                     .FirstOrDefault(x => (Str(x["contract"]) ?? "").Equals(token, StringComparison.OrdinalIgnoreCase));
                 var sym = Str(a["symbol"]) ?? "";
@@ -240,7 +240,7 @@ public static class MelratixDepositModel
                 // leaves 0.
                 entries.Add((token, true, Num(balToken?["amount"]), Num(balToken?["usd_value"]),
                     (int?)Num(a["chain_id"]), custody, dec > 0 ? dec : 18,
-                    ("transfer", true, false, chainId, sym, sym.ToLowerInvariant(), Str(a["venue"]))));
+                    ("transfer", true, false, networkId, sym, sym.ToLowerInvariant(), Str(a["venue"]))));
             }
         }
 

@@ -133,11 +133,11 @@ namespace Sylavo.App.Services
         {
             // A missing or non-object summary maps to all zeros and an empty first-deposit text.
             var summary = summaryNode as JsonObject ?? new JsonObject();
-            var totalCurrentValue = FirstNumber(summary, "total_lp_current_value_usdt", "total_current_value_usdt", "total_holdings");
+            var lpCurrentValueUsd = FirstNumber(summary, "total_lp_current_value_usdt", "total_current_value_usdt", "total_holdings");
             var capitalBuffer = ToNumber(summary["total_buffered_usdt"]);
             var executionSavings = FirstNumber(summary, "execution_gap_usdt", "execution_savings_usdt", "total_bridge_cost_usdt");
             var feesEarned = FirstNumber(summary, "displayed_fees_usdt", "total_fees_usdt");
-            var lpCurrentValueUsd = FirstNumber(summary, "total_deployed_live_usdt", "total_lp_current_value_usdt", "total_deployed_usdt");
+            var capitalDeployedUsd = FirstNumber(summary, "total_deployed_live_usdt", "total_lp_current_value_usdt", "total_deployed_usdt");
             // Net deposits are clamped at 0, so withdrawals above deposits never show a negative
             // figure.
             var netDepositsUsd = Math.Max(
@@ -148,15 +148,15 @@ namespace Sylavo.App.Services
 
             // Total holdings is the sum of the live LP value, buffer, execution savings and fees.
             return new PortfolioMetrics(
-                lpCurrentValueUsd + capitalBuffer + executionSavings + feesEarned,
+                capitalDeployedUsd + capitalBuffer + executionSavings + feesEarned,
                 ToNumber(summary["avg_apr"]),
                 ToNumber(summary["booster_apr"]),
-                lpCurrentValueUsd,
+                capitalDeployedUsd,
                 capitalBuffer,
                 executionSavings,
                 feesEarned,
                 netDepositsUsd,
-                totalCurrentValue,
+                lpCurrentValueUsd,
                 firstDepositAt
             );
         }

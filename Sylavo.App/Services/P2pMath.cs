@@ -28,10 +28,10 @@ public static partial class P2pMath
     /// </summary>
     public static BigInteger ToScaled(string value, int decimals, bool exact = true)
     {
-        var math = Decimal().Match(value.Trim());
-        if (!math.Success) throw new System.FormatException($"not a non-negative decimal: \"{value}\"");
-        var whole = math.Groups[1].Value;
-        var frac = math.Groups[2].Success ? math.Groups[2].Value : "";
+        var match = Decimal().Match(value.Trim());
+        if (!match.Success) throw new System.FormatException($"not a non-negative decimal: \"{value}\"");
+        var whole = match.Groups[1].Value;
+        var frac = match.Groups[2].Success ? match.Groups[2].Value : "";
         if (frac.Length > decimals)
         {
             if (exact && frac.Substring(decimals).Any(c => c >= '1' && c <= '9'))

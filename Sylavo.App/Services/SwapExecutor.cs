@@ -62,8 +62,8 @@ public sealed class SwapExecutor(AppStorage storage, SwapClient client)
         {
             // This route is fetched only to learn the spender (its tx.to); the transaction
             // actually sent is fetched again below.
-            var needed = await client.SameChainTxAsync(chainId, srcAddr, dstAddr, amountWei, slippage, wallet, wallet, ct).ConfigureAwait(false);
-            var spender = TxTo(needed) ?? throw new InvalidOperationException("No swap route found for this token pair.");
+            var approvalRoute = await client.SameChainTxAsync(chainId, srcAddr, dstAddr, amountWei, slippage, wallet, wallet, ct).ConfigureAwait(false);
+            var spender = TxTo(approvalRoute) ?? throw new InvalidOperationException("No swap route found for this token pair.");
             await ApproveIfNeededAsync(evm, key, fromToken.TokenAddress, spender,
                 BigInteger.Parse(amountWei), wallet, ct).ConfigureAwait(false);
         }

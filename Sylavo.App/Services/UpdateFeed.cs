@@ -220,9 +220,9 @@ internal static class SimpleYaml
 		{
 			var line = raw.TrimEnd();
 			if (line.Length == 0) continue;
-			var indent = line.TrimStart();
+			var unindented = line.TrimStart();
 			// Indented and comment lines are ignored, so nested keys never reach the map.
-			if (indent.StartsWith('#') || line.Length != indent.Length) continue; // comment or two-space item
+			if (unindented.StartsWith('#') || line.Length != unindented.Length) continue; // comment or two-space item
 			var index = line.IndexOf(':');
 			// Index zero means an empty key, skipped like a line with no colon.
 			if (index <= 0) continue;
