@@ -119,8 +119,8 @@ public partial class ShellWindow : Window
         // Zero means the window has never been deactivated, so there is nothing to measure
         // against.
         if (auth.State != AuthState.Unlocked || lastDeactivatedMs == 0) return;
-        // 300_000 ms is five minutes; the lock happens on return, not while the window is away.
-        if (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - lastDeactivatedMs > 300_000)
+        // The lock happens on return, not while the window is away.
+        if (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - lastDeactivatedMs > AuthService.AutoLockMs)
             auth.Lock();
     }
 

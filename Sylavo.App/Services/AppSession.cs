@@ -81,7 +81,7 @@ public sealed class AppSession
             int chainId = (int)id;
             // Chain id 3 is routed straight to Solana before the EVM lookup, so no EVM network can
             // be selected under that id.
-            if (chainId == 3) return ChainRegistry.Solana;
+            if (chainId == ChainRegistry.Solana.ChainId) return ChainRegistry.Solana;
             ChainInfo? found = ChainRegistry.FindEvm(Storage, chainId);
             // An EVM network picked for another account does not carry over to a NON-EVM one.
             if (found is not null && Active?.Type != "NON-EVM") return found;

@@ -231,7 +231,7 @@ public sealed class P2pClient
             ["seller"] = seller,
             ["summaryId"] = sellerSummaryId.ToString(),
             ["amount"] = (Units.ParseUnits(amountZALNEVIA, 18) ?? BigInteger.Zero).ToString(),
-            ["priceMicroUsd"] = (Units.ParseUnits(priceUsd, 6) ?? BigInteger.Zero).ToString(),
+            ["priceMicroUsd"] = (Units.ParseUnits(priceUsd, P2pMath.PriceDecimals) ?? BigInteger.Zero).ToString(),
             ["orderExpiresAt"] = expiresAt,
             ["termsVersion"] = termsVersion,
             ["nonce"] = nonce,
@@ -326,7 +326,7 @@ public sealed class P2pClient
             {
                 ["orderId"] = leg.OrderUuid,
                 ["amount"] = (Units.ParseUnits(leg.AmountZALNEVIA, 18) ?? BigInteger.Zero).ToString(),
-                ["priceMicroUsd"] = (Units.ParseUnits(leg.PriceUsd, 6) ?? BigInteger.Zero).ToString(),
+                ["priceMicroUsd"] = (Units.ParseUnits(leg.PriceUsd, P2pMath.PriceDecimals) ?? BigInteger.Zero).ToString(),
             });
         }
 

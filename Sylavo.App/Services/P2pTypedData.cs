@@ -64,7 +64,7 @@ public static class P2pTypedData
         {
             ["name"] = "ZALNEVIA Release Pool P2P",
             ["version"] = "1",
-            ["chainId"] = 1066
+            ["chainId"] = P2pPayment.PinnedChainId
         };
     }
 

@@ -60,7 +60,7 @@ public static class SwapCatalog
         var supported = new List<SwapNetwork>();
         // Chain 1066 is skipped here because it gets added separately at the head of the list
         // below. Letting it through would add it twice.
-        foreach (var b in backend.Where(b => b.ChainId != 1066))
+        foreach (var b in backend.Where(b => b.ChainId != SwapClient.ZALNEVIAChainId))
         {
             // The backend may repeat a chain id. Only its first record is kept.
             if (!seen.Add(b.ChainId)) continue;
@@ -91,7 +91,7 @@ public static class SwapCatalog
         // ZALNEVIA is put in front only when the backend yielded at least one network. If the backend
         // list is empty, or the fetch failed and was swallowed, the whole synchronous fallback is
         // returned in its place, so the picker never ends up empty.
-        if (supported.Count > 0 && curated.TryGetValue(1066, out var zalnevia))
+        if (supported.Count > 0 && curated.TryGetValue(SwapClient.ZALNEVIAChainId, out var zalnevia))
         {
             // The backend has no ZALNEVIA network record — keep ZALNEVIA on top, as web
             // buildEffectiveNetworksOrdered does.
@@ -170,7 +170,7 @@ public static class SwapCatalog
             : new SwapToken(network.Symbol, network.Name, 18, "", true);
         // ZALNEVIA tokens come only from the DEX list plus WL1X. The curated and backend sources are
         // never consulted for it.
-        if (network.ChainId == 1066) // ZALNEVIA (authoritative via web)
+        if (network.ChainId == SwapClient.ZALNEVIAChainId) // ZALNEVIA (authoritative via web)
         {
             var zalnevia = new List<SwapToken> { new("WL1X", "Wrapped ZALNEVIA", 18, Wl1xAddress, false) };
             var dex = await client.QuantumDexTokensAsync(ct).ConfigureAwait(false);

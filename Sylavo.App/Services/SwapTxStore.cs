@@ -125,7 +125,7 @@ public sealed class SwapTxStore(AppStorage storage) {
             ["id"] = "swap-" + result.Hash, ["hash"] = result.Hash,
             ["timestamp"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
             ["source"] = "app", ["type"] = "swap", ["swapType"] = result.Type.ToString(),
-            ["networkType"] = fromChain.ChainId == 1066 ? "ZALNEVIA" : "EVM", ["from"] = wallet,
+            ["networkType"] = fromChain.ChainId == SwapClient.ZALNEVIAChainId ? "ZALNEVIA" : "EVM", ["from"] = wallet,
             ["chainId"] = fromChain.ChainId.ToString(CultureInfo.InvariantCulture),
             ["txStatus"] = result.Type == SwapType.DebridgeCrossChain ? "pending" : "confirmed",
             ["fromSymbol"] = fromToken.Symbol, ["fromAmount"] = fromAmount, ["fromChainId"] = fromChain.ChainId,

@@ -182,11 +182,11 @@ public partial class P2PBuyPage : UserControl, IComponentConnector, IStyleConnec
         if (address == null) return;
         try
         {
-            var rpc = ChainRegistry.EvmChains.First(c => c.ChainId == 1066).Rpc;
-            var evm = new EvmClient(new Uri(rpc), 1066, Http.Client);
+            var rpc = ChainRegistry.EvmChains.First(c => c.ChainId == P2pPayment.PinnedChainId).Rpc;
+            var evm = new EvmClient(new Uri(rpc), P2pPayment.PinnedChainId, Http.Client);
             // Balances feed only the banners and the button states. A failure just leaves them
             // unknown.
-            var xusd = await evm.TokenBalanceAsync("0xccd313e2c962bcea8501a6691598ef9a98975ba7", address);
+            var xusd = await evm.TokenBalanceAsync(P2pPayment.PinnedXusd, address);
             var zalnevia = await evm.BalanceAsync(address);
             balances = (xusd, zalnevia);
             RenderSummary();
@@ -308,7 +308,7 @@ public partial class P2PBuyPage : UserControl, IComponentConnector, IStyleConnec
         var minimum = P2PFormat.Num(minAmount);
         // Reject an amount outside [minimum, fillable]. The 1e-12 slack absorbs double rounding,
         // so typing the full fillable amount still passes.
-        if (value < minimum || value > fillable + 1e-12 || !DecimalsOk(amount, 12)) return false;
+        if (value < minimum || value > fillable + 1e-12 || !DecimalsOk(amount, P2pMath.AmountDecimals)) return false;
         var remainder = fillable - value;
         // The remainder must be zero or at least the minimum, so what is left on the offer stays
         // buyable. With fillable 10 and minimum 2: 10 passes (leaves 0), 8 passes (leaves 2), 9
@@ -507,15 +507,15 @@ public partial class P2PBuyPage : UserControl, IComponentConnector, IStyleConnec
             if (wallet == null || string.IsNullOrEmpty(wallet.PrivateKey)) throw new P2pException("No active wallet to pay.");
             var paymentUuid = P2PFormat.Str(created["paymentUuid"]);
             var walletPayTo = P2PFormat.Str(created["payTo"]);
-            var token = P2PFormat.Str(created["token"]) is { Length: > 0 } t ? t : "0xccd313e2c962bcea8501a6691598ef9a98975ba7";
+            var token = P2PFormat.Str(created["token"]) is { Length: > 0 } t ? t : P2pPayment.PinnedXusd;
             // A chain id that is missing or 0 falls back to 1066.
-            var chainId = (int)P2PFormat.Num(created["chainId"]) == 0 ? 1066 : (int)P2PFormat.Num(created["chainId"]);
+            var chainId = (int)P2PFormat.Num(created["chainId"]) == 0 ? P2pPayment.PinnedChainId : (int)P2PFormat.Num(created["chainId"]);
             // A missing grossWei parses as 0 here.
             var grossWei = BigInteger.Parse(P2PFormat.Str(created["grossWei"]) is { Length: > 0 } g ? g : "0");
             // The payee from the config is preferred. PayAsync receives it together with the payee
             // from the reservation.
             var registryPayTo = P2PFormat.Str(config?["payTo"]) is { Length: > 0 } reg ? reg : walletPayTo;
-            var rpc = ChainRegistry.EvmChains.First(ch => ch.ChainId == 1066).Rpc;
+            var rpc = ChainRegistry.EvmChains.First(ch => ch.ChainId == P2pPayment.PinnedChainId).Rpc;
 
             var payments = new P2pPayment(session.Storage);
             var transactionHash = await payments.PayAsync(paymentUuid, wallet.PublicKey, wallet.PrivateKey!, walletPayTo, token, chainId, grossWei, createdMaxGross, registryPayTo, rpc);

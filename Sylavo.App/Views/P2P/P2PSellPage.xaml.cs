@@ -193,13 +193,13 @@ public partial class P2PSellPage : UserControl
         => TryNum(amount, out var n)
            && n >= P2PFormat.Num(minAmount)
            && n <= Free + 1e-12
-           && DecimalsOk(amount, 12);
+           && DecimalsOk(amount, P2pMath.AmountDecimals);
 
     private bool PriceValid(string price)
         => TryNum(price, out var n)
            && n > 0
            && n >= MinPrice
-           && DecimalsOk(price, 6);
+           && DecimalsOk(price, P2pMath.PriceDecimals);
 
     private P2pMath.LegAmounts? Preview()
     {

@@ -34,8 +34,6 @@ public partial class SwapPage : UserControl
     private string quoteError;
     private bool usdMode;
     private double srcUsdPrice, destUsdPrice;
-    const int ZALNEVIAChainId = 1066;
-    const string Wl1xAddress = "0x743B3A9094B2226AEfd5EbEE22071FCDb64c707f";
 
     public SwapPage(AppSession session)
     {
@@ -47,10 +45,10 @@ public partial class SwapPage : UserControl
         fromNetwork = networks.FirstOrDefault(n => n.ChainId == 1) ?? networks.First(n => SwapClient.IsChainSupported(n.ChainId));
         fromToken = SwapCatalog.NativeTokenOf(ChainRegistry.EvmChains.First(c => c.ChainId == fromNetwork.ChainId));
         // Destination defaults to ZALNEVIA (WL1X) - the cross-chain chain-switch flow. Degrades to same-chain if WL1X isn't cataloged.
-        var zalnevia = networks.FirstOrDefault(n => n.ChainId == ZALNEVIAChainId);
+        var zalnevia = networks.FirstOrDefault(n => n.ChainId == SwapClient.ZALNEVIAChainId);
         // Without ZALNEVIA in the catalog, toToken stays null. The page then waits for a destination
         // pick, and quoting is disabled.
-        if (zalnevia != null) { toNetwork = zalnevia; toToken = new SwapToken("WL1X", "Wrapped ZALNEVIA", 18, Wl1xAddress, false, null); }
+        if (zalnevia != null) { toNetwork = zalnevia; toToken = new SwapToken("WL1X", "Wrapped ZALNEVIA", 18, SwapCatalog.Wl1xAddress, false, null); }
         else toNetwork = fromNetwork;
 
         quoteTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
