@@ -295,15 +295,11 @@ public sealed class MelratixDepositFlow
                     swapDone = true;
                     tokenAddress = resume.CanonicalToken;
                     decimals = resume.CanonicalDecimals;
-                    var resumedSymbol = resume.CanonicalSymbol.Length > 0 ? resume.CanonicalSymbol : tokenSymbol;
-                    tokenSymbol = resumedSymbol;
+                    tokenSymbol = resume.CanonicalSymbol.Length > 0 ? resume.CanonicalSymbol : tokenSymbol;
                     // On resume the saved allocations replace the input plan, and the completed
                     // labels are skipped in the quote loop below.
                     plan = resume.Allocations;
-                    var done = new HashSet<string>();
-                    foreach (var done1 in resume.Completed)
-                        done.Add(done1);
-                    completed = done;
+                    completed = new HashSet<string>(resume.Completed);
                     Sub($"Resuming your deposit — funds already swapped to {tokenSymbol}.");
                 }
                 else
@@ -334,8 +330,7 @@ public sealed class MelratixDepositFlow
             if (swapRequired && quote["swap_tx"] is JsonObject swapTx)
             {
                 var canonicalAddress = quote["canonical_token"]?["address"]?.ToString() ?? "";
-                var canonicalSym = quote["canonical_token"]?["symbol"]?.ToString();
-                var canonicalSymbol = canonicalSym is { Length: > 0 } sym1 ? sym1 : "the canonical token";
+                var canonicalSymbol = quote["canonical_token"]?["symbol"]?.ToString() is { Length: > 0 } symbol ? symbol : "the canonical token";
                 var dec = (int)MelratixHelpers.ToNumber(quote["canonical_token"]?["decimals"]);
                 decimals = dec > 0 ? dec : 6;
                 wallet.EnsureChain(swapTx["chain_id"]);
@@ -353,24 +348,24 @@ public sealed class MelratixDepositFlow
                 Step("sign", $"Swap {tokenSymbol} → {canonicalSymbol} in your wallet…");
                 // Received amount is measured as a balance difference around the swap, so any
                 // canonical tokens already held before are not counted as swap output.
-                var usdcBefore = await wallet.TokenBalanceAsync(canonicalAddress);
+                var canonicalBefore = await wallet.TokenBalanceAsync(canonicalAddress);
                 var swapHash = await wallet.SendAsync(swapTx["to"]?.ToString() ?? "", Data(swapTx["data"]), Raw(swapTx["value"]));
                 Step("broadcast", $"Confirming {tokenSymbol} → {canonicalSymbol} swap…");
                 ReportTx?.Invoke(swapHash);
                 await WaitForSwapAsync(wallet, swapHash);
 
-                var usdcAfter = await wallet.TokenBalanceAsync(canonicalAddress);
-                var received = usdcAfter - usdcBefore;
+                var canonicalAfter = await wallet.TokenBalanceAsync(canonicalAddress);
+                var received = canonicalAfter - canonicalBefore;
                 if (received <= 0)
                     throw new InvalidOperationException("Swap did not deliver canonical tokens. Please retry.");
 
                 // Converted to whole tokens for re-splitting, e.g. 2500000 raw at 6 decimals is
                 // 2.5; the conversion goes through double and can lose precision on very large
                 // amounts.
-                var usdcReceived = (double)received / Math.Pow(10, decimals);
+                var canonicalReceived = (double)received / Math.Pow(10, decimals);
                 tokenAddress = canonicalAddress;
                 tokenSymbol = canonicalSymbol;
-                plan = MelratixDepositModel.SplitReceived(input.Plan, usdcReceived, input.Total);
+                plan = MelratixDepositModel.SplitReceived(input.Plan, canonicalReceived, input.Total);
                 // Saved only after the swap confirmed and delivered tokens, with no completed
                 // legs, so a later failure leaves a resumable marker that the catch in RunAsync
                 // reports to the user.
@@ -389,22 +384,22 @@ public sealed class MelratixDepositFlow
         Step("quote", "Getting quotes for your allocations…");
         // All quotes are fetched before any transaction is sent, so a quote failure aborts the run
         // before any deposit leg is broadcast.
-        var quotes = new List<((double, string, string) item, JsonObject txPlan)>();
+        var quotes = new List<((double Amount, string Label, string Mode) item, JsonObject txPlan)>();
         foreach (var item in plan)
         {
             // Allocations are matched to completed ones by label, so two plan items sharing a
             // label would both be skipped once either completes.
-            if (completed.Contains(item.Item2)) continue;
-            var txPlan = await api.QuoteDepositAsync(asset.Network.Id, tokenAddress, item.Item1, item.Item3);
+            if (completed.Contains(item.Label)) continue;
+            var txPlan = await api.QuoteDepositAsync(asset.Network.Id, tokenAddress, item.Amount, item.Mode);
             quotes.Add((item, txPlan));
         }
 
         for (var i = 0; i < quotes.Count; i++)
         {
             var (item, txData) = quotes[i];
-            Sub($"Processing {item.Item2} ({i + 1}/{quotes.Count})…");
+            Sub($"Processing {item.Label} ({i + 1}/{quotes.Count})…");
             if (txData["tx_request"] is not JsonObject txReq || (txReq["to"]?.ToString() ?? "").Length == 0)
-                throw new InvalidOperationException($"Quote for {item.Item2} is missing its transaction.");
+                throw new InvalidOperationException($"Quote for {item.Label} is missing its transaction.");
             var to = txReq["to"]?.ToString() ?? "";
             wallet.EnsureChain(txReq["chain_id"]);
             var amountRaw = Raw(txData["amount_raw"]);
@@ -413,16 +408,16 @@ public sealed class MelratixDepositFlow
             // value instead.
             if (!asset.IsNative)
             {
-                Step("approve", $"Approve {tokenSymbol} in X_Wallet for {item.Item2}…");
+                Step("approve", $"Approve {tokenSymbol} in X_Wallet for {item.Label}…");
                 approvalHash = await EnsureAllowanceAsync(wallet, tokenAddress, to, amountRaw);
                 if (approvalHash is not null)
                 {
-                    Sub($"Waiting for approval confirmation for {item.Item2}…");
+                    Sub($"Waiting for approval confirmation for {item.Label}…");
                     await WaitForAllowanceAsync(wallet, tokenAddress, to, amountRaw, approvalHash);
                 }
             }
 
-            Step("sign", $"Sign {item.Item2} deposit in X_Wallet…");
+            Step("sign", $"Sign {item.Label} deposit in X_Wallet…");
             var data = Data(txReq["data"]);
             var value = Raw(txReq["value"]);
             BigInteger gasLimit;
@@ -431,7 +426,7 @@ public sealed class MelratixDepositFlow
             try { gasLimit = DepositWallet.AddGasBuffer(await wallet.Current.EstimateGasAsync(wallet.Address, to, value, data)); }
             catch { gasLimit = 800_000; }
             var hash = await wallet.SendAsync(to, data, value, gasLimit);
-            Step("broadcast", $"Broadcasting {item.Item2}…");
+            Step("broadcast", $"Broadcasting {item.Label}…");
             ReportTx?.Invoke(hash);
             await WaitForTxBroadcastAsync(wallet, hash);
 
@@ -442,7 +437,7 @@ public sealed class MelratixDepositFlow
             // stops the remaining legs.
             if (routeMeta?["alpha"]?.GetValueKind() == System.Text.Json.JsonValueKind.True)
             {
-                Sub($"{item.Item2} deposit buffered — settling shortly…");
+                Sub($"{item.Label} deposit buffered — settling shortly…");
                 if (txData["deposit_id"] is { } depositId)
                 {
                     try
@@ -456,12 +451,12 @@ public sealed class MelratixDepositFlow
             }
             else
             {
-                Sub($"Recording {item.Item2} deposit…");
+                Sub($"Recording {item.Label} deposit…");
                 await api.RecordDepositWithRetryAsync(new JsonObject
                 {
                     ["approval_tx_hash"] = approvalHash,
                     ["source_chain"] = txData["source_chain"]?.DeepClone(),
-                    ["strategy_name"] = item.Item3,
+                    ["strategy_name"] = item.Mode,
                     ["tx_hash"] = hash,
                 });
             }
@@ -472,7 +467,7 @@ public sealed class MelratixDepositFlow
             var swapRecord = MelratixDepositModel.LoadPendingSwap(storage, owner, asset.Network.Id);
             if (swapRecord is not null)
             {
-                if (!swapRecord.Completed.Contains(item.Item2)) swapRecord.Completed.Add(item.Item2);
+                if (!swapRecord.Completed.Contains(item.Label)) swapRecord.Completed.Add(item.Label);
                 MelratixDepositModel.SavePendingSwap(storage, owner, asset.Network.Id, swapRecord);
             }
         }

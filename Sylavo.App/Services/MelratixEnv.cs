@@ -38,8 +38,7 @@ public static class MelratixEnv
 
     private static string NormalizeApiBaseUrl(string url)
     {
-        var trimmed = url.TrimEnd('/');
-        return trimmed;
+        return url.TrimEnd('/');
     }
 
     private static string StripTrailingApi(string apiBaseUrl)

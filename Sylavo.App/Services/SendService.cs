@@ -101,8 +101,7 @@ public sealed class SendService
             var fee = await client.FeeDataAsync(ct).ConfigureAwait(false);
             // The legacy gas price is preferred. The EIP-1559 max fee is used only when the gas
             // price is absent.
-            BigInteger? est = fee.GasPrice ?? fee.MaxFeePerGas;
-            gasPrice = est?.ToString();
+            gasPrice = (fee.GasPrice ?? fee.MaxFeePerGas)?.ToString();
         }
         catch
         {
