@@ -51,10 +51,9 @@ public partial class AlertDialog : UserControl
                 AlertButtonKind.Destructive => "DestructiveButton",
                 _                           => "PrimaryButton"
             }];
-            var label = button.Label;
             // TrySetResult lets the first click decide, and later clicks on any button are ignored
             // instead of throwing. With an empty button list, Result never completes.
-            b.Click += (_, _) => result.TrySetResult(label);
+            b.Click += (_, _) => result.TrySetResult(button.Label);
             ButtonRow.Children.Add(b);
         }
     }

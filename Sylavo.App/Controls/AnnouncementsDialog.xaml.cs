@@ -185,7 +185,7 @@ public partial class AnnouncementsDialog : UserControl
             col.Children.Add(mark);
         }
 
-        var card = new Border
+        return new Border
         {
             CornerRadius = new CornerRadius(14),
             BorderThickness = new Thickness(1),
@@ -195,7 +195,6 @@ public partial class AnnouncementsDialog : UserControl
             Margin = new Thickness(0, 0, 0, 14),
             Child = col
         };
-        return card;
     }
 
     private async Task MarkRead(string id)

@@ -15,7 +15,7 @@ public partial class ResetWalletDialog : UserControl
     /// </summary>
     private readonly TaskCompletionSource<bool> result = new();
     public Task<bool> Result => result.Task;
-    private bool syncing;
+    private bool uppercasing;
 
     public ResetWalletDialog()
     {
@@ -26,18 +26,18 @@ public partial class ResetWalletDialog : UserControl
     private void OnTextChanged(object sender, TextChangedEventArgs e)
     {
         // Uppercase as typed so users can write "reset" and still match the RESET gate.
-        if (!syncing)
+        if (!uppercasing)
         {
             // Setting Text re-enters this handler; the flag stops a second uppercase pass, and the
             // gate check still runs.
-            syncing = true;
+            uppercasing = true;
             var upper = ConfirmBox.Text.ToUpperInvariant();
             if (upper != ConfirmBox.Text)
             {
                 ConfirmBox.Text = upper;
                 ConfirmBox.CaretIndex = upper.Length;
             }
-            syncing = false;
+            uppercasing = false;
         }
         ResetButton.IsEnabled = ConfirmBox.Text == "RESET";
     }

@@ -8,7 +8,7 @@ using Sylavo.App.Services;
 namespace Sylavo.App.Controls;
 
 /// <summary>
-/// Stake-to-play dialog embedded as a ModalHost card. Result completes
+/// Stake-to-play dialog embedded as a DialogHost card. Result completes
 /// true after a successful DLRL stake; cancel completes false.
 /// </summary>
 public partial class StakeModal : UserControl

@@ -158,10 +158,10 @@ public partial class SwapTokenPickerDialog : UserControl
         // Balances are fetched only for tokens matching the search at this moment.
         var visible = Visible().ToList();
         // Requests go out twelve at a time; 30 tokens make batches of 12, 12 and 6.
-        const int Parallel = 12;
-        for (var start = 0; start < visible.Count; start += Parallel)
+        const int BatchSize = 12;
+        for (var start = 0; start < visible.Count; start += BatchSize)
         {
-            var batch = visible.Skip(start).Take(Parallel).ToList();
+            var batch = visible.Skip(start).Take(BatchSize).ToList();
             var results = await Task.WhenAll(batch.Select(async token =>
             {
                 try

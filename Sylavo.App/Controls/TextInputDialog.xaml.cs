@@ -6,7 +6,7 @@ using System.Windows.Input;
 namespace Sylavo.App.Controls;
 
 /// <summary>
-/// One-line text prompt embedded as a ModalHost card. Awaiting Result resolves with
+/// One-line text prompt embedded as a DialogHost card. Awaiting Result resolves with
 /// the entered text, or null on cancel/dismiss; submitting empty never resolves.
 /// </summary>
 public partial class TextInputDialog : UserControl

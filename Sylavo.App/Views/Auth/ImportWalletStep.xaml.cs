@@ -13,8 +13,8 @@ namespace Sylavo.App.Views.Auth
     public partial class ImportWalletStep : UserControl
     {
         /// <summary>
-        /// Fixed phrase length; the grid, paste check, counter text and import gate all depend on
-        /// it, though some messages still hard-code "12".
+        /// Fixed phrase length; the grid, paste check, counter text, messages and import gate all
+        /// depend on it.
         /// </summary>
         private const int WordCount = 12;
 
@@ -198,7 +198,7 @@ namespace Sylavo.App.Views.Auth
                 string[] parts = text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length != WordCount)
                 {
-                    ShowError($"Clipboard contains {parts.Length} words. Expected 12.");
+                    ShowError($"Clipboard contains {parts.Length} words. Expected {WordCount}.");
                     return;
                 }
                 spreading = true;
@@ -214,7 +214,7 @@ namespace Sylavo.App.Views.Auth
 
         private void OnImport(object sender, RoutedEventArgs e)
         {
-            if (Filled() != WordCount) { ShowError("Please enter all 12 words."); return; }
+            if (Filled() != WordCount) { ShowError($"Please enter all {WordCount} words."); return; }
             // Words are normalized again here because box text can still carry surrounding
             // whitespace.
             string mnemonic = string.Join(' ', boxes.Select(b => b.Text.Trim().ToLowerInvariant()));

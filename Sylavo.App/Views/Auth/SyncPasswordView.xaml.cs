@@ -49,8 +49,8 @@ public partial class SyncPasswordView : UserControl
             // payload surfaces as an exception, which the catch below shows.
             var ext = await Task.Run(() =>
             {
-                var envelopeBytes = SyncCrypto.DecryptPayloadJson(envelope, pin);
-                return ExtensionSyncPayload.Parse(envelopeBytes);
+                var payloadJson = SyncCrypto.DecryptPayloadJson(envelope, pin);
+                return ExtensionSyncPayload.Parse(payloadJson);
             });
             // Only version 1 payloads are accepted, and an empty account list is rejected before
             // anything is stored.

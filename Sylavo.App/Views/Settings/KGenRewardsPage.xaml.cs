@@ -63,7 +63,6 @@ public partial class KGenRewardsPage : System.Windows.Controls.UserControl
 
     private void Render()
     {
-        var app = Application.Current.Resources;
         // Same hue for border and fill: alpha 0x66 (about 40%) on the border, 0x1F (about 12%)
         // behind the glyph.
         EligibilityIcon.BorderBrush = new SolidColorBrush(eligible
@@ -73,7 +72,7 @@ public partial class KGenRewardsPage : System.Windows.Controls.UserControl
             ? Color.FromArgb(0x1F, 0x4A, 0xDE, 0x80)
             : Color.FromArgb(0x1F, 0xF8, 0x71, 0x71));
         EligibilityGlyph.Kind = eligible ? "check" : "x";
-        EligibilityGlyph.Stroke = (System.Windows.Media.Brush)app[eligible ? "GreenBrush" : "RedBrush"];
+        EligibilityGlyph.Stroke = (System.Windows.Media.Brush)Application.Current.Resources[eligible ? "GreenBrush" : "RedBrush"];
 
         TitleText.Text = eligible ? "You're Eligible!" : "Not Eligible";
         SubtitleText.Text = eligible
@@ -104,10 +103,7 @@ public partial class KGenRewardsPage : System.Windows.Controls.UserControl
         VerifyButton.Content = "Verifying...";
         try
         {
-            // The message text must match what the rewards service checks against; changing even
-            // one character makes every signature fail.
-            var signature = Ethereum.SignMessage(
-                "I verify my wallet ownership for ZALNEVIA Play KGen rewards", Hex.Decode0x(active.PrivateKey));
+            var signature = Ethereum.SignMessage(RewardsApi.KgenSignMessage, Hex.Decode0x(active.PrivateKey));
             var data = await RewardsApi.VerifyKgenWalletAsync(active.PublicKey, signature);
             // Success is either success: true, or a data field that is present and not false or
             // null.

@@ -90,10 +90,7 @@ public partial class MainShell : UserControl
                     },
                 },
             };
-            // A per-iteration copy of the label is captured so each click handler selects its own
-            // area.
-            string area = item.Label;
-            button.Click += (_, _) => Select(button, area);
+            button.Click += (_, _) => Select(button, item.Label);
             NavItems.Children.Add(button);
         }
     }

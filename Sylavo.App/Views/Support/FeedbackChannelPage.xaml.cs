@@ -247,15 +247,14 @@ public partial class FeedbackChannelPage : UserControl
         var stack = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
         foreach (var option in options)
         {
-            var captured = option;
             var isSelected = state.Selected.Contains(option);
             if (multi)
             {
                 var check = new CheckBox { Content = option, IsChecked = isSelected, Margin = new Thickness(0, 0, 0, 6), Foreground = (Brush)FindResource("TextPrimaryBrush") };
                 // Checked can fire for a box that already holds the option, so the Contains check
                 // keeps the selection free of duplicates.
-                check.Checked += (_, _) => { if (!state.Selected.Contains(captured)) state.Selected.Add(captured); };
-                check.Unchecked += (_, _) => state.Selected.Remove(captured);
+                check.Checked += (_, _) => { if (!state.Selected.Contains(option)) state.Selected.Add(option); };
+                check.Unchecked += (_, _) => state.Selected.Remove(option);
                 stack.Children.Add(check);
             }
             else
@@ -266,7 +265,7 @@ public partial class FeedbackChannelPage : UserControl
                 var radio = new RadioButton { Content = option, GroupName = "q" + state.GetHashCode(), IsChecked = isSelected, Margin = new Thickness(0, 0, 0, 6), Foreground = (Brush)FindResource("TextPrimaryBrush") };
                 // A single-select answer holds at most one value, so a new pick replaces the
                 // previous one.
-                radio.Checked += (_, _) => { state.Selected.Clear(); state.Selected.Add(captured); };
+                radio.Checked += (_, _) => { state.Selected.Clear(); state.Selected.Add(option); };
                 stack.Children.Add(radio);
             }
         }

@@ -119,9 +119,9 @@ public partial class SupportChannelPage : UserControl
 
     async void OnCloseTicket(object sender, RoutedEventArgs e)
     {
-        var ok = await DialogHost.Alert("Close Ticket", "Close this support ticket?", AlertType.Confirm,
+        var choice = await DialogHost.Alert("Close Ticket", "Close this support ticket?", AlertType.Confirm,
             new AlertButton("Keep Open", AlertButtonKind.Secondary), new AlertButton("Close", AlertButtonKind.Primary));
-        if (ok != "Close") return;
+        if (choice != "Close") return;
         try { await session.Melratix.CloseSupportTicketAsync(detailTicketId); LoadDetail(); }
         catch (Exception ex) { await DialogHost.Error("Close Failed", ex.Message); }
     }

@@ -146,13 +146,12 @@ public partial class HomePage : UserControl
         // Checked fires while InitializeComponent builds TokensTab with IsChecked="True", before
         // later named elements exist; this guard skips that call.
         if (TokensPanel is null) return;
-        // This local shadows the tokens field; it only means the Tokens tab is selected.
-        var tokens = TokensTab.IsChecked == true;
-        TokensPanel.Visibility = tokens ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        ActivityPanel.Visibility = tokens ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-        TokensActions.Visibility = tokens ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-        ActivityActions.Visibility = tokens ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
-        if (!tokens)
+        var showTokens = TokensTab.IsChecked == true;
+        TokensPanel.Visibility = showTokens ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        ActivityPanel.Visibility = showTokens ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        TokensActions.Visibility = showTokens ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        ActivityActions.Visibility = showTokens ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+        if (!showTokens)
         {
             // Activity is reloaded on every switch to its tab rather than cached.
             LoadActivity();
@@ -178,15 +177,15 @@ public partial class HomePage : UserControl
         menu.IsOpen = true;
     }
 
-    private void ChangeNetwork(string networkId)
+    private void ChangeNetwork(string networkSymbol)
     {
-        selectedNetwork = networkId;
-        NetworkLabel.Text = networkId == AllNetworks
+        selectedNetwork = networkSymbol;
+        NetworkLabel.Text = networkSymbol == AllNetworks
             ? "All popular networks"
-            : session.Networks.FirstOrDefault(c => c.Symbol == networkId)?.Name ?? "Network";
+            : session.Networks.FirstOrDefault(c => c.Symbol == networkSymbol)?.Name ?? "Network";
         // Picking a specific network also makes it the session's active network and forces a
         // refreshed portfolio fetch; "all" only re-filters the tokens already loaded.
-        if (networkId != AllNetworks && session.Networks.FirstOrDefault(c => c.Symbol == networkId) is { } chain)
+        if (networkSymbol != AllNetworks && session.Networks.FirstOrDefault(c => c.Symbol == networkSymbol) is { } chain)
         {
             session.ChangeActiveNetwork(chain);
             LoadTokens(true);

@@ -95,20 +95,20 @@ public partial class SendTokenPage : UserControl
         ChainInfo active = session.ActiveNetwork();
         if (!string.IsNullOrEmpty(token.NetworkSymbol))
         {
-            ChainInfo? byName = session.Networks.FirstOrDefault(c => string.Equals(c.Symbol, token.NetworkSymbol, StringComparison.OrdinalIgnoreCase));
-            if (byName != null && byName.ChainId != active.ChainId) return byName;
+            ChainInfo? bySymbol = session.Networks.FirstOrDefault(c => string.Equals(c.Symbol, token.NetworkSymbol, StringComparison.OrdinalIgnoreCase));
+            if (bySymbol != null && bySymbol.ChainId != active.ChainId) return bySymbol;
         }
         return active;
     }
 
     /// <summary>Amount entered, interpreted as token units, or USD when USD mode is up.</summary>
-    private double AmountText => double.TryParse(AmountBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : 0;
+    private double EnteredAmount => double.TryParse(AmountBox.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out double value) ? value : 0;
     /// <summary>
     /// USD input is divided by the rate to get token units, e.g. 50 USD at 2000 USD per token gives
     /// 0.025. A zero or negative rate yields 0, which keeps Continue disabled.
     /// </summary>
-    private double ParsedAmount => usdMode ? (token.UsdRate > 0 ? AmountText / token.UsdRate : 0) : AmountText;
-    private double UsdValue => usdMode ? AmountText : ParsedAmount * token.UsdRate;
+    private double ParsedAmount => usdMode ? (token.UsdRate > 0 ? EnteredAmount / token.UsdRate : 0) : EnteredAmount;
+    private double UsdValue => usdMode ? EnteredAmount : ParsedAmount * token.UsdRate;
 
     /// <summary>
     /// In USD mode the token amount is derived, so it is formatted with at most one optional

@@ -50,7 +50,7 @@ public partial class WalletListPage : UserControl
     {
         var keys = new HashSet<string>();
         // A missing or non-array entry yields an empty set; non-string items are skipped.
-        if (session.Storage.App.GetNode("hiddenWallets") is JsonArray array)
+        if (session.Storage.App.GetNode(AppStorage.HiddenWalletsKey) is JsonArray array)
         {
             foreach (var node in array)
             {
@@ -68,7 +68,7 @@ public partial class WalletListPage : UserControl
     {
         // The set is written back whole, so any key it lacks stops being hidden; order follows the
         // set's enumeration, not the stored order.
-        session.Storage.App.SetJson("hiddenWallets", new JsonArray(keys.Select(k => (JsonNode)k).ToArray()).ToJsonString());
+        session.Storage.App.SetJson(AppStorage.HiddenWalletsKey, new JsonArray(keys.Select(k => (JsonNode)k).ToArray()).ToJsonString());
     }
 
     private void Rebuild()
@@ -177,12 +177,12 @@ public partial class WalletListPage : UserControl
             PlacementTarget = (UIElement)sender,
             Style = (Style)FindResource("RowMenu"),
         };
-        MenuItem(menu, "Edit Account Name", () => OpenRename(key));
-        MenuItem(menu, "Copy Address", () => CopyAddress(key));
+        AddMenuItem(menu, "Edit Account Name", () => OpenRename(key));
+        AddMenuItem(menu, "Copy Address", () => CopyAddress(key));
         // The label is read when the menu opens, so it matches the stored hidden state at that
         // moment.
-        MenuItem(menu, HiddenKeys().Contains(key) ? "Unhide Wallet" : "Hide Wallet", () => ToggleHidden(key));
-        MenuItem(menu, "Delete Wallet", () => Delete(key), danger: true);
+        AddMenuItem(menu, HiddenKeys().Contains(key) ? "Unhide Wallet" : "Hide Wallet", () => ToggleHidden(key));
+        AddMenuItem(menu, "Delete Wallet", () => Delete(key), danger: true);
         menu.IsOpen = true;
         // Handled stops the right-click from bubbling further once this menu is shown.
         e.Handled = true;
@@ -191,7 +191,7 @@ public partial class WalletListPage : UserControl
     /// <summary>
     /// Adds a menu item that runs the given action when clicked; the actions act on a key captured from the row.
     /// </summary>
-    private MenuItem MenuItem(ContextMenu menu, string header, Action action, bool danger = false)
+    private MenuItem AddMenuItem(ContextMenu menu, string header, Action action, bool danger = false)
     {
         var item = new MenuItem
         {
