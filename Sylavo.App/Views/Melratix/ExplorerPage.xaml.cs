@@ -613,10 +613,10 @@ public partial class ExplorerPage : UserControl
         {
             highlightedPoolAddress = address;
             var next = expandedPoolAddress == address ? "" : address;
-            bool wasCollapsed = next != expandedPoolAddress;
+            bool expansionChanged = next != expandedPoolAddress;
             expandedPoolAddress = next;
             RenderPoolTable();
-            if (wasCollapsed) _ = LoadPoolHistoryAsync();
+            if (expansionChanged) _ = LoadPoolHistoryAsync();
         };
 
         if (!expanded) return summary;

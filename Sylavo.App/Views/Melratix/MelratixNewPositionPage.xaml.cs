@@ -277,16 +277,16 @@ public partial class MelratixNewPositionPage : UserControl
     private void OnPreset(object sender, RoutedEventArgs e)
     {
         if (asset is null || !int.TryParse(((sender as FrameworkElement)?.Tag)?.ToString(), out int pct)) return;
-        double cap = MelratixDepositModel.ResolveBounds(minDeposit, maxDeposit).Item2;
+        double cap = MelratixDepositModel.ResolveBounds(minDeposit, maxDeposit).Max;
         // Stablecoins are priced at 1. Otherwise the API unit price is preferred over the model's
         // market price.
         double price = asset.IsStable ? 1 : (unitPrice > 0 ? unitPrice : MelratixDepositModel.UnitPriceUsd(asset));
         if (MelratixDepositModel.ApplyAmountPreset(asset, pct, price, cap) is not { } preset) return;
 
         amountTouched = true;
-        SetAmount(preset.Item1);
+        SetAmount(preset.Input);
         // The pin is set after SetAmount, so the TextChanged raised by that write cannot clear it.
-        exactTokens = preset.Item2;
+        exactTokens = preset.Exact;
         AmountPlaceholder.Visibility = AmountBox.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         RenderAll();
         ScheduleEstimates();
@@ -433,7 +433,7 @@ public partial class MelratixNewPositionPage : UserControl
     private void RenderAmount()
     {
         if (asset is null) return;
-        var (deposit, maxD) = MelratixDepositModel.ResolveBounds(minDeposit, maxDeposit);
+        var (minD, maxD) = MelratixDepositModel.ResolveBounds(minDeposit, maxDeposit);
         bool stable = asset.IsStable;
         double price = stable ? 1 : (unitPrice > 0 ? unitPrice : MelratixDepositModel.UnitPriceUsd(asset));
         bool known = !stable && price > 0;
@@ -455,16 +455,16 @@ public partial class MelratixNewPositionPage : UserControl
             ? $"≈ {MelratixDepositModel.FmtTokenAmount(tokens, false)} {asset.Token.Symbol} will be sent"
             : "Pricing " + asset.Token.Symbol + "…";
 
-        string bound = MelratixDepositModel.AmountBoundMessage(Total, asset, known, maxD, deposit, tokens);
+        string bound = MelratixDepositModel.AmountBoundMessage(Total, asset, known, maxD, minD, tokens);
         BoundText.Text = bound;
         BoundBox.Visibility = bound.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
 
         MinHint.Text = double.IsFinite(maxD)
-            ? "Per deposit: min $" + MelratixDepositModel.FmtGrouped(deposit, 0) + " · max $" + MelratixDepositModel.FmtGrouped(maxD, 0)
-            : "Minimum deposit: $" + MelratixDepositModel.FmtGrouped(deposit, 0);
+            ? "Per deposit: min $" + MelratixDepositModel.FmtGrouped(minD, 0) + " · max $" + MelratixDepositModel.FmtGrouped(maxD, 0)
+            : "Minimum deposit: $" + MelratixDepositModel.FmtGrouped(minD, 0);
         // The limits hint is hidden while a bound error is shown, so only one message occupies
         // that spot.
-        MinHint.Visibility = (deposit > 0 || double.IsFinite(maxD)) && bound.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        MinHint.Visibility = (minD > 0 || double.IsFinite(maxD)) && bound.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

@@ -578,9 +578,7 @@ public partial class MelratixPortfolioPage : UserControl
             var (netHex, netLabel) = NetInfo(first.Network);
             var (dexHex, dexLabel) = DexInfo(first.Dex);
             var isLastGroup = i == sorted.Count - 1;
-            var fa = FormatApr(first.Pair, apr, 14);
-            var aprText = fa.Text;
-            var aprSize = fa.Size;
+            var (aprText, aprSize) = FormatApr(first.Pair, apr, 14);
             rows.Add(new PoolGroupRow
             {
                 Pair = first.Pair,
@@ -1182,19 +1180,19 @@ public partial class MelratixPortfolioPage : UserControl
     private static double GrossDeposits(JsonObject? s)
         => SafeNum(Coalesce(s, "total_deposit_input_usdt", "total_invested_usdt", "total_invested"));
 
-    private static StatValues ComputeStatValues(JsonObject? s, List<PfPosition> list, double repl)
+    private static StatValues ComputeStatValues(JsonObject? s, List<PfPosition> list, double repositionBufferUsd)
     {
         var gross = GrossDeposits(s);
         var withdrawn = SafeNum(s?["total_withdrawn_usdt"]);
         // Net deposits: gross − withdrawn, floored at 0.
         var netDeposits = Math.Max(gross - withdrawn, 0);
         var legacyDeployed = SafeNum(Coalesce(s, "total_deployed_live_usdt", "total_lp_current_value_usdt", "total_deployed_usdt"));
-        var livePortfolioValue = SafeNum(s?["total_buffered_usdt"]);
-        var repositionBuffer = SafeNum(repl);
+        var bufferedUsd = SafeNum(s?["total_buffered_usdt"]);
+        var repositionBuffer = SafeNum(repositionBufferUsd);
         var pending = SafeNum(s?["pending_settlement_usdt"]);
         // Server display field first; otherwise deployed + buffered + pending
         var capitalDeployed = s?["capital_deployed_display_usdt"] is { } display && display.GetValueKind() != System.Text.Json.JsonValueKind.Null
-            ? SafeNum(display) : legacyDeployed + livePortfolioValue + pending;
+            ? SafeNum(display) : legacyDeployed + bufferedUsd + pending;
 
         var topApr = MaxApr(list);
         var weightedCapitalApr = DeployedWeightedApr(list);

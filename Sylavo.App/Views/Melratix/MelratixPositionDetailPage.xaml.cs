@@ -111,15 +111,15 @@ public partial class MelratixPositionDetailPage : UserControl
     {
         Brush green = (Brush)Application.Current.Resources["GreenBrush"];
         Brush text = (Brush)Application.Current.Resources["TextPrimaryBrush"];
-        List<PoolRow> Open(JsonArray? pools, bool open) =>
+        List<PoolRow> ToPoolRows(JsonArray? pools, bool open) =>
             MelratixStrategyDetailPage.NormalizePools(pools, detail).Select(pool => new PoolRow(
                 pool.Pair,
                 pool.Network.Length > 0 ? pool.Network : pool.Dex,
                 Usd(pool.DeployedUsd),
                 pool.Apr.ToString("0.00", Inv) + "% APR",
                 open ? green : text)).ToList();
-        List<PoolRow> openRows = Open(detail?["pools"] as JsonArray, true);
-        List<PoolRow> closedRows = Open(detail?["closed_pools"] as JsonArray, false);
+        List<PoolRow> openRows = ToPoolRows(detail?["pools"] as JsonArray, true);
+        List<PoolRow> closedRows = ToPoolRows(detail?["closed_pools"] as JsonArray, false);
         OpenPools.ItemsSource = openRows;
         ClosedPools.ItemsSource = closedRows;
         OpenPoolsEmpty.Visibility = openRows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -355,7 +355,7 @@ public partial class MelratixStrategyDetailPage : UserControl
             ? ToNumber(feeNode)
             : ToNumber(pool["cumulative_harvested_fees_usd"]) + ToNumber(pool["latest_unclaimed_fees_usd"]);
         var apr = ToNumber(First(pool, "current_apr", "apr", "apy", "fee_apr"));
-        var strategyKey = First(pool, "strategy_mode", "strategy", "strategy_name", "strategyName")
+        var strategyNode = First(pool, "strategy_mode", "strategy", "strategy_name", "strategyName")
             ?? (parent is null ? null : First(parent, "strategy_mode", "strategy", "strategy_name", "strategyName"));
         return new()
         {
@@ -368,7 +368,7 @@ public partial class MelratixStrategyDetailPage : UserControl
             Pair = cleanPair,
             PositionCount = 1,
             Source = Text(First(pool, "source", "fees_source")).ToLowerInvariant(),
-            StrategyName = NormalizeStrategy(Text(strategyKey)),
+            StrategyName = NormalizeStrategy(Text(strategyNode)),
         };
     }
 
@@ -406,12 +406,12 @@ public partial class MelratixStrategyDetailPage : UserControl
         // Pool rows come from every fetched position detail, and each row takes its strategy from
         // the pool or else from the detail object. Rows with neither deployed value nor fees above
         // 0.00001 are dropped before any scaling.
-        var ledger = details.SelectMany(detail => ((detail?["pools"]) as JsonArray ?? new()).OfType<JsonObject>()
+        var poolRows = details.SelectMany(detail => ((detail?["pools"]) as JsonArray ?? new()).OfType<JsonObject>()
                 .Select(p => MapPoolEntry(p, detail)).Where(r => r is not null))
             .Where(r => r!.DeployedUsd > 0.00001 || r.FeesCollectedUsd > 0.00001).Cast<PoolRecord>().ToList();
-        var ledgerRows = ledger.Where(IsLedgerSource).ToList();
-        var otherRows = ledger.Where(r => !IsLedgerSource(r)).ToList();
-        var all = ledger;
+        var ledgerRows = poolRows.Where(IsLedgerSource).ToList();
+        var otherRows = poolRows.Where(r => !IsLedgerSource(r)).ToList();
+        var all = poolRows;
         // Only rows whose source is not ledger-backed are rescaled. Ledger rows keep their
         // reported figures, and the others are stretched to fill whatever the summary totals leave
         // after them.
@@ -439,9 +439,8 @@ public partial class MelratixStrategyDetailPage : UserControl
 
     private static List<PoolRecord> BuildPendingPoolRows(JsonObject? summary)
     {
-        var pending = ((summary?["pending_positions"]) as JsonArray ?? new()).OfType<JsonObject>()
+        return ((summary?["pending_positions"]) as JsonArray ?? new()).OfType<JsonObject>()
             .Select(p => MapPoolEntry(p, null)).Where(r => r is not null && r.DeployedUsd > 0.00001).Cast<PoolRecord>().ToList();
-        return pending;
     }
 
     private static List<PoolRecord> MergePendingIntoBreakdown(

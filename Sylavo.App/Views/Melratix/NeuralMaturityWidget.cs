@@ -21,8 +21,8 @@ internal sealed class NeuralMaturityWidget : Grid
     const double ExpandedWidth = 660, ExpandedHeight = 174;
 
     static readonly IEasingFunction Ease = new CubicEase { EasingMode = EasingMode.EaseOut };
-    static readonly Brush Text = B(255, 232, 236, 242), Eyebrow = B(255, 199, 204, 214), Muted = B(255, 107, 115, 133),
-                          Soft = B(255, 165, 174, 189), Green = B(255, 74, 222, 128);
+    static readonly Brush Text = Argb(255, 232, 236, 242), Eyebrow = Argb(255, 199, 204, 214), Muted = Argb(255, 107, 115, 133),
+                          Soft = Argb(255, 165, 174, 189), Green = Argb(255, 74, 222, 128);
 
     readonly double ageDays, avgApr, topApr;
     readonly bool pending;
@@ -170,9 +170,9 @@ internal sealed class NeuralMaturityWidget : Grid
     static void Fade(UIElement element, double to, int ms) =>
         element.BeginAnimation(OpacityProperty, new DoubleAnimation(to, TimeSpan.FromMilliseconds(ms)));
 
-    static Brush B(byte a, byte r, byte g, byte b) => new SolidColorBrush(Color.FromArgb(a, r, g, b));
+    static Brush Argb(byte a, byte r, byte g, byte b) => new SolidColorBrush(Color.FromArgb(a, r, g, b));
 
-    static TextBlock T(string text, double size, Brush brush, FontWeight? weight = null) => new()
+    static TextBlock MakeText(string text, double size, Brush brush, FontWeight? weight = null) => new()
     {
         Text = text, FontSize = size, Foreground = brush, FontWeight = weight ?? FontWeights.Normal,
         VerticalAlignment = VerticalAlignment.Center,
@@ -208,7 +208,7 @@ internal sealed class NeuralMaturityWidget : Grid
 
     static Border Divider() => new()
     {
-        Width = 1, Height = 14, Background = B(20, 255, 255, 255), VerticalAlignment = VerticalAlignment.Center,
+        Width = 1, Height = 14, Background = Argb(20, 255, 255, 255), VerticalAlignment = VerticalAlignment.Center,
     };
 
     Button IconButton(bool up, Action onClick)
@@ -216,11 +216,11 @@ internal sealed class NeuralMaturityWidget : Grid
         var face = new Border
         {
             Width = 22, Height = 22, CornerRadius = new CornerRadius(11),
-            Background = B(6, 255, 255, 255), BorderBrush = B(18, 255, 255, 255), BorderThickness = new Thickness(1),
+            Background = Argb(6, 255, 255, 255), BorderBrush = Argb(18, 255, 255, 255), BorderThickness = new Thickness(1),
             Child = Glyph("M6 9 L12 15 L18 9", 12, Soft, 1.4, false, up ? 180 : 0),
         };
-        face.MouseEnter += (_, _) => face.Background = B(20, 255, 255, 255);
-        face.MouseLeave += (_, _) => face.Background = B(6, 255, 255, 255);
+        face.MouseEnter += (_, _) => face.Background = Argb(20, 255, 255, 255);
+        face.MouseLeave += (_, _) => face.Background = Argb(6, 255, 255, 255);
         // A template holding only a ContentPresenter drops the default button chrome, so only the
         // round face draws and reacts to hover.
         var bare = (ControlTemplate)XamlReader.Parse(
@@ -236,7 +236,7 @@ internal sealed class NeuralMaturityWidget : Grid
     {
         var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         row.Children.Add(icon);
-        var label = T(text, 11, fg);
+        var label = MakeText(text, 11, fg);
         label.Margin = new Thickness(6, 0, 0, 0);
         row.Children.Add(label);
         return new Border
@@ -253,7 +253,7 @@ internal sealed class NeuralMaturityWidget : Grid
         var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         for (var i = 0; i < 3; i++)
         {
-            var dot = new Ellipse { Width = 3, Height = 3, Fill = B(242, 199, 204, 214), Margin = new Thickness(i == 0 ? 0 : 3, 0, 0, 0), RenderTransform = new TranslateTransform() };
+            var dot = new Ellipse { Width = 3, Height = 3, Fill = Argb(242, 199, 204, 214), Margin = new Thickness(i == 0 ? 0 : 3, 0, 0, 0), RenderTransform = new TranslateTransform() };
             // Each dot starts 150 ms after the previous one, which offsets their bounces within
             // the shared 1200 ms cycle.
             var bounce = new DoubleAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever, BeginTime = TimeSpan.FromMilliseconds(150 * i), Duration = TimeSpan.FromMilliseconds(1200) };
@@ -296,18 +296,18 @@ internal sealed class NeuralMaturityWidget : Grid
     {
         var age = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         age.Children.Add(Clock(11));
-        var days = T(ageDays.ToString("0", CultureInfo.InvariantCulture) + "d", 11.5, Soft);
+        var days = MakeText(ageDays.ToString("0", CultureInfo.InvariantCulture) + "d", 11.5, Soft);
         days.Margin = new Thickness(5, 0, 0, 0);
         age.Children.Add(days);
 
         var expand = IconButton(true, () => SetExpanded(true));
         expand.Margin = new Thickness(4, 0, 0, 0);
 
-        return Row(T("MATURITY", 10.5, Eyebrow, FontWeights.SemiBold),
-            T(Math.Round(MaturityPct).ToString(CultureInfo.InvariantCulture) + "%", 12.5, Text, FontWeights.SemiBold),
+        return Row(MakeText("MATURITY", 10.5, Eyebrow, FontWeights.SemiBold),
+            MakeText(Math.Round(MaturityPct).ToString(CultureInfo.InvariantCulture) + "%", 12.5, Text, FontWeights.SemiBold),
             Divider(),
-            T("TOP", 10.5, Muted, FontWeights.SemiBold),
-            T(TopLabel, 12.5, Green, FontWeights.SemiBold),
+            MakeText("TOP", 10.5, Muted, FontWeights.SemiBold),
+            MakeText(TopLabel, 12.5, Green, FontWeights.SemiBold),
             Divider(), age, expand);
     }
 
@@ -316,10 +316,10 @@ internal sealed class NeuralMaturityWidget : Grid
         var grid = new Grid { Margin = new Thickness(14, 0, 12, 0), VerticalAlignment = VerticalAlignment.Center };
 
         var statusText = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        statusText.Children.Add(T("Selecting pools", 12, B(242, 199, 204, 214)));
+        statusText.Children.Add(MakeText("Selecting pools", 12, Argb(242, 199, 204, 214)));
         statusText.Children.Add(Dots());
 
-        var status = Row(Check(11), T("DEPOSIT RECEIVED", 10.5, Eyebrow, FontWeights.SemiBold), Divider(), statusText);
+        var status = Row(Check(11), MakeText("DEPOSIT RECEIVED", 10.5, Eyebrow, FontWeights.SemiBold), Divider(), statusText);
         // Row's default side margins are cleared because the enclosing grid already supplies them.
         status.Margin = new Thickness(0);
         grid.Children.Add(status);
@@ -335,7 +335,7 @@ internal sealed class NeuralMaturityWidget : Grid
     Grid CardHeader(FrameworkElement chip)
     {
         var head = new Grid { Margin = new Thickness(0, 0, 0, 14) };
-        head.Children.Add(T("AGENT NEURAL MATURITY", 11, Eyebrow, FontWeights.SemiBold));
+        head.Children.Add(MakeText("AGENT NEURAL MATURITY", 11, Eyebrow, FontWeights.SemiBold));
 
         var right = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
         right.Children.Add(chip);
@@ -371,7 +371,7 @@ internal sealed class NeuralMaturityWidget : Grid
     static FrameworkElement AnchorStat(string label, string value, bool destination, bool right, bool isText)
     {
         var wrap = new StackPanel { MinWidth = 96, HorizontalAlignment = right ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Left };
-        var name = T(label, 10, Muted, FontWeights.SemiBold);
+        var name = MakeText(label, 10, Muted, FontWeights.SemiBold);
         name.HorizontalAlignment = wrap.HorizontalAlignment;
         wrap.Children.Add(name);
 
@@ -381,11 +381,11 @@ internal sealed class NeuralMaturityWidget : Grid
         figure.Inlines.Add(new Run(value)
         {
             FontSize = isText ? 18 : 26, FontWeight = FontWeights.SemiBold,
-            Foreground = destination ? Green : B(255, 245, 247, 250),
+            Foreground = destination ? Green : Argb(255, 245, 247, 250),
         });
         // Only numeric values get the smaller "%" suffix; a text value such as "Dynamic" is shown
         // bare.
-        if (!isText) figure.Inlines.Add(new Run("%") { FontSize = 13, FontWeight = FontWeights.Medium, Foreground = destination ? B(140, 74, 222, 128) : B(115, 245, 247, 250) });
+        if (!isText) figure.Inlines.Add(new Run("%") { FontSize = 13, FontWeight = FontWeights.Medium, Foreground = destination ? Argb(140, 74, 222, 128) : Argb(115, 245, 247, 250) });
         wrap.Children.Add(figure);
         return wrap;
     }
@@ -396,7 +396,7 @@ internal sealed class NeuralMaturityWidget : Grid
         stack.Children.Add(InnerLight(0.10));
 
         var content = new StackPanel { Margin = new Thickness(26, 18, 26, 0) };
-        content.Children.Add(CardHeader(Chip(Clock(11), ageDays.ToString("0", CultureInfo.InvariantCulture) + " " + (ageDays == 1 ? "day" : "days"), B(10, 255, 255, 255), B(18, 255, 255, 255), Soft)));
+        content.Children.Add(CardHeader(Chip(Clock(11), ageDays.ToString("0", CultureInfo.InvariantCulture) + " " + (ageDays == 1 ? "day" : "days"), Argb(10, 255, 255, 255), Argb(18, 255, 255, 255), Soft)));
 
         var spine = new Grid();
         spine.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -410,20 +410,19 @@ internal sealed class NeuralMaturityWidget : Grid
         Grid.SetColumn(wave, 1);
         spine.Children.Add(wave);
 
-        var destination = topApr < avgApr;
-        // Here `destination` doubles as isText: the "Dynamic" label is drawn at text size without
-        // "%".
-        var top = AnchorStat("TOP APR", destination ? "Dynamic" : topApr.ToString("0.00", CultureInfo.InvariantCulture), true, true, destination);
+        var showDynamic = topApr < avgApr;
+        // The "Dynamic" label is drawn at text size without "%".
+        var top = AnchorStat("TOP APR", showDynamic ? "Dynamic" : topApr.ToString("0.00", CultureInfo.InvariantCulture), true, true, showDynamic);
         Grid.SetColumn(top, 2);
         spine.Children.Add(top);
         content.Children.Add(spine);
 
         var story = new Grid { Margin = new Thickness(0, 12, 0, 0) };
-        story.Children.Add(T("Your agent matures over time", 12.5, B(184, 232, 236, 242)));
+        story.Children.Add(MakeText("Your agent matures over time", 12.5, Argb(184, 232, 236, 242)));
         var label = new TextBlock { HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
         label.Inlines.Add(new Run("MATURITY  ") { FontSize = 10, FontWeight = FontWeights.SemiBold, Foreground = Muted });
-        label.Inlines.Add(new Run(Math.Round(MaturityPct).ToString(CultureInfo.InvariantCulture)) { FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = B(255, 245, 247, 250) });
-        label.Inlines.Add(new Run(" %") { FontSize = 11, FontWeight = FontWeights.Medium, Foreground = B(128, 245, 247, 250) });
+        label.Inlines.Add(new Run(Math.Round(MaturityPct).ToString(CultureInfo.InvariantCulture)) { FontSize = 15, FontWeight = FontWeights.SemiBold, Foreground = Argb(255, 245, 247, 250) });
+        label.Inlines.Add(new Run(" %") { FontSize = 11, FontWeight = FontWeights.Medium, Foreground = Argb(128, 245, 247, 250) });
         story.Children.Add(label);
         content.Children.Add(story);
 
@@ -437,15 +436,15 @@ internal sealed class NeuralMaturityWidget : Grid
         stack.Children.Add(InnerLight(0.06));
 
         var content = new StackPanel { Margin = new Thickness(26, 20, 26, 20) };
-        content.Children.Add(CardHeader(Chip(Check(11), "Deposit received", B(15, 74, 222, 128), B(56, 74, 222, 128), B(255, 165, 214, 176))));
+        content.Children.Add(CardHeader(Chip(Check(11), "Deposit received", Argb(15, 74, 222, 128), Argb(56, 74, 222, 128), Argb(255, 165, 214, 176))));
 
         var center = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 4, 0, 0) };
-        var line = T("Your agent is selecting pools", 15, B(255, 245, 247, 250), FontWeights.SemiBold);
+        var line = MakeText("Your agent is selecting pools", 15, Argb(255, 245, 247, 250), FontWeights.SemiBold);
         line.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
         center.Children.Add(line);
 
         // The sweeping heat line under the sentence.
-        var sweep = new Grid { Height = 2, Width = 380, Margin = new Thickness(0, 12, 0, 0), ClipToBounds = true, Background = B(13, 255, 255, 255) };
+        var sweep = new Grid { Height = 2, Width = 380, Margin = new Thickness(0, 12, 0, 0), ClipToBounds = true, Background = Argb(13, 255, 255, 255) };
         var heat = new Border
         {
             Width = 114, HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
@@ -464,11 +463,11 @@ internal sealed class NeuralMaturityWidget : Grid
         center.Children.Add(sweep);
 
         var statusRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 0) };
-        statusRow.Children.Add(T("Analyzing risk-adjusted yield across 25,000+ pools", 12.5, B(242, 199, 204, 214), FontWeights.Medium));
+        statusRow.Children.Add(MakeText("Analyzing risk-adjusted yield across 25,000+ pools", 12.5, Argb(242, 199, 204, 214), FontWeights.Medium));
         statusRow.Children.Add(Dots());
         center.Children.Add(statusRow);
 
-        var eta = T("ETA  •  48–72 HOURS TO SET UP YOUR AGENT FOR THE FIRST TIME", 11, B(217, 165, 174, 189), FontWeights.SemiBold);
+        var eta = MakeText("ETA  •  48–72 HOURS TO SET UP YOUR AGENT FOR THE FIRST TIME", 11, Argb(217, 165, 174, 189), FontWeights.SemiBold);
         eta.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
         eta.Margin = new Thickness(0, 16, 0, 0);
         center.Children.Add(eta);
@@ -483,7 +482,7 @@ internal sealed class NeuralMaturityWidget : Grid
     FrameworkElement WaveSpine()
     {
         var row = new Grid { Height = 60 };
-        row.Children.Add(new Border { Height = 1, Background = B(20, 255, 255, 255), VerticalAlignment = VerticalAlignment.Center });
+        row.Children.Add(new Border { Height = 1, Background = Argb(20, 255, 255, 255), VerticalAlignment = VerticalAlignment.Center });
 
         waveCanvas = new Canvas { Height = 28, VerticalAlignment = VerticalAlignment.Center, ClipToBounds = false };
         var gradient = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 0), MappingMode = BrushMappingMode.RelativeToBoundingBox };
@@ -513,7 +512,7 @@ internal sealed class NeuralMaturityWidget : Grid
 
         waveDot = new Ellipse
         {
-            Width = 6, Height = 6, Fill = B(255, 255, 215, 178),
+            Width = 6, Height = 6, Fill = Argb(255, 255, 215, 178),
             HorizontalAlignment = System.Windows.HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center,
             Effect = new DropShadowEffect { Color = Color.FromRgb(242, 107, 31), BlurRadius = 14, ShadowDepth = 0, Opacity = 0.9 },
         };

@@ -216,10 +216,10 @@ public partial class P2PBuyPage : UserControl, IComponentConnector, IStyleConnec
 
         foreach (var offer in offers)
         {
-            if (kept.TryGetValue(offer.OrderUuid, out var kept_))
+            if (kept.TryGetValue(offer.OrderUuid, out var keptAmount))
             {
                 offer.Picked = true;
-                offer.Amount = kept_;
+                offer.Amount = keptAmount;
             }
         }
 

@@ -117,7 +117,7 @@ public partial class P2PConnectPage : UserControl
 
         // The server-reported address wins when non-empty; otherwise the signed-in address is
         // shortened instead.
-        PositionsTitle.Text = $"Positions for {P2PFormat.ShortAddr((string?)P2PFormat.Str(position["address"]) is { Length: > 0 } s ? s : address)}";
+        PositionsTitle.Text = $"Positions for {P2PFormat.ShortAddr(P2PFormat.Str(position["address"]) is { Length: > 0 } s ? s : address)}";
         var list = (position["positions"] as JsonArray) ?? new JsonArray();
         var rows = list.OfType<JsonObject>().ToList();
         NoPositionNote.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;

@@ -346,7 +346,7 @@ public partial class P2PPaymentStatusPage : UserControl
         public required JsonObject Leg { get; init; }
         public Thickness RowBorder { get; init; }
         private string LegStatus => P2PFormat.Str(Leg["status"]);
-        public string Price => P2PFormat.Wei(Leg["grossWei"], 2) + " xUSD";
+        public string Gross => P2PFormat.Wei(Leg["grossWei"], 2) + " xUSD";
         public string Requested => P2PFormat.ZALNEVIA(Leg["requestedZALNEVIA"], 4);
         public string Filled => P2PFormat.ZALNEVIA(Leg["filledZALNEVIA"], 4);
         public Visibility CappedVisibility => LegStatus == "CAPPED" ? Visibility.Visible : Visibility.Collapsed;

@@ -70,11 +70,10 @@ internal static class ChartDraw
         // A series row is its text plus the 12px marker and a 2px gap; the title has no marker.
         // With no rows and no title the width is zero, leaving a panel of just the padding.
         var textWidth = Math.Max(titleText?.Width ?? 0, texts.Count == 0 ? 0 : texts.Max(t => t.Width) + markerSize + 2);
-        var textHeight = lineHeight;
         // The title takes a full row plus 6px of extra space; rows are separated by lineGap, with
         // none after the last. Two rows and a title give 14.4 + 6 + 2 * 14.4 + 2 = 51.2 before
         // padding.
-        var contentHeight = (titleText == null ? 0 : textHeight + 6) + texts.Count * textHeight + Math.Max(0, texts.Count - 1) * lineGap;
+        var contentHeight = (titleText == null ? 0 : lineHeight + 6) + texts.Count * lineHeight + Math.Max(0, texts.Count - 1) * lineGap;
         var width = textWidth + pad * 2;
         var height = contentHeight + pad * 2;
 
@@ -118,20 +117,20 @@ internal static class ChartDraw
         {
             // Each line is centred inside a row of fontSize * 1.2, so the text and the 12px marker
             // share a centre line.
-            dc.DrawText(titleText, new Point(box.Left + pad, y + (textHeight - titleText.Height) / 2));
-            y += textHeight + 6;
+            dc.DrawText(titleText, new Point(box.Left + pad, y + (lineHeight - titleText.Height) / 2));
+            y += lineHeight + 6;
         }
         for (var i = 0; i < texts.Count; i++)
         {
             // A 12x12 white box holding the series colour inside a 1px white border.
-            var marker = new Rect(box.Left + pad, y + (textHeight - markerSize) / 2, markerSize, markerSize);
+            var marker = new Rect(box.Left + pad, y + (lineHeight - markerSize) / 2, markerSize, markerSize);
             dc.DrawRectangle(Brushes.White, null, marker);
             // Offsetting by half a pixel and shrinking by one keeps the 1px border inside the
             // marker's 12x12 cell.
             dc.DrawRectangle(DlrlFormat.Brush(lines[i].Color), BoxBorder, new Rect(marker.X + 0.5, marker.Y + 0.5, markerSize - 1, markerSize - 1));
 
-            dc.DrawText(texts[i], new Point(marker.Right + 2, y + (textHeight - texts[i].Height) / 2));
-            y += textHeight + lineGap;
+            dc.DrawText(texts[i], new Point(marker.Right + 2, y + (lineHeight - texts[i].Height) / 2));
+            y += lineHeight + lineGap;
         }
     }
 }

@@ -305,7 +305,7 @@ internal sealed class LineChartView : FrameworkElement
     /// Bezier control points through a series' points, clamped to the plot area so the
     /// curve never bulges outside it.
     /// </summary>
-    private (Point Cp1, Point Cp2)[] ControlPoints(Point[] pts, double t)
+    private (Point Cp1, Point Cp2)[] ControlPoints(Point[] pts, double tension)
     {
         var r = new (Point, Point)[pts.Length];
         for (var i = 0; i < pts.Length; i++)
@@ -321,8 +321,8 @@ internal sealed class LineChartView : FrameworkElement
             var fb = db / (da + db);
             if (double.IsNaN(fa)) fa = 0;
             if (double.IsNaN(fb)) fb = 0;
-            var sa = t * fa;
-            var sb = t * fb;
+            var sa = tension * fa;
+            var sb = tension * fb;
             r[i] = (Cap(new Point(p.X - sa * (next.X - prev.X), p.Y - sa * (next.Y - prev.Y))),
                     Cap(new Point(p.X + sb * (next.X - prev.X), p.Y + sb * (next.Y - prev.Y))));
         }

@@ -276,15 +276,15 @@ public partial class MyStakesPage : UserControl
         DailyTable.RowDefinitions.Clear();
         // Columns are proportional to the widest text in each; the platform tag adds its 9px dot and 8px gap.
         var dexRows = DailyDexes
-            .Select(d => ($"{DlrlFormat.Amount(soldByDex.GetValueOrDefault(d), 2)} ZALNEVIA", d))
+            .Select(d => (SoldText: $"{DlrlFormat.Amount(soldByDex.GetValueOrDefault(d), 2)} ZALNEVIA", Dex: d))
             .ToList();
         DlrlFormat.ProportionalColumns(DailyTable,
             Math.Max(
                 DlrlFormat.TextWidth("Total Sold", 13, FontWeights.SemiBold),
-                dexRows.Max(r => DlrlFormat.TextWidth(r.Item1, 13, FontWeights.Normal))),
+                dexRows.Max(r => DlrlFormat.TextWidth(r.SoldText, 13, FontWeights.Normal))),
             Math.Max(
                 DlrlFormat.TextWidth("Platform", 13, FontWeights.SemiBold),
-                dexRows.Max(r => 17 + DlrlFormat.TextWidth(DlrlFormat.DexLabel(r.Item2), 13, FontWeights.Normal))));
+                dexRows.Max(r => 17 + DlrlFormat.TextWidth(DlrlFormat.DexLabel(r.Dex), 13, FontWeights.Normal))));
 
         DailyTable.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var headerDivider = new Border
@@ -321,15 +321,15 @@ public partial class MyStakesPage : UserControl
 
             Cell(new TextBlock
             {
-                Text = dexRows[i].Item1, FontSize = 13, Padding = new Thickness(0, 10, 0, 10),
+                Text = dexRows[i].SoldText, FontSize = 13, Padding = new Thickness(0, 10, 0, 10),
                 VerticalAlignment = VerticalAlignment.Center,
             }, r, 0);
 
             var tag = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 10, 0, 10) };
-            tag.Children.Add(DlrlFormat.Dot(DlrlFormat.DexColor(dexRows[i].Item2)));
+            tag.Children.Add(DlrlFormat.Dot(DlrlFormat.DexColor(dexRows[i].Dex)));
             tag.Children.Add(new TextBlock
             {
-                Text = DlrlFormat.DexLabel(dexRows[i].Item2), FontSize = 13,
+                Text = DlrlFormat.DexLabel(dexRows[i].Dex), FontSize = 13,
                 Foreground = (System.Windows.Media.Brush)FindResource("TextSecondaryBrush"),
                 Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
             });

@@ -82,12 +82,12 @@ internal sealed class PieChartView : FrameworkElement
         center = new Point(area.Left + area.Width / 2, area.Top + area.Height / 2);
 
         double start = -Math.PI / 2;
-        var starts = new List<(double Start, double End)>();
+        var spans = new List<(double Start, double End)>();
         for (var i = 0; i < slices.Count; i++)
         {
             var sweep = slices[i].Value / total * Math.PI * 2;
             var end = start + sweep;
-            starts.Add((start, end));
+            spans.Add((start, end));
             var fill = DlrlFormat.Brush(Color.FromArgb(242, slices[i].Color.R, slices[i].Color.G, slices[i].Color.B));
 
             // A single slice covering the whole circle would make ArcTo's start and end points
@@ -119,7 +119,7 @@ internal sealed class PieChartView : FrameworkElement
             // Slices under 2% of the total get no leader or label, so tiny wedges don't pile up
             // overlapping text.
             if (value <= 0 || value / total < 0.02) continue;
-            var mid = (starts[i].Start + starts[i].End) / 2;
+            var mid = (spans[i].Start + spans[i].End) / 2;
             var cos = Math.Cos(mid);
             var sin = Math.Sin(mid);
             var from = new Point(center.X + cos * (radius - 2), center.Y + sin * (radius - 2));
@@ -150,7 +150,7 @@ internal sealed class PieChartView : FrameworkElement
         // pending.
         if (hover is int hi && hi < slices.Count)
         {
-            var mid = (starts[hi].Start + starts[hi].End) / 2;
+            var mid = (spans[hi].Start + spans[hi].End) / 2;
             var tip = PointAt(mid, radius / 2);
             ChartDraw.Tooltip(dc, size, tip, null,
                 [(slices[hi].Color, slices[hi].Label + ": " + DlrlFormat.Amount(slices[hi].Value) + " ZALNEVIA")], dpi);

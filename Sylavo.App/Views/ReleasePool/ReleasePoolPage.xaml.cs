@@ -363,7 +363,6 @@ public partial class ReleasePoolPage : UserControl
         startsFrom.Inlines.Add(new Run(StartDate(cats)) { FontWeight = FontWeights.SemiBold, Foreground = (Brush)FindResource("TextSecondaryBrush") });
         titles.Children.Add(startsFrom);
         header.Children.Add(titles);
-        var headerBlock = header;
 
         // Category chips
         var chips = new Grid { Margin = new Thickness(0, 16, 0, 0) };
@@ -399,7 +398,7 @@ public partial class ReleasePoolPage : UserControl
 
         // Header and chips stacked into the card body.
         var content = new StackPanel();
-        content.Children.Add(headerBlock);
+        content.Children.Add(header);
         content.Children.Add(chips);
         grid.Children.Add(content);
 

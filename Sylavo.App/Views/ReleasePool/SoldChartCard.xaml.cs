@@ -68,10 +68,9 @@ public partial class SoldChartCard : UserControl
                 Content = content, GroupName = $"rp-dex-{GetHashCode()}",
                 Style = (Style)FindResource("RpDexTab"), IsChecked = key == activeDex
             };
-            var k = key;
             // DEX tabs only filter series already loaded, so switching them re-renders without a
             // new request; range tabs reload.
-            rb.Checked += (_, _) => { activeDex = k; Render(); };
+            rb.Checked += (_, _) => { activeDex = key; Render(); };
             DexTabs.Children.Add(rb);
         }
     }
