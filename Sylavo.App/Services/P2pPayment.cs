@@ -2,6 +2,7 @@ using System.Numerics;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Sylavo.Core.Codecs;
+using Sylavo.Core.Keys;
 using Sylavo.Core.Network;
 using Sylavo.Core.Signing;
 
@@ -68,7 +69,7 @@ public sealed class P2pPayment
         string payTo, string token, int chainId, BigInteger grossWei, BigInteger maxGrossWei,
         string configPayTo, string rpcUrl, CancellationToken ct = default)
     {
-        var signer = buyer;
+        var signer = Accounts.EvmFromHex(privateKeyHex).Address;
         AssertPayable(token, chainId, payTo, configPayTo, buyer, signer, grossWei, maxGrossWei);
 
         var pending = ReadPending(paymentUuid);
